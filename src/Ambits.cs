@@ -21,5 +21,12 @@ namespace com.sap.nw.nwbc.runtime.implementation
             public Runtime() {}
         }
 
+        /// <summary>
+        /// Ambit for configuration specific information.
+        /// </summary>
+        public class Configuration : Ambit
+        {
+        }
+
     }
 }

@@ -1,0 +1,27 @@
+using System.Net.NetworkInformation;
+using System.Security.Principal;
+
+namespace com.sap.nw.nwbc.util.info
+{
+    /// <summary>
+    /// Facts about this machine and the running process.
+    /// </summary>
+    public static class BasicSystemInformation
+    {
+        /// <summary>
+        /// Whether the user of the process is an administrator of the machine.
+        /// </summary>
+        public static bool ProcessCanElevateToAdmin
+        {
+            get { return new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator); }
+        }
+
+        /// <summary>
+        /// The domain this machine belongs to; empty for none.
+        /// </summary>
+        public static string MachineDomain
+        {
+            get { return IPGlobalProperties.GetIPGlobalProperties().DomainName ?? ""; }
+        }
+    }
+}

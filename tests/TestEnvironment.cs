@@ -1,0 +1,33 @@
+using System;
+using System.IO;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Nwbc.Tests
+{
+    /// <summary>
+    /// Points the user's application-data folder and the configuration folder of the program at a
+    /// fresh temporary folder, once for the test run.
+    /// </summary>
+    public static class TestEnvironment
+    {
+        public static readonly string Folder = Init();
+
+        private static string Init()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "nwbc-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", folder);
+            Environment.SetEnvironmentVariable("APPDATA", folder);
+            Environment.SetEnvironmentVariable("NWBC_CONFIG_DIR", Path.Combine(folder, "config"));
+            Directory.CreateDirectory(Path.Combine(folder, "config"));
+            return folder;
+        }
+
+        public static string ConfigFolder
+        {
+            get { return Path.Combine(Folder, "config"); }
+        }
+    }
+}
