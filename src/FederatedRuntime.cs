@@ -5,6 +5,8 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
+using ConnectionType = com.sap.nw.nwbc.model.api.runtime.ConnectionType;
 using com.sap.nw.nwbc.config;
 using com.sap.nw.nwbc.httpruntime.core;
 using com.sap.nw.nwbc.httpruntime.login.api;

@@ -368,7 +368,7 @@ namespace com.sap.nw.nwbc.runtime.implementation
                     SecurityUtil.Zone ieZone = SecurityUtil.InternetSecurityManager.GetIeZone(urlObject.AbsoluteUri);
 
                     // Zone.INTERNET or Zone.UNTRUSTED
-                    bool forbiddenSecurityZone = (ieZone == SecurityUtil.Zone.INTERNET || ieZone == SecurityUtil.Zone.UNTRUSTED) ? true : false;
+                    bool forbiddenSecurityZone = (ieZone == SecurityUtil.Zone.Internet || ieZone == SecurityUtil.Zone.Untrusted) ? true : false;
                     if (urlObject.IsWellFormedOriginalString() /* basic validity check*/ &&
                         !forbiddenSecurityZone &&
                         (urlObject.Scheme.Equals("http") || urlObject.Scheme.Equals("https")))

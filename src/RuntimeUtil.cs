@@ -17,6 +17,70 @@ namespace com.sap.nw.nwbc.runtime.implementation
     public static class RuntimeUtil
     {
         /// <summary>
+        /// The part of a launchpad URL that opens a transaction.
+        /// </summary>
+        public const string EpFlpTransactionViewPrefix = "Shell-startGUI";
+
+        /// <summary>
+        /// The first connection whose URL the given URL lies under: same scheme, host and port,
+        /// and a path that starts with the connection's path (any path with ignoreAbsolutePath).
+        /// Null when none does, or the URL is none.
+        /// </summary>
+        public static Connection FindConnectionByUrl(string url, IEnumerable<Connection> connections, bool ignoreAbsolutePath)
+        {
+            Uri target;
+            if (!Uri.TryCreate(url, UriKind.Absolute, out target))
+            {
+                return null;
+            }
+
+            foreach (Connection connection in connections)
+            {
+                Uri connectionUri;
+                if (connection == null || !Uri.TryCreate(connection.Url, UriKind.Absolute, out connectionUri))
+                {
+                    continue;
+                }
+                if (Uri.Compare(target, connectionUri, UriComponents.SchemeAndServer, UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) == 0
+                    && (ignoreAbsolutePath || target.AbsolutePath.StartsWith(connectionUri.AbsolutePath.TrimEnd('/'), StringComparison.OrdinalIgnoreCase)))
+                {
+                    return connection;
+                }
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// The decoded value of the URL's query parameter; null when the URL has no such parameter.
+        /// </summary>
+        public static string GetUrlParameterValue(string url, string name)
+        {
+            int query = url == null ? -1 : url.IndexOf('?');
+            if (query < 0)
+            {
+                return null;
+            }
+            foreach (string parameter in url.Substring(query + 1).Split('#')[0].Split('&'))
+            {
+                string[] pair = parameter.Split(new[] { '=' }, 2);
+                if (pair[0].Equals(name, StringComparison.OrdinalIgnoreCase))
+                {
+                    return pair.Length > 1 ? Uri.UnescapeDataString(pair[1]) : "";
+                }
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// Sets the URL's query parameter to the value, in place of its old value.
+        /// </summary>
+        public static void AddOrReplaceUrlParameter(ref string url, string name, string value)
+        {
+            URLTools.RemoveURLParamater(ref url, name);
+            url += (url.Contains("?") ? "&" : "?") + name + "=" + Uri.EscapeDataString(value ?? "");
+        }
+
+        /// <summary>
         /// Returns the NWBC client version.
         /// </summary>
         /// <returns>The NWBC client version with the length normalized to Major.Minor.Patch</returns>
@@ -67,7 +131,7 @@ namespace com.sap.nw.nwbc.runtime.implementation
         {
             try
             {
-                IList<Node> nodes = com.sap.nw.nwbc.runtime.implementation.FederatedRuntime.INSTANCE.PersonalizationTree.Children;
+                IList<Node> nodes = com.sap.nw.nwbc.runtime.implementation.FederatedRuntime.INSTANCE.GetPersonalizationTree().Result.Children;
                 // Zero children and more than one child both give null; only a single workcenter
                 // is returned.
                 if (nodes.Count != 0)
@@ -100,7 +164,7 @@ namespace com.sap.nw.nwbc.runtime.implementation
         {
             get
             {
-                Connection con = com.sap.nw.nwbc.runtime.implementation.FederatedRuntime.INSTANCE.ActiveConnection;
+                Connection con = com.sap.nw.nwbc.runtime.implementation.FederatedRuntime.INSTANCE.ActivePrimaryConnection;
                 if (con != null)
                 {
                     return con.Name;
@@ -116,7 +180,7 @@ namespace com.sap.nw.nwbc.runtime.implementation
         {
             get
             {
-                Connection con = com.sap.nw.nwbc.runtime.implementation.FederatedRuntime.INSTANCE.LastUsedConnection;
+                Connection con = com.sap.nw.nwbc.runtime.implementation.FederatedRuntime.INSTANCE.ActivePrimaryConnection;
                 if (con != null)
                 {
                     return con.Name;
@@ -267,11 +331,11 @@ namespace com.sap.nw.nwbc.runtime.implementation
 
             try
             {
-                int webguiPathIndex = url.IndexOf(connection.SystemInfo.Configuration.System.webgui_path);
+                int webguiPathIndex = url.IndexOf(connection.GetSysParamValue(SystemInfoParamT.CONTEXT_ROOT));
 	            string partOfUrl = url.Substring(0, webguiPathIndex);
 	            // Replace swaps every occurrence of that prefix, and the configured full host is
 	            // lowercased.
-	            url = url.Replace(partOfUrl, connection.SystemInfo.Configuration.FullHost.ToLower());      
+	            url = url.Replace(partOfUrl, connection.GetSysParamValue(SystemInfoParamT.HOST).ToLower());      
             }
             catch (Exception)
             {

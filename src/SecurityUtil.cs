@@ -49,8 +49,8 @@ namespace com.sap.nw.nwbc.runtime.implementation
                 {
                     if (InternetSecurityManager.__internetSecurityManager == null)
                     {
-                        // create native instance  
-                        var type = Type.GetTypeFromCLSID(Guids.CLSID_InternetSecurityManager);
+                        // create the zone manager (the stand-in of stubs/zone, as COM is not there)
+                        var type = typeof(InternetZoneManager);
                         object ism = Activator.CreateInstance(type);
                         InternetSecurityManager.__internetSecurityManager = (IInternetSecurityManager)ism;
                     }

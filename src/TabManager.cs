@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using System.Xml;
 using com.sap.nw.nwbc;
 using com.sap.nw.nwbc.config;

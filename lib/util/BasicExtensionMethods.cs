@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using System.Security;
 using System.Xml;
+using com.sap.nw.nwbc.model.api.runtime;
 
 namespace com.sap.nw.nwbc.util
 {
@@ -48,6 +50,36 @@ namespace com.sap.nw.nwbc.util
             return url.IsSet() && Uri.TryCreate(url, UriKind.Absolute, out uri) ? uri : null;
         }
 
+        public static bool IsAsciiLetter(this char c)
+        {
+            return (c >= 'a' && c <= 'z') || (c >= 'A' && c <= 'Z');
+        }
+
+        public static bool IsAsciiDigit(this char c)
+        {
+            return c >= '0' && c <= '9';
+        }
+
+        /// <summary>
+        /// The text with the characters XML reserves escaped; null gives "".
+        /// </summary>
+        public static string XmlEscape(this string value)
+        {
+            return SecurityElement.Escape(value ?? "");
+        }
+
+        /// <summary>
+        /// The kind of application a node of this canvas type starts.
+        /// </summary>
+        public static AppType ToAppType(this CanvasAppType type)
+        {
+            if ((type & CanvasAppType.SAP_GUI) != 0) return AppType.APP_TYPE_SAP_GUI;
+            if ((type & CanvasAppType.WDynBoth) != 0) return AppType.APP_TYPE_WEBDYNPRO;
+            if ((type & (CanvasAppType.HTML | CanvasAppType.HTMLnWeb)) != 0) return AppType.APP_TYPE_BSPWD;
+            if ((type & CanvasAppType.TRANSACTION) != 0) return AppType.APP_TYPE_ITS;
+            if ((type & (CanvasAppType.BACKEND | CanvasAppType.BACKEND_WEBTABLE_ONLY)) != 0) return AppType.APP_TYPE_WEBUI;
+            return AppType.APP_TYPE_UNKNOWN;
+        }
         /// <summary>
         /// The attribute's value, or null when the node has no such attribute.
         /// </summary>

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using com.sap.nw.nwbc.util.trace;
 
@@ -101,5 +103,93 @@ namespace com.sap.nw.nwbc.util
         }
 
         public string PatchLevel { get; }
+    }
+}
+
+namespace com.sap.nw.nwbc.util
+{
+    /// <summary>
+    /// A pair of values.
+    /// </summary>
+    public class Tuple<TFirst, TSecond>
+    {
+        public readonly TFirst first;
+        public readonly TSecond second;
+
+        public Tuple(TFirst first, TSecond second)
+        {
+            this.first = first;
+            this.second = second;
+        }
+    }
+}
+
+namespace com.sap.nw.nwbc.util
+{
+    public static class SystemUtil
+    {
+        /// <summary>
+        /// The assembly of the program that runs.
+        /// </summary>
+        public static System.Reflection.Assembly GetMainAssembly()
+        {
+            return System.Reflection.Assembly.GetEntryAssembly() ?? typeof(SystemUtil).Assembly;
+        }
+    }
+
+    /// <summary>
+    /// Numbered backups of a file beside it: name.1.bak is the newest.
+    /// </summary>
+    public static class FileBackup
+    {
+        private static string BackupName(string fileName, int number)
+        {
+            return fileName + "." + number + ".bak";
+        }
+
+        /// <summary>
+        /// The backups of the file, newest first.
+        /// </summary>
+        public static IOrderedEnumerable<string> GetListOfBackups(string fileName)
+        {
+            int count = 0;
+            while (File.Exists(BackupName(fileName, count + 1)))
+            {
+                count++;
+            }
+            return Enumerable.Range(1, count).Select(number => BackupName(fileName, number)).OrderByDescending(File.GetLastWriteTimeUtc);
+        }
+
+        public static bool FindBackup(string fileName)
+        {
+            return File.Exists(BackupName(fileName, 1));
+        }
+
+        /// <summary>
+        /// The newest backup; null when there is none.
+        /// </summary>
+        public static string GetLatestBackupFileName(string fileName)
+        {
+            return FindBackup(fileName) ? BackupName(fileName, 1) : null;
+        }
+
+        /// <summary>
+        /// Copies the file to a new newest backup and keeps at most maxBackups of them.
+        /// </summary>
+        public static void MakeBackup(string fileName, int maxBackups)
+        {
+            if (!File.Exists(fileName))
+            {
+                return;
+            }
+            for (int number = maxBackups - 1; number >= 1; number--)
+            {
+                if (File.Exists(BackupName(fileName, number)))
+                {
+                    File.Copy(BackupName(fileName, number), BackupName(fileName, number + 1), true);
+                }
+            }
+            File.Copy(fileName, BackupName(fileName, 1), true);
+        }
     }
 }

@@ -1,4 +1,5 @@
 using com.sap.nw.nwbc.config;
+using com.sap.nw.nwbc.model.api.runtime;
 using com.sap.nw.nwbc.model.api.runtime.search;
 using System;
 using System.Collections.Generic;
@@ -22,7 +23,7 @@ namespace com.sap.nw.nwbc.runtime.implementation.search
       var globalMatches = new SortedMatches(MAX_SHOWN_NAVI_NODES);
 
       // When favorites are disabled nothing is matched and an empty list is returned.
-      if (NwbcConfig.INSTANCE.GetSinglePropertyValue(CfgEnums.FAVORITES_ENABLED) == true)
+      if ((bool)NwbcConfig.INSTANCE.GetSinglePropertyValue(CfgEnums.FAVORITES_ENABLED) == true)
       {
         await Matcher.MatchFavorites(nodePrio, subqueries, globalMatches, searchProvider, ct);
         await Matcher.MatchRecents(recentPrio, subqueries, globalMatches, searchProvider, ct);

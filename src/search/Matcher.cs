@@ -7,6 +7,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using LinkType = com.sap.nw.nwbc.model.api.runtime.LinkType;
 
 namespace com.sap.nw.nwbc.runtime.implementation.search

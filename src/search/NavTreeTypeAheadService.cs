@@ -24,7 +24,7 @@ namespace com.sap.nw.nwbc.runtime.implementation.search
       string[] subqueries = Match.SplitCamelCasedQueryToLowerCasedSubqueries(searchText);
       var globalMatches = new SortedMatches(MAX_SHOWN_NAVI_NODES);
 
-      bool navTreeInQlEnabled = NwbcConfig.INSTANCE.GetSinglePropertyValue(CfgEnums.TYPEAHEAD_NAVTREE_ENABLED);
+      bool navTreeInQlEnabled = (bool)NwbcConfig.INSTANCE.GetSinglePropertyValue(CfgEnums.TYPEAHEAD_NAVTREE_ENABLED);
 
       // navigation tree is not working for CP. Disable the search as the nav tree can not be loaded.
       navTreeInQlEnabled &= !(FederatedRuntime.INSTANCE.ActivePrimaryConnection != null && FederatedRuntime.INSTANCE.ActivePrimaryConnection.Type == ConnectionType.CP);

@@ -11,15 +11,6 @@ using com.sap.nw.nwbc.util;
 namespace com.sap.nw.nwbc.config.ServiceLandscape
 {
     /// <summary>
-    /// What every entry of the landscape has: its id and name.
-    /// </summary>
-    public interface ILandscapeItem
-    {
-        string GUID { get; }
-        string Name { get; }
-    }
-
-    /// <summary>
     /// A service of the landscape: a system or a search provider.
     /// </summary>
     public class LandscapeService : ILandscapeItem

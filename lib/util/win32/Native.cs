@@ -29,9 +29,4 @@ namespace com.sap.nw.nwbc.util.win32
     {
         void MapUrlToZone(string url, out uint zone, uint flags);
     }
-
-    public static class Guids
-    {
-        public static readonly Guid CLSID_InternetSecurityManager = new Guid("7B8A2D94-0AC9-11D1-896C-00C04FB6BFC4");
-    }
 }

@@ -52,7 +52,7 @@ namespace com.sap.nw.nwbc.runtime.implementation.datacontext.com_facade
 
         public void subscribe(string @namespace, string callbackMethod, object callbackObj = null)
         {
-            using (new Footprint<Ambits.WindowExternal>(null, "namespace=", @namespace, " callbackMethod=", callbackMethod, " author=", _author))
+            using (new Footprint<core.Ambits.WindowExternal>(null, "namespace=", @namespace, " callbackMethod=", callbackMethod, " author=", _author))
             {
                 // The usability check sits outside the try, so its exception goes to the script
                 // without being logged here.
@@ -78,7 +78,7 @@ namespace com.sap.nw.nwbc.runtime.implementation.datacontext.com_facade
 
         public void unsubscribe(string @namespace, string callbackMethod, object callbackObj = null)
         {
-            using (new Footprint<Ambits.WindowExternal>(null, "namespace=", @namespace, " callbackMethod=", callbackMethod, " author=", _author))
+            using (new Footprint<core.Ambits.WindowExternal>(null, "namespace=", @namespace, " callbackMethod=", callbackMethod, " author=", _author))
             {
                 WindowExternalAbstract.IF_UNUSABLE_THROW_EXCEPTION();
                 try

@@ -4,13 +4,15 @@ using System.Threading.Tasks;
 using System.Xml;
 using System.Linq;
 using com.sap.nw.nwbc.util;
+using com.sap.nw.nwbc.runtime.implementation.datacontext.com_facade;
 using com.sap.nw.nwbc.util.trace;
 using com.sap.nw.nwbc.extension_api.datacontext;
-using model = com.sap.nw.nwbc.model.api;
 using System.Runtime.InteropServices;
 
 namespace com.sap.nw.nwbc.runtime.implementation.datacontext.core
 {
+    using model = com.sap.nw.nwbc.model.api;
+
     public class DataContextInternal : model.runtime.IDataContextInternal
     {
         [ComVisible(false)]
@@ -256,12 +258,12 @@ namespace com.sap.nw.nwbc.runtime.implementation.datacontext.core
                                 writeSys("id", useSapGuiUrl ? sapguiUrl.SystemId : currentWeb.SystemId);
                                 writeSys("client", useSapGuiUrl ? sapguiUrl.Client : currentWeb.Client);
                                 writeSys("platform", currentWeb.Type == model.runtime.ConnectionType.HTTP ? "ABAP" : "PORTAL");
-                                writeSys("host", useSapGuiUrl ? sapguiUrl.Host : currentWeb.GetSysParamValue(model.SystemInfoParamT.SYSTEM_HOST));
-                                writeSys("port", currentWeb.GetSysParamValue(model.SystemInfoParamT.SYSTEM_PORT));
-                                writeSys("protocol", useSapGuiUrl ? sapguiUrl.Protocol : currentWeb.GetSysParamValue(model.SystemInfoParamT.SYSTEM_PROTOCOL));
-                                writeSys("instance", currentWeb.GetSysParamValue(model.SystemInfoParamT.SYSTEM_INSTANCE));
-                                writeSys("user", currentWeb.GetSysParamValue(model.SystemInfoParamT.SYSTEM_USER));
-                                writeSys("userFullName", currentWeb.GetSysParamValue(model.SystemInfoParamT.SYSTEM_USER_FULLNAME));
+                                writeSys("host", useSapGuiUrl ? sapguiUrl.Host : currentWeb.GetSysParamValue(SystemInfoParamT.SYSTEM_HOST));
+                                writeSys("port", currentWeb.GetSysParamValue(SystemInfoParamT.SYSTEM_PORT));
+                                writeSys("protocol", useSapGuiUrl ? sapguiUrl.Protocol : currentWeb.GetSysParamValue(SystemInfoParamT.SYSTEM_PROTOCOL));
+                                writeSys("instance", currentWeb.GetSysParamValue(SystemInfoParamT.SYSTEM_INSTANCE));
+                                writeSys("user", currentWeb.GetSysParamValue(SystemInfoParamT.SYSTEM_USER));
+                                writeSys("userFullName", currentWeb.GetSysParamValue(SystemInfoParamT.SYSTEM_USER_FULLNAME));
                                 writeSys("language", useSapGuiUrl ? sapguiUrl.Language : currentWeb.Language);
                                 // the same as "client_version" JSVariant from the ConnectionParameters in NWBC 7.4
                                 // taken from the ConfigFile (which is taken from the nwbc config response header, that's all we have got)

@@ -94,7 +94,7 @@ namespace com.sap.nw.nwbc.model.api.runtime
 
         public virtual string Url { get; set; }
 
-        public virtual string SystemId { get; protected set; }
+        public virtual string SystemId { get; set; }
 
         public string Client { get; set; }
 
@@ -205,6 +205,14 @@ namespace com.sap.nw.nwbc.model.api.runtime
             return null;
         }
 
+        /// <summary>
+        /// The nodes of the connection's loaded trees that open this URL in this way.
+        /// </summary>
+        public virtual List<Node> FindMatchingNodes(CanvasAppType type, string url)
+        {
+            return new List<Node>();
+        }
+
         public virtual Session CreateSession(Node node)
         {
             return new Session(new SessionId(), node);
@@ -234,7 +242,7 @@ namespace com.sap.nw.nwbc.model.api.runtime
     {
         public static readonly SyntheticRuntime INSTANCE = new SyntheticRuntime();
 
-        public static readonly Connection WEB_CONNECTION = new UnifiedConnection("__web__", INSTANCE);
+        public static readonly Connection WEB_CONNECTION = new WebConnection("__web__", INSTANCE);
         public static readonly Connection TEMP_CONNECTION = new UnifiedConnection("__temp__", INSTANCE);
         public static readonly Connection NO_CONNECTION = new UnifiedConnection("__none__", INSTANCE);
         public static readonly Connection LOCAL_CONNECTION = new UnifiedConnection("__local__", INSTANCE);
@@ -242,6 +250,17 @@ namespace com.sap.nw.nwbc.model.api.runtime
         public override string Name
         {
             get { return "Synthetic Runtime"; }
+        }
+
+        /// <summary>
+        /// The connection of plain web pages.
+        /// </summary>
+        public class WebConnection : UnifiedConnection
+        {
+            public WebConnection(string name, Runtime runtime) : base(name, runtime)
+            {
+                Type = ConnectionType.WEB;
+            }
         }
     }
 }

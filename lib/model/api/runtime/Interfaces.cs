@@ -1,4 +1,5 @@
 using System;
+using System.Security;
 
 namespace com.sap.nw.nwbc.model.api.runtime
 {
@@ -7,13 +8,13 @@ namespace com.sap.nw.nwbc.model.api.runtime
     /// </summary>
     public interface IBaseLink
     {
-        string ConnectionName { get; }
-        string ServiceId { get; }
-        string NodeId { get; }
-        ConnectionType Type { get; }
-        CanvasAppType CanvasAppType { get; }
-        string Url { get; }
-        string DisplayName { get; }
+        string ConnectionName { get; set; }
+        string ServiceId { get; set; }
+        string NodeId { get; set; }
+        ConnectionType Type { get; set; }
+        CanvasAppType CanvasAppType { get; set; }
+        string Url { get; set; }
+        string DisplayName { get; set; }
     }
 
     /// <summary>
@@ -21,12 +22,21 @@ namespace com.sap.nw.nwbc.model.api.runtime
     /// </summary>
     public interface IRecent : IBaseLink
     {
-        string Client { get; }
-        string User { get; }
-        string UserId { get; }
-        DateTime LastAccessed { get; }
-        int Count { get; }
-        string RecentId { get; }
+        string Client { get; set; }
+        string User { get; set; }
+        string UserId { get; set; }
+        DateTime LastAccessed { get; set; }
+        int Count { get; set; }
+        string RecentId { get; set; }
+    }
+
+    /// <summary>
+    /// What every entry of the system landscape has: its id and name.
+    /// </summary>
+    public interface ILandscapeItem
+    {
+        string GUID { get; }
+        string Name { get; }
     }
 
     /// <summary>
@@ -35,7 +45,28 @@ namespace com.sap.nw.nwbc.model.api.runtime
     public interface IFavorite
     {
         string Uuid { get; }
-        string Name { get; }
-        string NodeId { get; }
+        string Name { get; set; }
+        string NodeId { get; set; }
+        CanvasAppType CanvasAppType { get; set; }
+        string Url { get; set; }
+        ConnectionType Type { get; set; }
+        bool IsSystemFavorite { get; set; }
+    }
+
+    /// <summary>
+    /// The events of the runtimes that the program handles.
+    /// </summary>
+    public interface IRuntimeEvents
+    {
+        void EvUserPasswordNeeded(ref string user, ref SecureString password, out bool dataConfirmed);
+    }
+
+    /// <summary>
+    /// The events of the pages of a session that the program handles.
+    /// </summary>
+    public interface ISessionContextEvents
+    {
+        void EvReceiveEvent(string nameSpace, string name, string parameters);
+        void EvUnsubscribedReceiveEvent(string nameSpace, string name, string parameters);
     }
 }

@@ -41,6 +41,24 @@ namespace com.sap.nw.nwbc.model.api.runtime
         public bool IsDisabled { get; protected set; }
 
         /// <summary>
+        /// Set on a node that stands for a favorite.
+        /// </summary>
+        public bool IsFavorite { get; set; }
+
+        /// <summary>
+        /// Set on a node that stands for a favorite of the system's own favorites menu.
+        /// </summary>
+        public bool IsSystemFavorite { get; set; }
+
+        /// <summary>
+        /// Whether the node opens this URL in this way.
+        /// </summary>
+        public bool Matches(CanvasAppType type, string url)
+        {
+            return CanvAppType == type && Url == url;
+        }
+
+        /// <summary>
         /// Whether the children are at hand, so that walking them loads nothing.
         /// </summary>
         public virtual bool ChildrenLoaded
@@ -195,5 +213,13 @@ namespace com.sap.nw.nwbc.model.api.runtime
         public Link Parent { get; }
 
         public List<Link> Children { get; } = new List<Link>();
+
+        /// <summary>
+        /// A node that opens the link, on the connection of the link's node.
+        /// </summary>
+        public Node ToNode()
+        {
+            return new MutableNode(Node?.Connection, Node, DisplayName, Id, Url, CanvAppType);
+        }
     }
 }

@@ -119,3 +119,17 @@ namespace com.sap.nw.nwbc.model.api.runtime
         }
     }
 }
+
+namespace com.sap.nw.nwbc.model.api.runtime
+{
+    public static class PostbodyExtensionMethods
+    {
+        /// <summary>
+        /// Whether there is a body with text.
+        /// </summary>
+        public static bool IsSet(this Postbody postbody)
+        {
+            return postbody != null && !string.IsNullOrEmpty(postbody.ToString());
+        }
+    }
+}

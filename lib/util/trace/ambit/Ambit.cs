@@ -6,4 +6,11 @@ namespace com.sap.nw.nwbc.util.trace.ambit
     public abstract class Ambit
     {
     }
+
+    /// <summary>
+    /// Ambit for detailed traces of frequent calls.
+    /// </summary>
+    public class Verbose : Ambit
+    {
+    }
 }

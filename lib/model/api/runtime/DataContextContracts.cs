@@ -1,0 +1,50 @@
+using System;
+using System.Threading.Tasks;
+using com.sap.nw.nwbc.extension_api.datacontext;
+using com.sap.nw.nwbc.model.api.datacontext;
+
+namespace com.sap.nw.nwbc.model.api.runtime
+{
+    /// <summary>
+    /// The data context of a shell window, as the shell fills it on navigation and hands it to
+    /// pages and side panels.
+    /// </summary>
+    public interface IDataContextInternal
+    {
+        IDataContext GetComFacade(Author author, CallbackExecutor callbackExecutor);
+        Task SetCanvasNode(Node newNode, string startupUrl, bool reset, IntPtr canvasHWnd);
+        Task SetSuccessorCanvasNode(Node succNode, bool reset, IntPtr canvasHWnd);
+    }
+
+    /// <summary>
+    /// The kinds of application a node starts.
+    /// </summary>
+    public enum AppType
+    {
+        APP_TYPE_UNKNOWN,
+        APP_TYPE_SAP_GUI,
+        APP_TYPE_WEBDYNPRO,
+        APP_TYPE_WEBUI,
+        APP_TYPE_BSPWD,
+        APP_TYPE_ITS,
+    }
+
+    /// <summary>
+    /// The state of the window.external object that pages call.
+    /// </summary>
+    public static class WindowExternalAbstract
+    {
+        /// <summary>
+        /// False once the shell has shut the object down.
+        /// </summary>
+        public static bool IsUsable { get; set; } = true;
+
+        public static void IF_UNUSABLE_THROW_EXCEPTION()
+        {
+            if (!IsUsable)
+            {
+                throw new InvalidOperationException("window.external is no longer usable");
+            }
+        }
+    }
+}
