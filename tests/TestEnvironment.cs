@@ -12,9 +12,9 @@ namespace Nwbc.Tests
     /// </summary>
     public static class TestEnvironment
     {
-        public static readonly string Folder = Init();
+        public static readonly string Folder = Create();
 
-        private static string Init()
+        private static string Create()
         {
             string folder = Path.Combine(Path.GetTempPath(), "nwbc-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
@@ -23,6 +23,14 @@ namespace Nwbc.Tests
             Environment.SetEnvironmentVariable("NWBC_CONFIG_DIR", Path.Combine(folder, "config"));
             Directory.CreateDirectory(Path.Combine(folder, "config"));
             return folder;
+        }
+
+        /// <summary>
+        /// Makes sure the folders are set.
+        /// </summary>
+        public static void Init()
+        {
+            Directory.CreateDirectory(Folder);
         }
 
         public static string ConfigFolder

@@ -292,7 +292,7 @@ namespace com.sap.nw.nwbc.config
             foreach (CfgProperty property in _properties.Values.Where(p => !p.IsReadOnly))
             {
                 var node = (XmlElement)doc.SelectSingleNode("/configuration/property[@name='" + property.Id + "']");
-                if (node == null && Equals(property.Value, Defaults[property.Id].Value))
+                if ((node == null && Equals(property.Value, Defaults[property.Id].Value)) || node?.GetAttribute("readonly") == "true")
                 {
                     continue;
                 }

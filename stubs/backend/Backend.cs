@@ -1,4 +1,4 @@
-// Stand-in for a backend system, which cannot be had here. A small HTTP server on 127.0.0.1 that
+// Stand-in for a backend system, which cannot be had here. A small HTTP server on loopback that
 // does the backend's part of the client protocol for real, from its data file (data/backend.xml):
 // it checks user and password (basic authentication) against its users, answers the system info
 // from its own host, port, client and system id, serves each user's navigation tree (the trees of
@@ -29,6 +29,7 @@ namespace Backend
             Port = port > 0 ? port : (int)_data.Attribute("port");
             _path = (string)_data.Attribute("path");
             _listener.Prefixes.Add("http://127.0.0.1:" + Port + _path);
+            _listener.Prefixes.Add("http://localhost:" + Port + _path);
         }
 
         public int Port { get; }

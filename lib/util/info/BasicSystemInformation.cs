@@ -17,11 +17,15 @@ namespace com.sap.nw.nwbc.util.info
         }
 
         /// <summary>
-        /// The domain this machine belongs to; empty for none.
+        /// The domain this machine belongs to; empty for none (which Linux reports as "(none)").
         /// </summary>
         public static string MachineDomain
         {
-            get { return IPGlobalProperties.GetIPGlobalProperties().DomainName ?? ""; }
+            get
+            {
+                string domain = IPGlobalProperties.GetIPGlobalProperties().DomainName;
+                return domain == null || domain == "(none)" ? "" : domain;
+            }
         }
     }
 }

@@ -1,0 +1,88 @@
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using com.sap.nw.nwbc.app;
+using com.sap.nw.nwbc.config;
+using com.sap.nw.nwbc.httpruntime.core;
+using com.sap.nw.nwbc.model.api.runtime;
+using com.sap.nw.nwbc.remoting.implementation;
+using com.sap.nw.nwbc.runtime.implementation;
+using Xunit;
+
+namespace Nwbc.Tests
+{
+    public class StartTests
+    {
+        [Fact]
+        public async Task StartLogsOnWithTheRightPasswordAndPrintsTheFederatedTree()
+        {
+            TestEnvironment.Init();
+            TestSystem.WriteLandscape();
+            var output = new StringWriter();
+            var ui = new ConsoleUiCallback(new StringReader("demo\nwelcome\n"), TextWriter.Synchronized(output));
+
+            Assert.Equal(0, await Program.Start("DEV", ui, output));
+
+            string printed = output.ToString();
+            Assert.Contains("Logged on to DEV", printed);
+            Assert.Contains("Sales  [WC_SALES]", printed);
+            Assert.Contains("  Create Sales Order  [SALES_ORDERS]", printed);
+            Assert.Equal(ConnectionState.ONLINE, FederatedRuntime.INSTANCE.FindConnection("DEV").Status.State);
+            NwbcConfiguration.Reset();
+            Assert.Equal(TestSystem.DevGuid, NwbcConfiguration.Instance.GetSinglePropertyValue(CfgEnums.LAST_USED_SYSTEM_ID));
+        }
+
+        [Fact]
+        public async Task AWrongPasswordIsShownAndLeavesTheSystemOffline()
+        {
+            TestEnvironment.Init();
+            TestSystem.WriteLandscape();
+            var output = new StringWriter();
+            var ui = new ConsoleUiCallback(new StringReader("demo\nwrong\n"), output);
+
+            Assert.Equal(1, await Program.Start(TestSystem.DevGuid, ui, output));
+
+            Assert.Contains("Error: Logon: Logon to DEV refused", output.ToString());
+            Assert.Equal(ConnectionState.OFFLINE, FederatedRuntime.INSTANCE.FindConnectionById(TestSystem.DevGuid).Status.State);
+        }
+
+        [Fact]
+        public async Task AUrlStartMakesATemporaryConnectionOnceAndLogsOnThroughIt()
+        {
+            ConsoleUiCallback ui;
+            StringWriter output;
+            FederatedRuntime runtime = TestSystem.NewRuntime(out ui, out output);
+            string url = "http://localhost:" + TestSystem.Backend.Port + "/sap/bc/nwbc/?sap-client=000&sap-user=demo";
+
+            Connection temporary = runtime.GetOrCreateConnectionForStartup(url, new SapNwbcUrl(url));
+
+            Assert.True(temporary.IsTemporaryConnection);
+            Assert.Equal("000", ((com.sap.nw.nwbc.config.ServiceLandscape.LandscapeServiceNwbc)temporary.LandscapeService).Client);
+            Assert.Same(temporary, runtime.GetOrCreateConnectionForStartup(url, new SapNwbcUrl(url)));
+            Assert.Contains(temporary, runtime.TempConnections);
+            await runtime.ActivateConnection(temporary.LandscapeService.GUID, null);
+            Assert.Equal(ConnectionState.ONLINE, temporary.Status.State);
+            Assert.Equal("DEMO", temporary.CurrentUser.ToUpperInvariant());
+        }
+
+        [Fact]
+        public async Task ConnectionsAreFoundByNameIdUrlAndContext()
+        {
+            FederatedRuntime runtime = await TestSystem.LoggedOn();
+            Connection dev = runtime.FindConnection("DEV");
+            string nodeUrl = TestSystem.Backend.BaseUrl.Replace("/sap/bc/nwbc/", "/sap/bc/nwbc/orders");
+
+            Assert.Same(dev, runtime.ActivePrimaryConnection);
+            Assert.Same(dev, runtime.FindConnectionById(TestSystem.DevGuid));
+            Assert.Same(runtime.FindConnection("DEV GUI"), runtime.FindConnectionById(TestSystem.GuiGuid));
+            Assert.Same(SyntheticRuntime.WEB_CONNECTION, runtime.FindConnectionById(SyntheticRuntime.WEB_CONNECTION.Name));
+            Assert.Same(dev, runtime.FindConnectionByUrl(nodeUrl));
+            Assert.Null(runtime.FindConnectionByUrl("http://other.example/sap/bc/nwbc/"));
+            Assert.Same(dev, runtime.FindConnectionByContext(RuntimeContextKey.SystemContext, nodeUrl));
+            Assert.False(runtime.IsRemoteNavigation(nodeUrl));
+            Assert.True(runtime.IsRemoteNavigation("http://other.example/page"));
+            Assert.False(runtime.IsRemoteNavigation(TestSystem.Backend.BaseUrl.Replace("/sap/bc/nwbc/", "/sap/bc/gui/sap/its/webgui;~sysid=DEV")));
+            Assert.True(runtime.IsRemoteNavigation(TestSystem.Backend.BaseUrl.Replace("/sap/bc/nwbc/", "/sap/bc/gui/sap/its/webgui;~sysid=QAS")));
+        }
+    }
+}

@@ -1,0 +1,72 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+using Backend;
+using com.sap.nw.nwbc.app;
+using com.sap.nw.nwbc.config;
+using com.sap.nw.nwbc.config.ServiceLandscape;
+using com.sap.nw.nwbc.model.api.runtime;
+using com.sap.nw.nwbc.runtime.implementation;
+
+namespace Nwbc.Tests
+{
+    /// <summary>
+    /// The stand-in backend on a free port, a landscape that names it, and runtimes started as
+    /// the program starts them, with the console user interface reading the given input.
+    /// </summary>
+    public static class TestSystem
+    {
+        public const string DevGuid = "4f1c2a5e-0000-4000-8000-000000000001";
+        public const string GuiGuid = "4f1c2a5e-0000-4000-8000-000000000002";
+
+        public static readonly BackendServer Backend = StartBackend();
+
+        private static BackendServer StartBackend()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            var server = new BackendServer(port, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "backend.xml"));
+            server.Start();
+            return server;
+        }
+
+        /// <summary>
+        /// Writes the sample landscape with the HTTP system on the backend's port.
+        /// </summary>
+        public static void WriteLandscape()
+        {
+            string sample = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sample", LandscapeAccessor.FileName));
+            File.WriteAllText(Path.Combine(TestEnvironment.ConfigFolder, LandscapeAccessor.FileName), sample.Replace("127.0.0.1:50080", "127.0.0.1:" + Backend.Port));
+            Landscape.Instance.ResetInstance().Wait();
+        }
+
+        /// <summary>
+        /// A new runtime over a fresh landscape, with the console user interface reading input.
+        /// </summary>
+        public static FederatedRuntime NewRuntime(out ConsoleUiCallback ui, out StringWriter output, string input = "demo\nwelcome\n")
+        {
+            TestEnvironment.Init();
+            WriteLandscape();
+            output = new StringWriter();
+            ui = new ConsoleUiCallback(new StringReader(input), TextWriter.Synchronized(output));
+            return new FederatedRuntime(ui);
+        }
+
+        /// <summary>
+        /// A runtime logged on to the HTTP system, once its tree is loaded.
+        /// </summary>
+        public static async Task<FederatedRuntime> LoggedOn()
+        {
+            ConsoleUiCallback ui;
+            StringWriter output;
+            FederatedRuntime runtime = NewRuntime(out ui, out output);
+            await runtime.ActivateConnection(DevGuid, null);
+            await ui.Started.Task;
+            return runtime;
+        }
+    }
+}
