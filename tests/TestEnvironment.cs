@@ -20,8 +20,8 @@ namespace Nwbc.Tests
             Directory.CreateDirectory(folder);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", folder);
             Environment.SetEnvironmentVariable("APPDATA", folder);
-            Environment.SetEnvironmentVariable("NWBC_CONFIG_DIR", Path.Combine(folder, "config"));
-            Directory.CreateDirectory(Path.Combine(folder, "config"));
+            Environment.SetEnvironmentVariable("NWBC_CONFIG_DIR", Path.Combine(folder, "SAP", "NWBC"));
+            Directory.CreateDirectory(Path.Combine(folder, "SAP", "NWBC"));
             return folder;
         }
 
@@ -35,7 +35,7 @@ namespace Nwbc.Tests
 
         public static string ConfigFolder
         {
-            get { return Path.Combine(Folder, "config"); }
+            get { return Path.Combine(Folder, "SAP", "NWBC"); }
         }
     }
 }

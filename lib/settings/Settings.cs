@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Xml;
@@ -18,22 +19,32 @@ namespace com.sap.nw.nwbc.settings
         public static readonly Settings INSTANCE = new Settings();
 
         private Dictionary<string, string> _values;
+        private DateTime _loaded;
 
+        /// <summary>
+        /// The settings of the file, read again when the file has changed.
+        /// </summary>
         private Dictionary<string, string> Values
         {
             get
             {
                 lock (this)
                 {
-                    return _values ?? (_values = Load());
+                    string path = Path.Combine(NwbcConfiguration.Folder, FileName);
+                    DateTime written = File.Exists(path) ? File.GetLastWriteTimeUtc(path) : DateTime.MinValue;
+                    if (_values == null || written != _loaded)
+                    {
+                        _values = Load(path);
+                        _loaded = written;
+                    }
+                    return _values;
                 }
             }
         }
 
-        private static Dictionary<string, string> Load()
+        private static Dictionary<string, string> Load(string path)
         {
             var values = new Dictionary<string, string>();
-            string path = Path.Combine(NwbcConfiguration.Folder, FileName);
             if (File.Exists(path))
             {
                 var doc = new XmlDocument();
