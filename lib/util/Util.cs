@@ -129,11 +129,11 @@ namespace com.sap.nw.nwbc.util
     public static class SystemUtil
     {
         /// <summary>
-        /// The assembly of the program that runs.
+        /// The assembly of the program, which holds the runtime.
         /// </summary>
         public static System.Reflection.Assembly GetMainAssembly()
         {
-            return System.Reflection.Assembly.GetEntryAssembly() ?? typeof(SystemUtil).Assembly;
+            return typeof(SystemUtil).Assembly;
         }
     }
 

@@ -428,7 +428,8 @@ namespace com.sap.nw.nwbc.runtime.implementation.demo
                         {
                             foreach (XmlNode xmlLinkNode in xmlLinkNodes)
                             {
-                                id = "dummy-ID#" + result.Count + 1;
+                                // Each link gets the collection's number and its own place in it.
+                                id = "dummy-ID#" + result.Count + "." + (newLinkNode.Children.Count + 1);
                                 Link child = new Link(id,
                                     ParseCaption(xmlLinkNode), ParseUrl(xmlLinkNode), ParseClientType(xmlLinkNode),
                                     navigationNode, newLinkNode);
