@@ -71,7 +71,7 @@ namespace com.sap.nw.nwbc.runtime.implementation.datacontext.com_facade
                 }
                 catch (Exception e)
                 {
-                    TraceAndRethrow(e);
+                    throw TraceAndRethrow(e);
                 }
             }
         }
@@ -83,9 +83,9 @@ namespace com.sap.nw.nwbc.runtime.implementation.datacontext.com_facade
                 WindowExternalAbstract.IF_UNUSABLE_THROW_EXCEPTION();
                 try
                 {
-                    // The callback is rebuilt from the same parts as in subscribe, but with no
-                    // trim or format check on callbackMethod here.
-                    _core.Unsubscribe(@namespace, new JsCallback(_callbackExecutor, callbackObj, callbackMethod, _author));
+                    // The callback is rebuilt from the same parts as in subscribe, with the name
+                    // trimmed as subscribe stores it.
+                    _core.Unsubscribe(@namespace, new JsCallback(_callbackExecutor, callbackObj, callbackMethod?.Trim(), _author));
                 }
                 catch (Exception e)
                 {

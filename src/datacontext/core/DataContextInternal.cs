@@ -883,7 +883,7 @@ namespace com.sap.nw.nwbc.runtime.implementation.datacontext.core
                     {
                         case System.Xml.XmlNodeType.Element:
                             current = reader.Name.ToUpperInvariant();
-                            if (current == "ENTRIES")
+                            if (current == "ENTRIES" && !reader.IsEmptyElement)
                             {
                                 ParseEntries(reader, ref pns._entryList, current);
                             }
