@@ -10,6 +10,8 @@ using com.sap.nw.nwbc.runtime.implementation;
 using com.sap.nw.nwbc.sapgui_com.api;
 using com.sap.nw.nwbc.sapguiruntime.core;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Nwbc.Tests")]
+
 namespace com.sap.nw.nwbc.app
 {
     /// <summary>

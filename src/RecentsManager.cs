@@ -186,7 +186,7 @@ namespace com.sap.nw.nwbc.runtime.implementation {
       // Unstable ids such as mutable#, QL:NAV: or OBN: can change between sessions. When no direct
       // match is found, an entry is also matched by the same URL and the same id prefix before the
       // colon.
-      var toBeUpdated = this._recents.Find (inList => recent == inList);
+      var toBeUpdated = this._recents.Find (inList => recent == inList as Recent);
       var isUnstableId = IsUnstableNode(recent.NodeId);
 
       // Bug #217679: check for same nodeId and same URL if node id is either mutable or QL:NAV

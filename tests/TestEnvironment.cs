@@ -18,6 +18,7 @@ namespace Nwbc.Tests
         {
             string folder = Path.Combine(Path.GetTempPath(), "nwbc-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
+            com.sap.nw.nwbc.util.trace.Log.Level = System.Diagnostics.TraceLevel.Error;
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", folder);
             Environment.SetEnvironmentVariable("APPDATA", folder);
             Environment.SetEnvironmentVariable("NWBC_CONFIG_DIR", Path.Combine(folder, "SAP", "NWBC"));
