@@ -152,11 +152,11 @@ namespace com.sap.nw.nwbc.runtime.implementation
             var orderedTabList = SortedTabList;
             var filteredTabs = new List<ITab>();
 
-            var clientFitsToCurrentUser = true;
             var currentConn = FederatedRuntime.INSTANCE.ActivePrimaryConnection;
 
             foreach (var tab in orderedTabList)
             {
+                var clientFitsToCurrentUser = true;
                 if (TabFitsToActiveConnection(tab))
                 {
                     // currentConn is dereferenced here; TabFitsToActiveConnection can return true
@@ -748,6 +748,8 @@ namespace com.sap.nw.nwbc.runtime.implementation
                 {
                     Log.LogException(e, "Failed to persist tabs");
                 }
+
+                SendTabsChangedCmd(true);
             }
         }
 

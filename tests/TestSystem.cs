@@ -51,10 +51,15 @@ namespace Nwbc.Tests
         {
             TestEnvironment.Init();
             WriteLandscape();
-            output = new StringWriter();
+            LastOutput = output = new StringWriter();
             ui = new ConsoleUiCallback(new StringReader(input), TextWriter.Synchronized(output));
             return new FederatedRuntime(ui);
         }
+
+        /// <summary>
+        /// What the user interface of the runtime made last printed.
+        /// </summary>
+        public static StringWriter LastOutput { get; private set; }
 
         /// <summary>
         /// A runtime logged on to the HTTP system, once its tree is loaded.
