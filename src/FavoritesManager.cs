@@ -171,13 +171,12 @@ namespace com.sap.nw.nwbc.runtime.implementation {
 
             result.Uuid = Guid.NewGuid().ToString();
             result.Name = node.DisplayName;
-            result.Type = node.Connection.Type;
+            result.Type = node.Connection?.Type ?? ConnectionType.Default;
             result.NodeId = node.Id;
              Node foundNode = null;
             // Resolving against the connection is skipped for quick-link, object-navigation,
             // mutable, synthetic and web node ids, because those ids are not entries in the
-            // connection's menu tree. The WEB type test comes before the null check on
-            // node.Connection, which was already dereferenced two lines up.
+            // connection's menu tree. A node without a connection is not resolved.
             if (!result.NodeId.StartsWith("QL:") && !result.NodeId.StartsWith("OBN:") && !result.NodeId.StartsWith("mutable#") && !result.NodeId.StartsWith("SYNTH:") && (result.Type != ConnectionType.WEB) && (node.Connection != null)) foundNode = await node.Connection.FindNode(result.NodeId);
 
             // put all the post parameters that are defined over the appropriate runtime interface to the favorite URL here
@@ -347,9 +346,8 @@ namespace com.sap.nw.nwbc.runtime.implementation {
          } else if (!favorite.NodeId.StartsWith(FavfolderPrefix)) {
             Connection con = FederatedRuntime.INSTANCE.FindConnectionById(favorite.ServiceId);
             if (con == null) {
-               // The second lookup passes the connection name to FindConnectionById, as the
-               // name-based fallback.
-               con = FederatedRuntime.INSTANCE.FindConnectionById(favorite.ConnectionName);
+               // The name-based fallback.
+               con = FederatedRuntime.INSTANCE.FindConnection(favorite.ConnectionName);
             }
             if (con != null) {
                node = await con.FindNode(favorite.NodeId);
@@ -1076,7 +1074,8 @@ namespace com.sap.nw.nwbc.runtime.implementation {
          foreach(Node node in await rootNode.GetChildren()) {
             bool isFolder = await node.HasChildren();
             if(isFolder) {
-               IFolder folder = root.AddFolder(node.DisplayName);
+               // A sibling folder of the same name takes the node's content too.
+               IFolder folder = root.AddFolder(node.DisplayName) ?? root.GetFolderByName(node.DisplayName);
                folder.IsSystemFavorite = true;
                await ParseSystemFavoritFolder(node, folder);
             } else {
@@ -1193,6 +1192,7 @@ namespace com.sap.nw.nwbc.runtime.implementation {
                // An import that produced nothing is not attached and reports false, so no empty
                // folder shows up.
                if(importFolder.HasChildren) {
+                  importFolder.InternalParent = parent as Folder;
                   parent.Items.Add(importFolder);
                   AddImportedFavsToList(importFolder);
                   OnFavoritesChanged(-1);

@@ -84,7 +84,8 @@ namespace com.sap.nw.nwbc.runtime.implementation.favorites.Import
             if (rootNodeHasChildren)
             {
                 // Root node has children, this means it's a folder. Create a new favorite folder with the name of the node
-                IFolder folder = root.AddFolder(rootNode.DisplayName);
+                // A sibling folder of the same name takes the node's content too.
+                IFolder folder = root.AddFolder(rootNode.DisplayName) ?? root.GetFolderByName(rootNode.DisplayName);
 
                 // get the children of the node
                 foreach (Node childNode in await rootNode.GetChildren())

@@ -1,0 +1,196 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using com.sap.nw.nwbc.config;
+using com.sap.nw.nwbc.model.api.runtime;
+using com.sap.nw.nwbc.runtime.implementation;
+using com.sap.nw.nwbc.runtime.implementation.favorites;
+using Xunit;
+
+namespace Nwbc.Tests
+{
+    public class FavoritesTests
+    {
+        private static string FavoritesFolder
+        {
+            get { return TestEnvironment.ConfigFolder; }
+        }
+
+        private static async Task<FederatedRuntime> LoggedOnWithoutFavorites()
+        {
+            FederatedRuntime runtime = await TestSystem.LoggedOn();
+            FavoritesManager.DeleteFavoriteFiles(true);
+            return runtime;
+        }
+
+        private static IEnumerable<string> Names(IFolder folder)
+        {
+            return folder.Items.Cast<IFavoriteBaseItem>().Select(i => i.Name);
+        }
+
+        [Fact]
+        public async Task TheManagerOfTheActiveSystemConvertsTheOlderFavoritesFile()
+        {
+            FederatedRuntime runtime = await LoggedOnWithoutFavorites();
+            File.WriteAllText(Path.Combine(FavoritesFolder, "NWBC.favorites"),
+                "<favorites><favorite connection='DEV' client='000' user='demo' nodeId='SALES_LIST' caption='Orders' clientType='BACKEND' url='" +
+                (await runtime.FindNodeById("SALES_LIST")).Url + "' type='ABAP' hierarchicalPath='Sales&#10;Lists'/></favorites>");
+
+            FavoritesManager favorites = await runtime.GetFavoritesManager();
+
+            Assert.Equal(new[] { "System Favorites", "Web Favorites", "Favorites" }, Names(favorites.RootFavFolder));
+            IFolder lists = favorites.SystemSelectionsRoot.GetFolderByName("Sales").GetFolderByName("Lists");
+            Assert.Equal(new[] { "Orders" }, Names(lists));
+            Assert.True(File.Exists(Path.Combine(FavoritesFolder, "BCFavorites.xml")));
+            Assert.Equal("Orders", (await runtime.GetFavorites()).Single().Name);
+        }
+
+        [Fact]
+        public async Task EditsAreSavedAnnouncedAndComeBackAfterARestart()
+        {
+            FederatedRuntime runtime = await LoggedOnWithoutFavorites();
+            FavoritesManager favorites = await runtime.GetFavoritesManager();
+            IFolder sales = favorites.SystemSelectionsRoot.AddFolder("Sales");
+            IFolder admin = favorites.SystemSelectionsRoot.AddFolder("Admin");
+            Assert.Null(favorites.SystemSelectionsRoot.AddFolder("Sales"));
+            IFolderItem orders = sales.AddFavorite(await FavoritesManager.CreateFavorite(await runtime.FindNodeById("SALES_LIST")));
+            IFolderItem create = sales.AddFavorite(await FavoritesManager.CreateFavorite(await runtime.FindNodeById("SALES_ORDERS")));
+            IFolderItem users = admin.AddFavorite(await FavoritesManager.CreateFavorite(await runtime.FindNodeById("ADMIN_USERS")));
+            admin.Name = "Administration";
+            Assert.True(create.InsertBefore(orders));
+            Assert.True(users.MoveTo(sales));
+            Assert.True(admin.Remove());
+            favorites.ExpandAll();
+            favorites.CollapseAll();
+            Assert.False(sales.Expanded);
+
+            favorites.MarkForSave();
+            await Task.Delay(1500);
+
+            Assert.Contains("Changed FAVORITES (MODIFIED)", TestSystem.LastOutput.ToString());
+            runtime = await TestSystem.LoggedOn();
+            IFolder restarted = (await runtime.GetFavoritesManager()).SystemSelectionsRoot;
+            Assert.Equal(new[] { "Sales" }, Names(restarted));
+            Assert.Equal(new[] { "Create Sales Order", "Sales Order List", "User Maintenance" }, Names(restarted.GetFolderByName("Sales")));
+        }
+
+        [Fact]
+        public async Task AFavoriteResolvesToItsNode()
+        {
+            FederatedRuntime runtime = await LoggedOnWithoutFavorites();
+            FavoritesManager favorites = await runtime.GetFavoritesManager();
+            Favorite favorite = await FavoritesManager.CreateFavorite(await runtime.FindNodeById("SALES_LIST"));
+            favorites.SystemSelectionsRoot.AddFavorite(favorite);
+            Favorite web = await FavoritesManager.CreateFavorite(new MutableNode(SyntheticRuntime.WEB_CONNECTION, "Example", "SYNTH:1", "http://www.example.com/", CanvasAppType.HTML));
+            Assert.Equal(ConnectionType.Default, (await FavoritesManager.CreateFavorite(new MutableNode(null, "Loose", "SYNTH:2", "http://loose.example/", CanvasAppType.HTML))).Type);
+            favorites.WebFavoritesRoot.AddFavorite(web);
+
+            Assert.Equal("SALES_LIST", (await FavoritesManager.GetNode(favorite.Uuid)).Id);
+            Assert.Same(SyntheticRuntime.WEB_CONNECTION, (await FavoritesManager.GetNode(web.Uuid)).Connection);
+            Assert.Equal(new[] { favorite.Uuid, web.Uuid }, favorites.AllActiveFavorites.Select(f => f.Uuid));
+            Assert.Equal("SALES_LIST", (await runtime.FindClientNode(favorite.NodeId)).Value.Id);
+            var byName = new Recent { ConnectionName = "DEV", NodeId = "ADMIN_USERS", Url = "", DisplayName = "Users" };
+            Assert.Equal("ADMIN_USERS", (await FavoritesManager.GetNode(byName)).Id);
+        }
+
+        [Fact]
+        public async Task CheckAndRepairRebindsAMovedNodeAndReportsAnAmbiguousOne()
+        {
+            FederatedRuntime runtime = await LoggedOnWithoutFavorites();
+            FavoritesManager favorites = await runtime.GetFavoritesManager();
+            Favorite moved = await FavoritesManager.CreateFavorite(await runtime.FindNodeById("SALES_ORDERS"));
+            moved.NodeId = "ADMIN_USERS";
+            favorites.SystemSelectionsRoot.AddFavorite(moved);
+            Favorite gone = await FavoritesManager.CreateFavorite(await runtime.FindNodeById("SALES_ORDERS"));
+            gone.NodeId = "NO_SUCH_NODE";
+            gone.Url += "&gone";
+            favorites.SystemSelectionsRoot.AddFavorite(gone);
+
+            Assert.True(await favorites.CheckAndRepairFavorites());
+            Assert.Equal("SALES_ORDERS", moved.NodeId);
+            Assert.Equal("QL:NO_SUCH_NODE", gone.NodeId);
+
+            Favorite ambiguous = await FavoritesManager.CreateFavorite(await runtime.FindNodeById("SALES_LIST"));
+            ambiguous.NodeId = "ADMIN_USERS";
+            favorites.SystemSelectionsRoot.AddFavorite(ambiguous);
+            Dictionary<IFavorite, List<Node>> reported = null;
+            favorites.AmbiguousFavoritesFound += found => reported = found;
+            Assert.False(await favorites.CheckAndRepairFavorites());
+            Assert.Equal(new[] { "SALES_LIST", "FAV_ORDERS" }, reported[ambiguous].Select(n => n.Id));
+        }
+
+        [Fact]
+        public async Task TheSystemsFavoritesMenuIsMixedInWhenTheConfigurationSaysSo()
+        {
+            NwbcConfig.INSTANCE.SetSinglePropertyValue(CfgEnums.MIXIN_SERVREMOTEFAV_INTONAVTREE, true, false);
+#pragma warning disable 618
+            NwbcConfig.INSTANCE.SetSinglePropertyValue(CfgEnums.MIXIN_SERVREMOTEFAV_INTOMENUTREE, true, false);
+            try
+            {
+                FederatedRuntime runtime = await LoggedOnWithoutFavorites();
+                FavoritesManager favorites = await runtime.GetFavoritesManager();
+
+                Assert.Equal(new[] { "My Orders", "Reports" }, Names(favorites.EasyAccessRoot));
+                IFolder monthly = favorites.EasyAccessRoot.GetFolderByName("Reports").GetFolderByName("Monthly");
+                Assert.Equal(new[] { "Revenue Report", "Cost Report" }, Names(monthly));
+                Assert.Equal(new[] { "WC_SALES", "WC_ADMIN", "FAV_ORDERS", "FAV_FOLDER" }, (await runtime.GetFederatedVirtualRoot().GetChildren()).Select(n => n.Id));
+            }
+            finally
+            {
+                NwbcConfig.INSTANCE.SetSinglePropertyValue(CfgEnums.MIXIN_SERVREMOTEFAV_INTOMENUTREE, false, false);
+#pragma warning restore 618
+                NwbcConfig.INSTANCE.SetSinglePropertyValue(CfgEnums.MIXIN_SERVREMOTEFAV_INTONAVTREE, false, false);
+            }
+        }
+
+        [Fact]
+        public async Task FavoritesAreImportedFromBrowsersTheSystemAndAnExportedFile()
+        {
+            FederatedRuntime runtime = await LoggedOnWithoutFavorites();
+            FavoritesManager favorites = await runtime.GetFavoritesManager();
+            string chrome = Directory.CreateDirectory(Path.Combine(TestEnvironment.Folder, "chrome")).FullName;
+            File.WriteAllText(Path.Combine(chrome, "Bookmarks"),
+                "{\"roots\":{\"bookmark_bar\":{\"type\":\"folder\",\"name\":\"Bar\",\"children\":[{\"type\":\"url\",\"name\":\"Example\",\"url\":\"http://www.example.com/\"}]}}}");
+            string ie = Directory.CreateDirectory(Path.Combine(TestEnvironment.Folder, "ie", "Links")).Parent.FullName;
+            File.WriteAllText(Path.Combine(ie, "Links", "Intranet.url"), "[InternetShortcut]\r\nURL=http://intranet/\r\n");
+            favorites.SystemSelectionsRoot.AddFavorite(await FavoritesManager.CreateFavorite(await runtime.FindNodeById("SALES_LIST")));
+            favorites.SaveFavorites();
+            string exported = Path.Combine(TestEnvironment.Folder, "exported.xml");
+            File.Copy(Path.Combine(FavoritesFolder, "BCFavorites.xml"), exported, true);
+
+            var chromeFolder = new Folder { Name = "Chrome", Uuid = Guid.NewGuid().ToString() };
+            Assert.True(await favorites.ImportFavorites(ImportType.Chrome, chrome, chromeFolder, favorites.WebFavoritesRoot));
+            var ieFolder = new Folder { Name = "IE", Uuid = Guid.NewGuid().ToString() };
+            Assert.True(await favorites.ImportFavorites(ImportType.IE, ie, ieFolder, favorites.WebFavoritesRoot));
+            var systemFolder = new Folder { Name = "System", Uuid = Guid.NewGuid().ToString() };
+            Assert.True(await favorites.ImportFavorites(ImportType.EasyAccess, null, systemFolder, favorites.SystemSelectionsRoot));
+            var fileFolder = new Folder { Name = "File", Uuid = Guid.NewGuid().ToString() };
+            Assert.True(await favorites.ImportFavorites(ImportType.File, exported, fileFolder, favorites.SystemSelectionsRoot));
+
+            Assert.Equal("Example", Names(chromeFolder.GetFolderByName("Bar")).Single());
+            Assert.Equal("Intranet", Names(ieFolder.GetFolderByName("Links")).Single());
+            Assert.Equal(new[] { "My Orders", "Reports" }, Names(systemFolder));
+            Assert.Equal(new[] { "Revenue Report", "Cost Report" }, Names(systemFolder.GetFolderByName("Reports").GetFolderByName("Monthly")));
+            Assert.Equal(new[] { "Sales Order List" }, Names(fileFolder));
+            Assert.Same(favorites.SystemSelectionsRoot, fileFolder.Parent);
+            Assert.True(fileFolder.Remove());
+
+            Assert.False(await favorites.ImportFavorites(ImportType.Chrome, "", new Folder { Name = "None" }, favorites.WebFavoritesRoot));
+            Assert.False(await favorites.ImportFavorites(ImportType.File, Path.Combine(TestEnvironment.Folder, "missing.xml"), new Folder { Name = "None" }, favorites.WebFavoritesRoot));
+        }
+
+        [Fact]
+        public async Task TheFavoritesFilesCanBeDeleted()
+        {
+            FederatedRuntime runtime = await LoggedOnWithoutFavorites();
+            (await runtime.GetFavoritesManager()).SaveFavorites();
+            File.WriteAllText(Path.Combine(FavoritesFolder, "NWBC.favorites"), "<favorites/>");
+
+            Assert.True(FavoritesManager.DeleteFavoriteFiles(true));
+            Assert.False(File.Exists(Path.Combine(FavoritesFolder, "BCFavorites.xml")));
+            Assert.False(File.Exists(Path.Combine(FavoritesFolder, "NWBC.favorites")));
+        }
+    }
+}
