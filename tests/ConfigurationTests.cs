@@ -26,6 +26,8 @@ namespace Nwbc.Tests
 
             Assert.Equal("4711", NwbcConfiguration.Instance.GetSinglePropertyValue(CfgEnums.LAST_USED_SYSTEM_ID));
             Assert.False(NwbcConfiguration.Instance.GetSinglePropertyValue<bool>(CfgEnums.ALLOW_NAVIGATION_TO_OTHER_SYSTEMS));
+            File.Delete(Path.Combine(TestEnvironment.ConfigFolder, NwbcConfiguration.FileName));
+            NwbcConfiguration.Reset();
         }
     }
 }
