@@ -39,6 +39,23 @@ namespace Nwbc.Tests
         }
 
         [Fact]
+        public async Task ANavigationToAnotherSystemGetsASubConnection()
+        {
+            FederatedRuntime runtime = await TestSystem.LoggedOn();
+            var node = new MutableNode(runtime.ActivePrimaryConnection, "Remote", "REMOTE", "http://otherhost:8000/sap/bc/page?sap-client=200&sap-language=DE", CanvasAppType.BACKEND);
+
+            SubConnection sub = FederatedRuntimeUtil.DetectRemoteNavigation(new NavigationContext(node));
+
+            Assert.Equal("http://otherhost:8000/nwbc?sap-client=200&sap-language=DE", sub.Url);
+            Assert.Equal(ConnectionState.LOGGING_IN, sub.Status.State);
+            Assert.Same(sub, FederatedRuntimeUtil.DetectRemoteNavigation(new NavigationContext(node)));
+            Assert.Contains(sub, runtime.SubConnections);
+            Session session = sub.CreateSession(node);
+            Assert.Same(sub, runtime.FindSubConnectionBySessionId(session.Id));
+            Assert.Null(FederatedRuntimeUtil.DetectRemoteNavigation(new NavigationContext(await runtime.FindNodeById("SALES_LIST"))));
+        }
+
+        [Fact]
         public async Task AGuiSystemLogsOnThroughTheGuiProgramAndBecomesARecentSystem()
         {
             ConsoleUiCallback ui;
