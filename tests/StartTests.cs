@@ -66,6 +66,34 @@ namespace Nwbc.Tests
         }
 
         [Fact]
+        public void AUrlStartRefusedByTheConfigurationShowsTheMessageAndLogsOnNowhere()
+        {
+            string config = Directory.CreateDirectory(Path.Combine(TestEnvironment.Folder, "refusing")).FullName;
+            File.WriteAllText(Path.Combine(config, NwbcConfiguration.FileName),
+                "<configuration><property name='ALLOW_TEMPORARY_CONNECTIONS' value='False' readonly='true'/></configuration>");
+            var start = new System.Diagnostics.ProcessStartInfo("mono", "\"" + Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "nwbc.exe") + "\" http://localhost:" + TestSystem.Backend.Port + "/sap/bc/nwbc/")
+            {
+                UseShellExecute = false,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+            };
+            start.EnvironmentVariables["NWBC_CONFIG_DIR"] = config;
+
+            using (var program = System.Diagnostics.Process.Start(start))
+            {
+                program.StandardInput.Close();
+                bool ended = program.WaitForExit(5000);
+                if (!ended)
+                {
+                    program.Kill();
+                }
+                // the message box holds the program until the user closes it; then it ends itself
+                Assert.False(ended);
+                Assert.DoesNotContain("Logged on", program.StandardOutput.ReadToEnd());
+            }
+        }
+
+        [Fact]
         public async Task ConnectionsAreFoundByNameIdUrlAndContext()
         {
             FederatedRuntime runtime = await TestSystem.LoggedOn();
