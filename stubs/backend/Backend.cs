@@ -160,7 +160,6 @@ namespace Backend
             return new XElement("systemInfo",
                 new XAttribute("systemId", (string)_data.Attribute("systemId")),
                 new XAttribute("client", client),
-                new XAttribute("user", ((string)user.Attribute("name")).ToUpperInvariant()),
                 new XAttribute("language", language),
                 new XAttribute("baseUrl", BaseUrl),
                 param("HOST", Host),

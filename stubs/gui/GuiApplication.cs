@@ -40,7 +40,7 @@ namespace GuiScripting
     }
 
     /// <summary>
-    /// A session of the GUI program, logged on to one system, with the transactions started in it.
+    /// A session of the GUI program, logged on to one system.
     /// </summary>
     public class GuiSession
     {
@@ -58,11 +58,5 @@ namespace GuiScripting
         public string Client { get; }
         public string User { get; }
         public string Language { get; }
-        public List<string> Transactions { get; } = new List<string>();
-
-        public void StartTransaction(string transaction)
-        {
-            Transactions.Add(transaction);
-        }
     }
 }

@@ -203,14 +203,11 @@ namespace com.sap.nw.nwbc.model.api.runtime
             Url = url;
             CanvAppType = type;
             Node = node;
-            Parent = parent;
         }
 
         public string Id { get; }
 
         public Node Node { get; }
-
-        public Link Parent { get; }
 
         public List<Link> Children { get; } = new List<Link>();
 

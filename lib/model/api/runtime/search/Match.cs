@@ -22,25 +22,17 @@ namespace com.sap.nw.nwbc.model.api.runtime.search
         public Match(ObjectWithDisplayNameAndUrlAndClientType navigationNodeOrLink, string displayNameLower, int sortPriority, int secondaryPriority = 0)
         {
             NavigationNodeOrLink = navigationNodeOrLink;
-            DisplayNameLower = displayNameLower;
             SortPriority = sortPriority;
             SecondaryPriority = secondaryPriority;
         }
 
         public ObjectWithDisplayNameAndUrlAndClientType NavigationNodeOrLink { get; }
 
-        public string DisplayNameLower { get; }
-
         public int SortPriority { get; }
 
         public int SecondaryPriority { get; }
 
         public SearchProvider SearchProvider { get; set; }
-
-        /// <summary>
-        /// The start of each matched part of the display name.
-        /// </summary>
-        public List<int> MatchedPositions { get; } = new List<int>();
 
         /// <summary>
         /// Splits a query into lower-case sub-queries: at blanks, and where an upper-case letter
@@ -67,8 +59,7 @@ namespace com.sap.nw.nwbc.model.api.runtime.search
         }
 
         /// <summary>
-        /// True when every sub-query is found in the display name, each after the one before;
-        /// records where on the match.
+        /// True when every sub-query is found in the display name, each after the one before.
         /// </summary>
         public static bool GetMatches(string displayName, string displayNameLower, string[] subqueries, Match match, CancellationToken? ct = null)
         {
@@ -91,7 +82,6 @@ namespace com.sap.nw.nwbc.model.api.runtime.search
                 {
                     return false;
                 }
-                match.MatchedPositions.Add(found);
                 from = found + text.Length;
             }
             return subqueries.Length > 0;

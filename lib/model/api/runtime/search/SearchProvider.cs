@@ -44,11 +44,6 @@ namespace com.sap.nw.nwbc.model.api.runtime.search
         public string Url { get; }
 
         public CanvasAppType Type { get; }
-
-        public string GetSearchUrl(string query)
-        {
-            return string.Format(Url, Uri.EscapeDataString(query ?? ""));
-        }
     }
 
     /// <summary>
@@ -139,7 +134,7 @@ namespace com.sap.nw.nwbc.model.api.runtime.search
         /// </summary>
         public static Task<SearchProvider> Create(Connection connection, string urlTemplate, bool userDefined, CanvasAppType type)
         {
-            var provider = new SearchProvider(connection) { IsUserDefined = userDefined };
+            var provider = new SearchProvider(connection);
             provider.Services.Add(new ClassicCanvasSearchService(urlTemplate, type));
             return Task.FromResult(provider);
         }
@@ -153,8 +148,6 @@ namespace com.sap.nw.nwbc.model.api.runtime.search
         public string ThemedImageIconUrl { get; set; }
 
         public virtual string ImageUrl { get; set; }
-
-        public bool IsUserDefined { get; private set; }
 
         public bool IsEnabled { get; set; } = true;
 

@@ -7,7 +7,7 @@ namespace com.sap.nw.nwbc.model.api.runtime.systeminfo
 {
     /// <summary>
     /// What a system reports of itself (the response of ~api/getsysteminfo):
-    /// &lt;systemInfo systemId="..." client="..." user="..." language="..." baseUrl="..." accessibility="true|false"&gt;
+    /// &lt;systemInfo systemId="..." client="..." language="..." baseUrl="..." accessibility="true|false"&gt;
     ///   &lt;param name="SystemInfoParamT" value="..."/&gt;... &lt;whitelist&gt;&lt;url&gt;...&lt;/url&gt;&lt;/whitelist&gt;
     /// &lt;/systemInfo&gt;
     /// </summary>
@@ -18,8 +18,6 @@ namespace com.sap.nw.nwbc.model.api.runtime.systeminfo
         public string SystemId { get; private set; }
 
         public string Client { get; private set; }
-
-        public string User { get; private set; }
 
         public string Language { get; private set; }
 
@@ -51,7 +49,6 @@ namespace com.sap.nw.nwbc.model.api.runtime.systeminfo
             {
                 SystemId = root.GetAttribute("systemId"),
                 Client = root.GetAttribute("client"),
-                User = root.GetAttribute("user"),
                 Language = root.GetAttribute("language"),
                 Accessibility = root.GetAttribute("accessibility") == "true",
                 Configuration = new SystemConfiguration(root.GetAttribute("baseUrl")),
