@@ -78,7 +78,7 @@ namespace Nwbc.Tests
             Node users = await runtime.FindNodeById("ADMIN_USERS");
             Node orders = await runtime.FindNodeById("SALES_LIST");
             Pin(tabs, "other client", "ADMIN_USERS", users.Url, users.CanvAppType, "100");
-            Pin(tabs, "kept", "ADMIN_USERS", users.Url, users.CanvAppType);
+            Pin(tabs, "kept", "ADMIN_USERS", users.Url, users.CanvAppType, null);
             Pin(tabs, "moved", "OLD_ID", users.Url, users.CanvAppType);
             Pin(tabs, "ambiguous", "OLD_LIST", orders.Url, orders.CanvAppType);
             Pin(tabs, "gone", "OLD_GONE", orders.Url + "?gone", orders.CanvAppType);
