@@ -51,7 +51,7 @@ namespace Nwbc.Tests
         {
             FederatedRuntime runtime = await TestSystem.LoggedOn();
 
-            Assert.Equal(ConfigManagerDefault("http://navtree.local/"), runtime.GetIndexPageNode().Url);
+            Assert.Equal("http://navtree.local/", runtime.GetIndexPageNode().Url);
             Assert.Equal(CanvasAppType.BACKEND_WEBTABLE_ONLY, runtime.GetNewTabPageNode().CanvAppType);
             Node easyAccess = runtime.GetEasyAccessPageNode();
             Assert.StartsWith(TestSystem.Backend.BaseUrl.Replace("/sap/bc/nwbc/", "/sap/bc/gui/sap/its/webgui000;~sysid=DEV;~service=00?~transaction=SMEN"), easyAccess.Url);
@@ -62,11 +62,6 @@ namespace Nwbc.Tests
             Node emptyGui = runtime.GetEmptyGuiPageNode();
             Assert.Equal("__EMPTY_GUI_PAGE__", emptyGui.Id);
             Assert.Equal(TestSystem.Backend.BaseUrl.Replace("/sap/bc/nwbc/", "/sap/bc/gui/sap/its/webgui;~sysid=DEV GUI;~service=3131"), emptyGui.Url);
-        }
-
-        private static string ConfigManagerDefault(string value)
-        {
-            return value;
         }
 
         [Fact]

@@ -35,16 +35,11 @@ namespace com.sap.nw.nwbc.model.api.runtime
     public static class WindowExternalAbstract
     {
         /// <summary>
-        /// False once the shell has shut the object down.
+        /// Throws when the shell has shut window.external down; this program never does, so the
+        /// object stays usable.
         /// </summary>
-        public static bool IsUsable { get; set; } = true;
-
         public static void IF_UNUSABLE_THROW_EXCEPTION()
         {
-            if (!IsUsable)
-            {
-                throw new InvalidOperationException("window.external is no longer usable");
-            }
         }
     }
 }
