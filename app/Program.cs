@@ -61,6 +61,11 @@ namespace com.sap.nw.nwbc.app
                 callback.ShowError("Logon", e.Message, "OK");
                 return 1;
             }
+            catch (Exception e) when (e is System.Net.WebException || e is UriFormatException)
+            {
+                callback.ShowError("Start", e.Message, "OK");
+                return 1;
+            }
 
             await callback.Started.Task;
             await PrintTree(runtime.GetFederatedVirtualRoot(), output, "");

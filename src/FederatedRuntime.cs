@@ -457,6 +457,8 @@ namespace com.sap.nw.nwbc.runtime.implementation
         /// </summary>
         private void ConnectionOnUiCallBackLogonFinished(Connection connection, CanvasWindowId windowId, Task<bool> loadingSystemInfoAndNavtreeTask)
         {
+            // the system information brought the connection's whitelist
+            SecurityUtil.ClearWhiteList();
             __uUICallBackLogonFinished++;
             if (__uUICallBackLogonFinished <= 1)
             {
@@ -555,11 +557,12 @@ namespace com.sap.nw.nwbc.runtime.implementation
         }
 
         /// <summary>
-        /// Matching ignores the absolute path, so any URL on the sub-connection's host can match.
+        /// Matching ignores the absolute path but not the parameters, so a different client, user
+        /// or language on the same host is another sub-connection.
         /// </summary>
         public SubConnection FindSubConnectionByUrl(string url)
         {
-            return RuntimeUtil.FindConnectionByUrl(url, SubConnections, true) as SubConnection;
+            return RuntimeUtil.FindConnectionByUrl(url, SubConnections, UriComponents.SchemeAndServer | UriComponents.Query) as SubConnection;
         }
 
         #region Context switch
@@ -1033,6 +1036,14 @@ namespace com.sap.nw.nwbc.runtime.implementation
         }
 
         private Connection _lastUsedConnection;
+
+        /// <summary>
+        /// The primary connection last found ONLINE; it stays when that connection goes offline.
+        /// </summary>
+        public Connection LastUsedConnection
+        {
+            get { return _lastUsedConnection; }
+        }
 
         private Connection _activePrimaryConnection;
         /// <summary>

@@ -22,11 +22,20 @@ namespace com.sap.nw.nwbc.runtime.implementation
         public const string EpFlpTransactionViewPrefix = "Shell-startGUI";
 
         /// <summary>
-        /// The first connection whose URL the given URL lies under: same scheme, host and port,
-        /// and a path that starts with the connection's path (any path with ignoreAbsolutePath).
-        /// Null when none does, or the URL is none.
+        /// The first connection with the same URL; else the first one with the same scheme, host
+        /// and port. With ignoreAbsolutePath the same URL is any path with the same parameters.
+        /// Null when none matches, or the URL is none.
         /// </summary>
         public static Connection FindConnectionByUrl(string url, IEnumerable<Connection> connections, bool ignoreAbsolutePath)
+        {
+            return FindConnectionByUrl(url, connections, ignoreAbsolutePath ? UriComponents.SchemeAndServer | UriComponents.Query : UriComponents.HttpRequestUrl)
+                ?? FindConnectionByUrl(url, connections, UriComponents.SchemeAndServer);
+        }
+
+        /// <summary>
+        /// The first connection whose URL has the same components as the given URL.
+        /// </summary>
+        public static Connection FindConnectionByUrl(string url, IEnumerable<Connection> connections, UriComponents components)
         {
             Uri target;
             if (!Uri.TryCreate(url, UriKind.Absolute, out target))
@@ -37,12 +46,8 @@ namespace com.sap.nw.nwbc.runtime.implementation
             foreach (Connection connection in connections)
             {
                 Uri connectionUri;
-                if (connection == null || !Uri.TryCreate(connection.Url, UriKind.Absolute, out connectionUri))
-                {
-                    continue;
-                }
-                if (Uri.Compare(target, connectionUri, UriComponents.SchemeAndServer, UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) == 0
-                    && (ignoreAbsolutePath || target.AbsolutePath.StartsWith(connectionUri.AbsolutePath.TrimEnd('/'), StringComparison.OrdinalIgnoreCase)))
+                if (connection != null && Uri.TryCreate(connection.Url, UriKind.Absolute, out connectionUri)
+                    && Uri.Compare(target, connectionUri, components, UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) == 0)
                 {
                     return connection;
                 }
@@ -180,7 +185,7 @@ namespace com.sap.nw.nwbc.runtime.implementation
         {
             get
             {
-                Connection con = com.sap.nw.nwbc.runtime.implementation.FederatedRuntime.INSTANCE.ActivePrimaryConnection;
+                Connection con = com.sap.nw.nwbc.runtime.implementation.FederatedRuntime.INSTANCE.LastUsedConnection;
                 if (con != null)
                 {
                     return con.Name;

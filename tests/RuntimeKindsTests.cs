@@ -2,10 +2,12 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using com.sap.nw.nwbc.app;
+using com.sap.nw.nwbc.config.ServiceLandscape;
 using com.sap.nw.nwbc.httpruntime.core;
 using com.sap.nw.nwbc.model.api.runtime;
 using com.sap.nw.nwbc.model.api.runtime.simulator;
 using com.sap.nw.nwbc.runtime.implementation;
+using com.sap.nw.nwbc.runtime.implementation.search;
 using com.sap.nw.nwbc.sapgui_com.api;
 using com.sap.nw.nwbc.sapguiruntime.core;
 using GuiScripting;
@@ -50,9 +52,35 @@ namespace Nwbc.Tests
             Assert.Equal(ConnectionState.LOGGING_IN, sub.Status.State);
             Assert.Same(sub, FederatedRuntimeUtil.DetectRemoteNavigation(new NavigationContext(node)));
             Assert.Contains(sub, runtime.SubConnections);
+            var otherClient = new MutableNode(runtime.ActivePrimaryConnection, "Remote", "REMOTE", "http://otherhost:8000/sap/bc/page?sap-client=300&sap-language=DE", CanvasAppType.BACKEND);
+            Assert.NotSame(sub, FederatedRuntimeUtil.DetectRemoteNavigation(new NavigationContext(otherClient)));
             Session session = sub.CreateSession(node);
             Assert.Same(sub, runtime.FindSubConnectionBySessionId(session.Id));
             Assert.Null(FederatedRuntimeUtil.DetectRemoteNavigation(new NavigationContext(await runtime.FindNodeById("SALES_LIST"))));
+        }
+
+        [Fact]
+        public async Task LaunchpadSystemsAreToldApartByTheirKind()
+        {
+            TestEnvironment.Init();
+            TestSystem.WriteLandscape();
+            string landscape = Path.Combine(TestEnvironment.ConfigFolder, LandscapeAccessor.FileName);
+            string url = TestSystem.Backend.BaseUrl;
+            File.WriteAllText(landscape, File.ReadAllText(landscape).Replace("</Landscape>",
+                "<Service kind='Fiori' uuid='flp' name='FLP' url='" + url + "' type='FIORI'/>" +
+                "<Service kind='Fiori' uuid='oss' name='OSS' url='" + url + "?sap-client=000&amp;sap-language=EN' type='OSS'/></Landscape>"));
+            Landscape.Instance.ResetInstance().Wait();
+            var runtime = new FederatedRuntime(new ConsoleUiCallback(new StringReader("demo\nwelcome\n"), new StringWriter()));
+            string page = url.Replace("/sap/bc/nwbc/", "/sap/bc/webdynpro/sap/orders");
+
+            Connection flp = await runtime.ActivateConnection("flp", null);
+            Assert.Equal(ConnectionState.ONLINE, flp.Status.State);
+            Assert.Same(flp, runtime.FindConnectionByContext(RuntimeContextKey.SystemContext, page));
+            Assert.Contains(await runtime.GetSearchProviders(), p => p.DisplayName == "Enterprise Search");
+            Assert.Contains("Display Sales Order", await SearchTests.Search(new NavTreeSearchProvider(flp) { SortPriority = 1 }, "order"));
+
+            runtime.ActivePrimaryConnection = runtime.FindConnectionById("oss");
+            Assert.Equal(url + "?sap-client=000", runtime.GetNewFioriPageNode().Url);
         }
 
         [Fact]

@@ -67,8 +67,12 @@ namespace Nwbc.Tests
         [Fact]
         public async Task TheWhitelistOfTheSystemDecidesWhichUrlsItsPagesOpen()
         {
-            FederatedRuntime runtime = await TestSystem.LoggedOn();
-            Connection dev = runtime.ActivePrimaryConnection;
+            ConsoleUiCallback ui;
+            StringWriter output;
+            FederatedRuntime runtime = TestSystem.NewRuntime(out ui, out output);
+            Connection dev = runtime.FindConnection("DEV");
+            Assert.True(Connection.CheckAgainstWhitelist(dev, "http://other.example/sap/bc/page"));
+            await runtime.ActivateConnection(TestSystem.DevGuid, null);
             string host = TestSystem.Backend.BaseUrl.Replace("/sap/bc/nwbc/", "");
 
             Assert.True(Connection.CheckAgainstWhitelist(dev, host + "/sap/bc/webdynpro/sap/orders"));

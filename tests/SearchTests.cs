@@ -13,7 +13,7 @@ namespace Nwbc.Tests
 {
     public class SearchTests
     {
-        private static async Task<string[]> Search(SearchProvider provider, string query)
+        internal static async Task<string[]> Search(SearchProvider provider, string query)
         {
             var service = (TypeAheadSearchService)provider.Services.Single(s => s is TypeAheadSearchService);
             var matches = new SortedMatches(25);

@@ -66,6 +66,42 @@ namespace Nwbc.Tests
         }
 
         [Fact]
+        public async Task AUrlStartUsesTheSystemOfThePageAndAKeptTemporaryConnectionStaysTemporary()
+        {
+            ConsoleUiCallback ui;
+            StringWriter output;
+            FederatedRuntime runtime = TestSystem.NewRuntime(out ui, out output);
+            string page = TestSystem.Backend.BaseUrl.Replace("/sap/bc/nwbc/", "/sap/bc/webdynpro/sap/orders");
+            string url = "http://localhost:" + TestSystem.Backend.Port + "/sap/bc/nwbc/?sap-client=000";
+
+            Assert.Same(runtime.FindConnection("DEV"), runtime.GetOrCreateConnectionForStartup(page, new SapNwbcUrl(page)));
+            string kept = runtime.GetOrCreateConnectionForStartup(url, new SapNwbcUrl(url)).LandscapeService.GUID;
+
+            com.sap.nw.nwbc.config.ServiceLandscape.Landscape.Instance.ResetInstance().Wait();
+            runtime = new FederatedRuntime(new ConsoleUiCallback(new StringReader("demo\nwelcome\n"), new StringWriter()));
+            Connection again = runtime.GetOrCreateConnectionForStartup(url, new SapNwbcUrl(url));
+            Assert.Equal(kept, again.LandscapeService.GUID);
+            Assert.True(again.IsTemporaryConnection);
+            await runtime.ActivateConnection(kept, null);
+            Assert.Equal(ConnectionState.ONLINE, again.Status.State);
+            Assert.NotEqual(kept, NwbcConfig.INSTANCE.GetSinglePropertyValue(CfgEnums.LAST_USED_SYSTEM_ID));
+        }
+
+        [Fact]
+        public async Task AStartOnAUrlItCannotReachOrReadShowsTheErrorAndEnds()
+        {
+            TestEnvironment.Init();
+            TestSystem.WriteLandscape();
+            var output = new StringWriter();
+            var ui = new ConsoleUiCallback(new StringReader("demo\nwelcome\n"), TextWriter.Synchronized(output));
+
+            Assert.Equal(1, await Program.Start("http://localhost:1/sap/bc/nwbc/", ui, output));
+            Assert.Equal(1, await Program.Start("http://", ui, output));
+
+            Assert.Equal(2, output.ToString().Split(new[] { "Error: Start: " }, System.StringSplitOptions.None).Length - 1);
+        }
+
+        [Fact]
         public void AUrlStartRefusedByTheConfigurationShowsTheMessageAndLogsOnNowhere()
         {
             string config = Directory.CreateDirectory(Path.Combine(TestEnvironment.Folder, "refusing")).FullName;
@@ -107,10 +143,15 @@ namespace Nwbc.Tests
             Assert.Same(dev, runtime.FindConnectionByUrl(nodeUrl));
             Assert.Null(runtime.FindConnectionByUrl("http://other.example/sap/bc/nwbc/"));
             Assert.Same(dev, runtime.FindConnectionByContext(RuntimeContextKey.SystemContext, nodeUrl));
+            Assert.Equal("DEV", RuntimeUtil.LastActiveConnectionName);
             Assert.False(runtime.IsRemoteNavigation(nodeUrl));
             Assert.True(runtime.IsRemoteNavigation("http://other.example/page"));
             Assert.False(runtime.IsRemoteNavigation(TestSystem.Backend.BaseUrl.Replace("/sap/bc/nwbc/", "/sap/bc/gui/sap/its/webgui;~sysid=DEV")));
             Assert.True(runtime.IsRemoteNavigation(TestSystem.Backend.BaseUrl.Replace("/sap/bc/nwbc/", "/sap/bc/gui/sap/its/webgui;~sysid=QAS")));
+
+            dev.SetStatus(ConnectionState.OFFLINE);
+            Assert.Null(RuntimeUtil.ActiveConnectionName);
+            Assert.Equal("DEV", RuntimeUtil.LastActiveConnectionName);
         }
     }
 }

@@ -107,7 +107,7 @@ namespace com.sap.nw.nwbc.httpruntime.core
                 IsTemporary = true,
             };
             Landscape.Instance.AddService(service);
-            var connection = new HttpConnection(this, ConnectionState.OFFLINE, type, service) { IsTemporaryConnection = true };
+            var connection = new HttpConnection(this, ConnectionState.OFFLINE, type, service);
             AddConnection(connection);
             return connection;
         }
@@ -170,7 +170,7 @@ namespace com.sap.nw.nwbc.httpruntime.core
             : base(runtime, landscapeService, state, type)
         {
             var service = landscapeService as LandscapeServiceNwbc;
-            Url = service?.Url;
+            Url = StartupUrl = service?.Url;
             Client = service?.Client;
             Language = service?.Language;
         }

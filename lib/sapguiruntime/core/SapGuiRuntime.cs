@@ -49,7 +49,7 @@ namespace com.sap.nw.nwbc.sapguiruntime.core
                     IsTemporary = true,
                     ToBeSaved = false,
                 };
-                connection = new SapGuiConnection(this, service) { IsTemporaryConnection = true };
+                connection = new SapGuiConnection(this, service);
                 Connections.Add(connection);
             }
             return Task.FromResult(connection);

@@ -88,6 +88,7 @@ namespace com.sap.nw.nwbc.model.api.runtime
             Type = type;
             Status = ConnectionStatus.Default(state);
             Name = landscapeService?.Name;
+            IsTemporaryConnection = landscapeService != null && landscapeService.IsTemporary;
         }
 
         public virtual string Name { get; set; }

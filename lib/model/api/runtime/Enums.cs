@@ -37,8 +37,9 @@ namespace com.sap.nw.nwbc.model.api.runtime
         /// <summary>A launchpad system.</summary>
         FIORI,
         Fiori = FIORI,
-        OSS = FIORI,
-        CP = FIORI,
+        /// <summary>Launchpad systems of their own kinds, told apart from FIORI by the runtime.</summary>
+        OSS,
+        CP,
         Abap_Without_Login,
         Portal_Without_Login,
         SyntheticBackend,
