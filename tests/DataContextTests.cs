@@ -111,6 +111,9 @@ namespace Nwbc.Tests
             await context.SetCanvasNode(orders, orders.Url, false, IntPtr.Zero);
             IDataContext page = Facade(context, orders);
             page.write("order", "4711", "pagedata");
+            Node panel = (await orders.GetSidePanelApplications())[1];
+            context.GetComFacade(Author.ForSidepanel(panel), new CallbackExecutor()).write("note", "call back", "panel");
+            Assert.Equal("call back", page.read("note", "panel"));
 
             Assert.Equal("DEV", page.read("id", context.NamespaceSystem));
             Assert.Equal("000", page.read("client", context.NamespaceSystem));
@@ -121,6 +124,7 @@ namespace Nwbc.Tests
             await context.SetCanvasNode(users, users.Url, false, IntPtr.Zero);
 
             Assert.Null(page.read("order", "pagedata"));
+            Assert.Null(page.read("note", "panel"));
             Assert.Equal("User Maintenance", page.read("text", context.NamespaceNode));
             Assert.Equal("SU01", page.read("transaction", context.NamespaceNode));
         }

@@ -14,7 +14,7 @@ namespace Nwbc.Tests
     public class DemoTests
     {
         [Fact]
-        public async Task TheDemoWorkcentersHeadTheFederatedTreeOnlyWhenSwitchedOn()
+        public async Task TheDemoWorkcentersJoinTheFederatedTreeOnlyWhenSwitchedOn()
         {
             ConsoleUiCallback ui;
             StringWriter output;

@@ -26,18 +26,24 @@ namespace Nwbc.Tests
             Assert.Equal("Create Sales Order", (await runtime.FindNodeById("SALES_ORDERS")).DisplayName);
             Assert.Equal("MENU_LOGISTICS", (await (await runtime.GetMenuTree()).GetChildren()).Single().Id);
             Assert.Equal("HELP_DOC", (await (await runtime.GetHelpTree()).GetChildren()).Single().Id);
-            Assert.Empty(await (await runtime.GetPersonalizationTree()).GetChildren());
+            Assert.Equal("PERS_WC", (await (await runtime.GetPersonalizationTree()).GetChildren()).Single().Id);
             Assert.Equal("MENU_VA03", (await runtime.GetNavigationNode("MENU_VA03", false)).Id);
             Assert.Null(await runtime.GetNavigationNode("NO_SUCH_NODE", false));
 
             Node resolved = await runtime.ResolveNavigationUrl(runtime.ActivePrimaryConnection, new SapNwbcUrl(orders));
             Assert.Equal("SALES_LIST", resolved.Id);
+            Assert.Equal("Customer Master", (await resolved.GetLinks()).Single().Children.Single().DisplayName);
             Node unknown = await runtime.ResolveNavigationUrl(runtime.ActivePrimaryConnection, new SapNwbcUrl(orders + "/unknown"));
             Assert.Equal("Business Client", unknown.DisplayName);
             Assert.Equal(orders + "/unknown", unknown.Url);
 
             KeyValuePairAssert(await runtime.FindClientNode(ContentNodeEnum.GetString(ContentNode.IndexPage)), true, ContentNodeEnum.GetString(ContentNode.IndexPage));
             KeyValuePairAssert(await runtime.FindClientNode("NO_SUCH_NODE"), false, null);
+
+            runtime.ShowTechnicalNames = true;
+            Assert.Equal("Sales (Z_SALES)", (await runtime.FindNodeById("WC_SALES")).DisplayName);
+            runtime.ShowTechnicalNames = false;
+            Assert.Equal("Sales", (await runtime.FindNodeById("WC_SALES")).DisplayName);
         }
 
         private static void KeyValuePairAssert(System.Collections.Generic.KeyValuePair<bool, Node> result, bool preventHistory, string nodeId)

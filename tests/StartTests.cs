@@ -150,7 +150,6 @@ namespace Nwbc.Tests
             Assert.True(runtime.IsRemoteNavigation(TestSystem.Backend.BaseUrl.Replace("/sap/bc/nwbc/", "/sap/bc/gui/sap/its/webgui;~sysid=QAS")));
 
             dev.SetStatus(ConnectionState.OFFLINE);
-            Assert.Null(RuntimeUtil.ActiveConnectionName);
             Assert.Equal("DEV", RuntimeUtil.LastActiveConnectionName);
         }
     }

@@ -2,8 +2,9 @@
 // does the backend's part of the client protocol for real, from its data file (data/backend.xml):
 // it checks user and password (basic authentication) against its users, answers the system info
 // from its own host, port, client and system id, serves each user's navigation tree (the trees of
-// the user's roles, the menu, the user's favorites menu and the help tree), resolves a URL to its
-// node and lists its search providers. Requests: <path>~api/getsysteminfo,
+// the user's roles, the menu, the user's favorites menu, the personalization and the help tree),
+// resolves a URL to its node (with the node's mode, when its data names one) and lists its search
+// providers. Requests: <path>~api/getsysteminfo,
 // <path>~api/getnavigationtree, <path>~api/resolvesystemalias?url=..., <path>~api/getsearchproviders.
 // Start: mono backend.exe [port] [data file]; the port defaults to the data file's port attribute.
 using System;
@@ -165,7 +166,7 @@ namespace Backend
                 param("HOST", Host),
                 param("SERVER", Host),
                 param("PROT_HOST_PORT", Host),
-                param("SYSTEM_HOST", "127.0.0.1"),
+                param("SYSTEM_HOST", request.Url.Host),
                 param("SYSTEM_PORT", Port.ToString()),
                 param("SYSTEM_PROTOCOL", "http"),
                 param("SYSTEM_INSTANCE", (string)_data.Attribute("instance")),
@@ -181,8 +182,8 @@ namespace Backend
         }
 
         /// <summary>
-        /// The trees the user sees: the nodes of the user's roles, the menu, the user's favorites
-        /// and the help; node URLs are made absolute on this server.
+        /// The trees the user sees: the nodes of the user's roles, the menu, the user's favorites,
+        /// the personalization and the help; node URLs are made absolute on this server.
         /// </summary>
         private XElement NavigationTree(XElement user)
         {
@@ -192,7 +193,7 @@ namespace Backend
                     .SelectMany(r => r.Elements("node").Select(n => Node(n, (string)r.Attribute("name"))))),
                 new XElement("menu", (_data.Element("menu")?.Elements("node") ?? Enumerable.Empty<XElement>()).Select(n => Node(n, null))),
                 new XElement("favorites", (user.Element("favorites")?.Elements("node") ?? Enumerable.Empty<XElement>()).Select(n => Node(n, null))),
-                new XElement("personalization"),
+                new XElement("personalization", (_data.Element("personalization")?.Elements("node") ?? Enumerable.Empty<XElement>()).Select(n => Node(n, null))),
                 new XElement("help", (_data.Element("help")?.Elements("node") ?? Enumerable.Empty<XElement>()).Select(n => Node(n, null))));
         }
 
@@ -231,7 +232,7 @@ namespace Backend
             return node == null
                 ? new XElement("resolved", new XAttribute("url", url))
                 : new XElement("resolved", new XAttribute("url", (string)node.Attribute("url")), new XAttribute("nodeId", (string)node.Attribute("id")),
-                    new XAttribute("type", (string)node.Attribute("type") ?? ""), new XAttribute("mode", "NAVIGATE"));
+                    new XAttribute("type", (string)node.Attribute("type") ?? ""), node.Attribute("mode"));
         }
     }
 }

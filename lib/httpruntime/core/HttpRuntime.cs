@@ -339,7 +339,7 @@ namespace com.sap.nw.nwbc.httpruntime.core
 
         private async Task<NavigationTree> LoadTree()
         {
-            var tree = new NavigationTree(this, null, await Request("~api/getnavigationtree"), HttpRuntime.ShowTechnicalNames);
+            var tree = new NavigationTree(this, null, await Request("~api/getnavigationtree"));
             if (Type == ConnectionType.PORTAL)
             {
                 string prefix = await Request("getnavigationurlprefix");

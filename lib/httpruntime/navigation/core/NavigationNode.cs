@@ -10,14 +10,20 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.core
     /// <summary>
     /// A node of a system's navigation tree, as the system sent it:
     /// &lt;node id="..." title="..." url="..." type="CanvasAppType" technicalName="..." role="..."
-    /// originId="..." targetSystem="..." rfcDestination="..."&gt; child nodes, and
-    /// &lt;links title="..."&gt;&lt;link title="..." url="..." type="..."/&gt;&lt;/links&gt; collections.
+    /// originId="..." targetSystem="..." rfcDestination="..."&gt; child nodes,
+    /// &lt;links title="..."&gt;&lt;link title="..." url="..." type="..."/&gt;&lt;/links&gt; collections, and
+    /// &lt;sidePanel&gt; with the nodes of the applications shown in the side panel beside its page.
     /// </summary>
     public class NavigationNode : MutableNode
     {
-        public NavigationNode(Connection connection, Node parent, XmlNode xml, bool showTechnicalNames)
-            : base(connection, parent, Title(xml, showTechnicalNames), xml.GetAttribute("id"), xml.GetAttribute("url"), CanvasType(xml))
+        private readonly string _technicalName;
+        private readonly List<Node> _sidePanelApplications;
+
+        public NavigationNode(Connection connection, Node parent, XmlNode xml)
+            : base(connection, parent, xml.GetAttribute("title"), xml.GetAttribute("id"), xml.GetAttribute("url"), CanvasType(xml))
         {
+            _technicalName = xml.GetAttribute("technicalName");
+            _sidePanelApplications = Parse(connection, this, xml.SelectSingleNode("sidePanel"));
             RoleName = xml.GetAttribute("role");
             OriginId = xml.GetAttribute("originId") ?? Id;
             TargetSystem = xml.GetAttribute("targetSystem");
@@ -25,7 +31,7 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.core
             HasRfcDestination = RfcDestinationSystemName.IsSet();
             foreach (XmlNode child in xml.SelectNodes("node"))
             {
-                AddChild(new NavigationNode(connection, this, child, showTechnicalNames));
+                AddChild(new NavigationNode(connection, this, child));
             }
             int count = 0;
             foreach (XmlNode links in xml.SelectNodes("links"))
@@ -47,10 +53,18 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.core
 
         public string RfcDestinationSystemName { get; }
 
-        private static string Title(XmlNode xml, bool showTechnicalNames)
+        /// <summary>
+        /// The title, followed by the technical name while HttpRuntime.ShowTechnicalNames is set.
+        /// </summary>
+        public override string DisplayName
         {
-            string technicalName = xml.GetAttribute("technicalName");
-            return showTechnicalNames && technicalName.IsSet() ? xml.GetAttribute("title") + " (" + technicalName + ")" : xml.GetAttribute("title");
+            get { return HttpRuntime.ShowTechnicalNames && _technicalName.IsSet() ? base.DisplayName + " (" + _technicalName + ")" : base.DisplayName; }
+            protected set { base.DisplayName = value; }
+        }
+
+        public override Task<IList<Node>> GetSidePanelApplications()
+        {
+            return Task.FromResult<IList<Node>>(_sidePanelApplications);
         }
 
         internal static CanvasAppType CanvasType(XmlNode xml)
@@ -62,14 +76,14 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.core
         /// <summary>
         /// The nodes below an element of the tree document.
         /// </summary>
-        internal static List<Node> Parse(Connection connection, Node parent, XmlNode container, bool showTechnicalNames)
+        internal static List<Node> Parse(Connection connection, Node parent, XmlNode container)
         {
             var nodes = new List<Node>();
             if (container != null)
             {
                 foreach (XmlNode child in container.SelectNodes("node"))
                 {
-                    nodes.Add(new NavigationNode(connection, parent, child, showTechnicalNames));
+                    nodes.Add(new NavigationNode(connection, parent, child));
                 }
             }
             return nodes;
@@ -125,15 +139,15 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.core
     /// </summary>
     public class NavigationTree
     {
-        public NavigationTree(Connection connection, Node root, string xml, bool showTechnicalNames)
+        public NavigationTree(Connection connection, Node root, string xml)
         {
             var doc = new XmlDocument();
             doc.LoadXml(xml);
-            Roles = NavigationNode.Parse(connection, root, doc.SelectSingleNode("/navigationTree/roles"), showTechnicalNames);
-            Menu = NavigationNode.Parse(connection, root, doc.SelectSingleNode("/navigationTree/menu"), showTechnicalNames);
-            Favorites = NavigationNode.Parse(connection, root, doc.SelectSingleNode("/navigationTree/favorites"), showTechnicalNames);
-            Personalization = NavigationNode.Parse(connection, root, doc.SelectSingleNode("/navigationTree/personalization"), showTechnicalNames);
-            Help = NavigationNode.Parse(connection, root, doc.SelectSingleNode("/navigationTree/help"), showTechnicalNames);
+            Roles = NavigationNode.Parse(connection, root, doc.SelectSingleNode("/navigationTree/roles"));
+            Menu = NavigationNode.Parse(connection, root, doc.SelectSingleNode("/navigationTree/menu"));
+            Favorites = NavigationNode.Parse(connection, root, doc.SelectSingleNode("/navigationTree/favorites"));
+            Personalization = NavigationNode.Parse(connection, root, doc.SelectSingleNode("/navigationTree/personalization"));
+            Help = NavigationNode.Parse(connection, root, doc.SelectSingleNode("/navigationTree/help"));
         }
 
         public List<Node> Roles { get; }

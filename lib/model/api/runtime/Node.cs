@@ -8,7 +8,7 @@ namespace com.sap.nw.nwbc.model.api.runtime
     /// </summary>
     public abstract class ObjectWithDisplayNameAndUrlAndClientType
     {
-        public string DisplayName { get; protected set; }
+        public virtual string DisplayName { get; protected set; }
 
         public string Url { get; protected set; }
 
@@ -147,6 +147,7 @@ namespace com.sap.nw.nwbc.model.api.runtime
             CanvAppType = copy.CanvAppType;
             HasRfcDestination = copy.HasRfcDestination;
             _children.AddRange(copy.Children);
+            _links.AddRange(copy.GetLinks().Result);
             Change = new Changer(this);
         }
 
