@@ -39,6 +39,8 @@ namespace com.sap.nw.nwbc.app
         /// </summary>
         public static async Task<int> Start(string argument, ConsoleUiCallback callback, TextWriter output)
         {
+            // the favorites and the recent systems are saved into this folder, which nothing else makes
+            Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "SAP", "NWBC"));
             var runtime = new FederatedRuntime(callback);
             try
             {

@@ -353,8 +353,8 @@ namespace com.sap.nw.nwbc.runtime.implementation
             {
                 return;
             }
-            // The position is taken from dictionary order and used as a sorted position, so both
-            // orders must agree, as SortCurrentTabList ensures.
+            // The position is taken in the sorted tab order, the one MoveTab(int, int) moves in.
+            unsorted.Sort(new TabIndexComparer());
             var oldIndex = unsorted.IndexOf(tab);
             MoveTab(oldIndex, newIndex);
         }

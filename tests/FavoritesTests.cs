@@ -176,6 +176,12 @@ namespace Nwbc.Tests
             Assert.Equal(new[] { "Sales Order List" }, Names(fileFolder));
             Assert.Same(favorites.SystemSelectionsRoot, fileFolder.Parent);
             Assert.True(fileFolder.Remove());
+            string repeated = Path.Combine(TestEnvironment.Folder, "repeated.xml");
+            File.WriteAllText(repeated, "<SAPBCFavorites><Favorites><Favorite uuid='1' name='Orders' url='http://dev.example/'/><Favorite uuid='2' name='Quotes' url='http://qas.example/'/></Favorites><Selections>" +
+                "<Selection><Folder name='Sales'><Item favoriteId='1'/></Folder></Selection><Selection><Folder name='Sales'><Item favoriteId='2'/></Folder></Selection></Selections></SAPBCFavorites>");
+            var repeatedFolder = new Folder { Name = "Repeated", Uuid = Guid.NewGuid().ToString() };
+            Assert.True(await favorites.ImportFavorites(ImportType.File, repeated, repeatedFolder, favorites.SystemSelectionsRoot));
+            Assert.Equal(new[] { "Orders", "Quotes" }, Names(repeatedFolder.GetFolderByName("Sales")));
 
             Assert.False(await favorites.ImportFavorites(ImportType.Chrome, "", new Folder { Name = "None" }, favorites.WebFavoritesRoot));
             Assert.False(await favorites.ImportFavorites(ImportType.File, Path.Combine(TestEnvironment.Folder, "missing.xml"), new Folder { Name = "None" }, favorites.WebFavoritesRoot));

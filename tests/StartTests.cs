@@ -88,6 +88,32 @@ namespace Nwbc.Tests
         }
 
         [Fact]
+        public async Task AFreshProfileKeepsTheFavoritesAndRecentSystemsOfOneStartForTheNext()
+        {
+            string profile = Directory.CreateDirectory(Path.Combine(TestEnvironment.Folder, "fresh-" + System.Guid.NewGuid().ToString("N"))).FullName;
+            System.Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", profile);
+            try
+            {
+                TestEnvironment.Init();
+                TestSystem.WriteLandscape();
+                var output = new StringWriter();
+                Assert.Equal(0, await Program.Start("DEV", new ConsoleUiCallback(new StringReader("demo\nwelcome\n"), TextWriter.Synchronized(output)), output));
+                FavoritesManager favorites = await FederatedRuntime.INSTANCE.GetFavoritesManager();
+                favorites.SystemSelectionsRoot.AddFavorite(await FavoritesManager.CreateFavorite(await FederatedRuntime.INSTANCE.FindNodeById("SALES_LIST")));
+                favorites.MarkForSave();
+                await Task.Delay(1500);
+
+                FederatedRuntime next = await TestSystem.LoggedOn();
+                Assert.Equal("Sales Order List", (await next.GetFavorites()).Single().Name);
+                Assert.Contains(new RecentSystemsManager().GetRecentSystems(5), s => s.ServiceGuid == TestSystem.DevGuid);
+            }
+            finally
+            {
+                System.Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", TestEnvironment.Folder);
+            }
+        }
+
+        [Fact]
         public async Task AStartOnAUrlItCannotReachOrReadShowsTheErrorAndEnds()
         {
             TestEnvironment.Init();

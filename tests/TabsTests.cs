@@ -44,6 +44,9 @@ namespace Nwbc.Tests
             Assert.Equal(new[] { "t2", "t3", "t1" }, tabs.SortedTabList.Select(t => t.TabId));
             tabs.ReOrderTabs(new List<string> { "t3", "t1", "t2" });
             Assert.Equal(new[] { "t3", "t1", "t2" }, tabs.SortedTabList.Select(t => t.TabId));
+            tabs.MoveTab(0, tabs.GetTab("t2"));
+            Assert.Equal(new[] { "t2", "t3", "t1" }, tabs.SortedTabList.Select(t => t.TabId));
+            tabs.MoveTab(2, tabs.GetTab("t2"));
 
             tabs.CurrentTab("t2");
             tabs.CurrentTab("t2");

@@ -66,7 +66,8 @@ namespace com.sap.nw.nwbc.runtime.implementation.favorites.Import
                 XmlNode record;
                 if (child.Name == "Folder")
                 {
-                    ImportItems(child, folder.AddFolder(child.GetAttribute("name")), favorites);
+                    // a folder of a name the folder already holds joins that one
+                    ImportItems(child, folder.AddFolder(child.GetAttribute("name")) ?? folder.GetFolderByName(child.GetAttribute("name")), favorites);
                 }
                 else if ((child.Name == "Item" || child.Name == "WebFavItem") && favorites.TryGetValue(child.GetAttribute("favoriteId") ?? "", out record))
                 {
