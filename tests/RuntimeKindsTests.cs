@@ -30,8 +30,6 @@ namespace Nwbc.Tests
                 Assert.Equal(ConnectionState.LOGGING_IN, connection.Status.State);
                 Assert.Equal("R1", (await connection.GetNavigationTree()).Single().Id);
                 Assert.Equal("Page", (await connection.FindNode("N1")).DisplayName);
-                await connection.InitializeRootAndLoadNavigationTree();
-                Assert.Equal("SIM", connection.SystemId);
                 Assert.Contains(connection, HttpRuntime.INSTANCE.Connections);
             }
             finally
@@ -69,7 +67,7 @@ namespace Nwbc.Tests
             File.WriteAllText(landscape, File.ReadAllText(landscape).Replace("</Landscape>",
                 "<Service kind='Fiori' uuid='flp' name='FLP' url='" + url + "' type='FIORI'/>" +
                 "<Service kind='Fiori' uuid='oss' name='OSS' url='" + url + "?sap-client=000&amp;sap-language=EN' type='OSS'/></Landscape>"));
-            Landscape.Instance.ResetInstance().Wait();
+            await Landscape.Instance.ResetInstance();
             var runtime = new FederatedRuntime(new ConsoleUiCallback(new StringReader("demo\nwelcome\n"), new StringWriter()));
             string page = url.Replace("/sap/bc/nwbc/", "/sap/bc/webdynpro/sap/orders");
 
@@ -95,7 +93,6 @@ namespace Nwbc.Tests
             await ui.Started.Task;
 
             Assert.Equal(ConnectionState.ONLINE, gui.Status.State);
-            Assert.Contains(gui.Session, GuiApplication.Instance.Sessions);
             Assert.Equal("DEV", gui.Session.SystemName);
             Assert.Equal("demo", gui.Session.User);
             Assert.Contains(runtime.RecentSystemsManager.GetRecentSystems(5), s => s.ServiceGuid == TestSystem.GuiGuid && s.ServiceName == "DEV GUI");

@@ -9,6 +9,7 @@ using com.sap.nw.nwbc.remoting.implementation;
 using com.sap.nw.nwbc.runtime.implementation;
 using com.sap.nw.nwbc.runtime.implementation.search;
 using com.sap.nw.nwbc.util;
+using com.sap.nw.nwbc.util.trace;
 using Xunit;
 
 namespace Nwbc.Tests
@@ -83,7 +84,19 @@ namespace Nwbc.Tests
 
             Assert.True(Connection.CheckAgainstWhitelist(dev, host + "/sap/bc/webdynpro/sap/orders"));
             Assert.True(Connection.CheckAgainstWhitelist(dev, "about:blank"));
-            Assert.False(Connection.CheckAgainstWhitelist(dev, "http://other.example/sap/bc/page"));
+            string trace = Path.Combine(TestEnvironment.Folder, "trace.log");
+            System.Environment.SetEnvironmentVariable("NWBC_TRACE_FILE", trace);
+            Log.Level = System.Diagnostics.TraceLevel.Verbose;
+            try
+            {
+                Assert.False(Connection.CheckAgainstWhitelist(dev, "http://other.example/sap/bc/page"));
+            }
+            finally
+            {
+                Log.Level = System.Diagnostics.TraceLevel.Error;
+                System.Environment.SetEnvironmentVariable("NWBC_TRACE_FILE", null);
+            }
+            Assert.Contains("[Security] > SecurityUtil.IsUrlOkInternal connectionName=DEV", File.ReadAllText(trace));
         }
 
         [Fact]

@@ -63,9 +63,12 @@ namespace Nwbc.Tests
         [Fact]
         public async Task AnAdministratorsSettingLeavesAProviderOut()
         {
-            File.WriteAllText(Path.Combine(TestEnvironment.ConfigFolder, NwbcConfiguration.FileName),
-                "<configuration><property name='SEARCH_INCLUDE_NAVTREE' value='False' readonly='true'/><property name='SEARCH_INCLUDE_LOCAL_FAVORITES' value='False' readonly='true'/></configuration>");
-            NwbcConfiguration.Reset();
+            CfgProperty[] administered = { NwbcConfiguration.Instance.GetSingleProperty(CfgEnums.SEARCH_INCLUDE_NAVTREE), NwbcConfiguration.Instance.GetSingleProperty(CfgEnums.SEARCH_INCLUDE_LOCAL_FAVORITES) };
+            foreach (CfgProperty property in administered)
+            {
+                property.Value = false;
+                property.IsReadOnly = true;
+            }
             try
             {
                 FederatedRuntime runtime = await TestSystem.LoggedOn();
@@ -76,8 +79,11 @@ namespace Nwbc.Tests
             }
             finally
             {
-                File.Delete(Path.Combine(TestEnvironment.ConfigFolder, NwbcConfiguration.FileName));
-                NwbcConfiguration.Reset();
+                foreach (CfgProperty property in administered)
+                {
+                    property.Value = true;
+                    property.IsReadOnly = false;
+                }
             }
         }
     }

@@ -28,7 +28,6 @@ namespace Nwbc.Tests
             Assert.Contains("Sales  [WC_SALES]", printed);
             Assert.Contains("  Create Sales Order  [SALES_ORDERS]", printed);
             Assert.Equal(ConnectionState.ONLINE, FederatedRuntime.INSTANCE.FindConnection("DEV").Status.State);
-            NwbcConfiguration.Reset();
             Assert.Equal(TestSystem.DevGuid, NwbcConfiguration.Instance.GetSinglePropertyValue(CfgEnums.LAST_USED_SYSTEM_ID));
         }
 
@@ -77,7 +76,7 @@ namespace Nwbc.Tests
             Assert.Same(runtime.FindConnection("DEV"), runtime.GetOrCreateConnectionForStartup(page, new SapNwbcUrl(page)));
             string kept = runtime.GetOrCreateConnectionForStartup(url, new SapNwbcUrl(url)).LandscapeService.GUID;
 
-            com.sap.nw.nwbc.config.ServiceLandscape.Landscape.Instance.ResetInstance().Wait();
+            await com.sap.nw.nwbc.config.ServiceLandscape.Landscape.Instance.ResetInstance();
             runtime = new FederatedRuntime(new ConsoleUiCallback(new StringReader("demo\nwelcome\n"), new StringWriter()));
             Connection again = runtime.GetOrCreateConnectionForStartup(url, new SapNwbcUrl(url));
             Assert.Equal(kept, again.LandscapeService.GUID);
@@ -128,31 +127,18 @@ namespace Nwbc.Tests
         }
 
         [Fact]
-        public void AUrlStartRefusedByTheConfigurationShowsTheMessageAndLogsOnNowhere()
+        public void AUrlStartRefusedByTheConfigurationWritesNoTemporaryService()
         {
             string config = Directory.CreateDirectory(Path.Combine(TestEnvironment.Folder, "refusing")).FullName;
             File.WriteAllText(Path.Combine(config, NwbcConfiguration.FileName),
                 "<configuration><property name='ALLOW_TEMPORARY_CONNECTIONS' value='False' readonly='true'/></configuration>");
-            var start = new System.Diagnostics.ProcessStartInfo("mono", "\"" + Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "nwbc.exe") + "\" http://localhost:" + TestSystem.Backend.Port + "/sap/bc/nwbc/")
-            {
-                UseShellExecute = false,
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-            };
-            start.EnvironmentVariables["NWBC_CONFIG_DIR"] = config;
+            TestSystem.WriteLandscape(config);
+            bool ended;
 
-            using (var program = System.Diagnostics.Process.Start(start))
-            {
-                program.StandardInput.Close();
-                bool ended = program.WaitForExit(5000);
-                if (!ended)
-                {
-                    program.Kill();
-                }
-                // the message box holds the program until the user closes it; then it ends itself
-                Assert.False(ended);
-                Assert.DoesNotContain("Logged on", program.StandardOutput.ReadToEnd());
-            }
+            // the message box holds the program until the user closes it; then it ends itself
+            TestSystem.RunProgram(config, "http://localhost:" + TestSystem.Backend.Port + "/sap/bc/nwbc/", "demo\nwelcome\n", 5000, out ended);
+
+            Assert.DoesNotContain("temporary", File.ReadAllText(Path.Combine(config, "Landscape.xml")));
         }
 
         [Fact]

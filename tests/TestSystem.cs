@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -37,11 +38,38 @@ namespace Nwbc.Tests
         /// <summary>
         /// Writes the sample landscape with the HTTP system on the backend's port.
         /// </summary>
-        public static void WriteLandscape()
+        public static void WriteLandscape(string folder = null)
         {
             string sample = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sample", LandscapeAccessor.FileName));
-            File.WriteAllText(Path.Combine(TestEnvironment.ConfigFolder, LandscapeAccessor.FileName), sample.Replace("127.0.0.1:50080", "127.0.0.1:" + Backend.Port));
+            File.WriteAllText(Path.Combine(folder ?? TestEnvironment.ConfigFolder, LandscapeAccessor.FileName), sample.Replace("127.0.0.1:50080", "127.0.0.1:" + Backend.Port));
             Landscape.Instance.ResetInstance().Wait();
+        }
+
+        /// <summary>
+        /// Runs the program in a process of its own over the configuration folder, with the input;
+        /// a run not ended after the time is ended here. Gives what the program printed.
+        /// </summary>
+        public static string RunProgram(string configFolder, string argument, string input, int milliseconds, out bool ended)
+        {
+            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "nwbc.exe") + "\" " + argument)
+            {
+                UseShellExecute = false,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+            };
+            start.EnvironmentVariables["NWBC_CONFIG_DIR"] = configFolder;
+            using (Process program = Process.Start(start))
+            {
+                Task<string> output = program.StandardOutput.ReadToEndAsync();
+                program.StandardInput.Write(input);
+                program.StandardInput.Close();
+                ended = program.WaitForExit(milliseconds);
+                if (!ended)
+                {
+                    program.Kill();
+                }
+                return output.Result;
+            }
         }
 
         /// <summary>

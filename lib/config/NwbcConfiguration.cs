@@ -211,17 +211,6 @@ namespace com.sap.nw.nwbc.config
             return Convert.ChangeType(text, type);
         }
 
-        /// <summary>
-        /// Drops the loaded configuration, so that the next access reads the file again.
-        /// </summary>
-        public static void Reset()
-        {
-            lock (_lock)
-            {
-                _instance = null;
-            }
-        }
-
         public CfgProperty GetSingleProperty(CfgEnums id)
         {
             return _properties[id];

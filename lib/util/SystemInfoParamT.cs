@@ -21,7 +21,6 @@ namespace com.sap.nw.nwbc.util
         SYSTEM_PROTOCOL,
         SYSTEM_USER,
         SYSTEM_USER_FULLNAME,
-        SystemType,
     }
 
     /// <summary>

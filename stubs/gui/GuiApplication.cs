@@ -1,41 +1,21 @@
 // Stand-in for the desktop GUI program, which a GUI connection drives through its scripting
-// interface and which cannot be had here. It records the sessions opened in it and answers what
-// the connection asks of them; it shows no screens and reaches no system.
-using System.Collections.Generic;
-
+// interface and which cannot be had here. It opens the sessions the connection asks for and
+// answers what the connection asks of them; it shows no screens and reaches no system.
 namespace GuiScripting
 {
     /// <summary>
-    /// The running GUI program: its open sessions.
+    /// The running GUI program.
     /// </summary>
     public class GuiApplication
     {
         public static readonly GuiApplication Instance = new GuiApplication();
-
-        private readonly List<GuiSession> _sessions = new List<GuiSession>();
-
-        public IList<GuiSession> Sessions
-        {
-            get
-            {
-                lock (_sessions)
-                {
-                    return _sessions.ToArray();
-                }
-            }
-        }
 
         /// <summary>
         /// Opens a session logged on to the system.
         /// </summary>
         public GuiSession OpenSession(string systemName, string server, string client, string user, string language)
         {
-            var session = new GuiSession(systemName, server, client, user, language);
-            lock (_sessions)
-            {
-                _sessions.Add(session);
-            }
-            return session;
+            return new GuiSession(systemName, server, client, user, language);
         }
     }
 

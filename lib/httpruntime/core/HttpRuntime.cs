@@ -314,19 +314,6 @@ namespace com.sap.nw.nwbc.httpruntime.core
         }
 
         /// <summary>
-        /// Loads the system info and the navigation tree, from the simulator when it is on.
-        /// </summary>
-        public async Task InitializeRootAndLoadNavigationTree()
-        {
-            if (SystemInfo == null)
-            {
-                SystemInfo = SystemInfo.Parse(await Request("~api/getsysteminfo"), this);
-                SystemId = SystemInfo?.SystemId;
-            }
-            await Root.GetChildren();
-        }
-
-        /// <summary>
         /// The navigation tree, loaded once.
         /// </summary>
         internal Task<NavigationTree> LoadNavigationTree()

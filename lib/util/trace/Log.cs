@@ -105,7 +105,7 @@ namespace com.sap.nw.nwbc.util.trace
 
     public class Footprint<T> : Footprint where T : Ambit
     {
-        public Footprint(string method = null, params object[] args) : base(typeof(T).Name, method, args, 3) { }
+        public Footprint(string method = null, params object[] args) : base(typeof(T).Name, method, args, 2) { }
     }
 
     public static class Scope

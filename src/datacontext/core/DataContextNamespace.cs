@@ -5,7 +5,6 @@ using com.sap.nw.nwbc.extension_api.datacontext;
 using com.sap.nw.nwbc.model.api.runtime;
 using com.sap.nw.nwbc.runtime.implementation.datacontext.com_facade;
 using com.sap.nw.nwbc.util;
-using com.sap.nw.nwbc.runtime.implementation.datacontext.com_facade;
 
 namespace com.sap.nw.nwbc.runtime.implementation.datacontext.core
 {

@@ -1,8 +1,3 @@
-using System;
-using System.Threading.Tasks;
-using com.sap.nw.nwbc.extension_api.datacontext;
-using com.sap.nw.nwbc.model.api.datacontext;
-
 namespace com.sap.nw.nwbc.model.api.runtime
 {
     /// <summary>
@@ -11,9 +6,6 @@ namespace com.sap.nw.nwbc.model.api.runtime
     /// </summary>
     public interface IDataContextInternal
     {
-        IDataContext GetComFacade(Author author, CallbackExecutor callbackExecutor);
-        Task SetCanvasNode(Node newNode, string startupUrl, bool reset, IntPtr canvasHWnd);
-        Task SetSuccessorCanvasNode(Node succNode, bool reset, IntPtr canvasHWnd);
     }
 
     /// <summary>

@@ -92,8 +92,6 @@ namespace com.sap.nw.nwbc.model.api.runtime
 
     public enum LinkType
     {
-        Node,
-        Link,
     }
 
     public enum TabType
@@ -121,7 +119,6 @@ namespace com.sap.nw.nwbc.model.api.runtime
     public enum SncSsoLogonMode
     {
         Disabled,
-        Enabled,
     }
 
     public enum PersistedDataType

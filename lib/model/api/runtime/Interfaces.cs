@@ -23,7 +23,6 @@ namespace com.sap.nw.nwbc.model.api.runtime
     public interface IRecent : IBaseLink
     {
         string Client { get; set; }
-        string User { get; set; }
         string UserId { get; set; }
         DateTime LastAccessed { get; set; }
         int Count { get; set; }
@@ -66,7 +65,5 @@ namespace com.sap.nw.nwbc.model.api.runtime
     /// </summary>
     public interface ISessionContextEvents
     {
-        void EvReceiveEvent(string nameSpace, string name, string parameters);
-        void EvUnsubscribedReceiveEvent(string nameSpace, string name, string parameters);
     }
 }

@@ -183,8 +183,6 @@ namespace com.sap.nw.nwbc.model.api.runtime
 
             public string Url { set { _node.Url = value; } }
 
-            public string DisplayName { set { _node.DisplayName = value; } }
-
             public LsapiNavMode NavigationMode { set { _node.NavigationMode = value; } }
 
             public List<Node> Children { get { return _node._children; } }

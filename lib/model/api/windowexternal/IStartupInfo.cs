@@ -1,5 +1,3 @@
-using com.sap.nw.nwbc.model.api.runtime;
-
 namespace com.sap.nw.nwbc.model.api.windowexternal
 {
     /// <summary>
@@ -7,11 +5,6 @@ namespace com.sap.nw.nwbc.model.api.windowexternal
     /// </summary>
     public interface IStartupInfo : System.ICloneable
     {
-        Node Node { get; set; }
-        string StartURL { get; set; }
-        string StartURLWithEsid { get; set; }
-        bool EsidInherited { get; set; }
-        void Clear();
     }
 
     /// <summary>
@@ -19,8 +12,5 @@ namespace com.sap.nw.nwbc.model.api.windowexternal
     /// </summary>
     public interface ISessionInfo
     {
-        Session Session { get; set; }
-        IStartupInfo StartupInfo { get; }
-        void Clear();
     }
 }

@@ -112,11 +112,6 @@ namespace com.sap.nw.nwbc.model.api.runtime.search
             _max = max;
         }
 
-        public int Count
-        {
-            get { return _matches.Count; }
-        }
-
         public void Add(Match match)
         {
             lock (_matches)

@@ -51,16 +51,8 @@ namespace com.sap.nw.nwbc.model.api.runtime.search
     /// </summary>
     public class DesktopSearchService : SearchService
     {
-        private readonly Action<string> _startDesktopSearch;
-
         public DesktopSearchService(Action<string> startDesktopSearch)
         {
-            _startDesktopSearch = startDesktopSearch;
-        }
-
-        public void Search(string query)
-        {
-            _startDesktopSearch(query);
         }
     }
 
