@@ -133,10 +133,9 @@ namespace Nwbc.Tests
             File.WriteAllText(Path.Combine(config, NwbcConfiguration.FileName),
                 "<configuration><property name='ALLOW_TEMPORARY_CONNECTIONS' value='False' readonly='true'/></configuration>");
             TestSystem.WriteLandscape(config);
-            bool ended;
 
             // the message box holds the program until the user closes it; then it ends itself
-            TestSystem.RunProgram(config, "http://localhost:" + TestSystem.Backend.Port + "/sap/bc/nwbc/", "demo\nwelcome\n", 5000, out ended);
+            TestSystem.RunProgram(config, "http://localhost:" + TestSystem.Backend.Port + "/sap/bc/nwbc/", "demo\nwelcome\n", 5000);
 
             Assert.DoesNotContain("temporary", File.ReadAllText(Path.Combine(config, "Landscape.xml")));
         }

@@ -49,7 +49,7 @@ namespace Nwbc.Tests
         /// Runs the program in a process of its own over the configuration folder, with the input;
         /// a run not ended after the time is ended here. Gives what the program printed.
         /// </summary>
-        public static string RunProgram(string configFolder, string argument, string input, int milliseconds, out bool ended)
+        public static string RunProgram(string configFolder, string argument, string input, int milliseconds)
         {
             var start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "nwbc.exe") + "\" " + argument)
             {
@@ -63,8 +63,7 @@ namespace Nwbc.Tests
                 Task<string> output = program.StandardOutput.ReadToEndAsync();
                 program.StandardInput.Write(input);
                 program.StandardInput.Close();
-                ended = program.WaitForExit(milliseconds);
-                if (!ended)
+                if (!program.WaitForExit(milliseconds))
                 {
                     program.Kill();
                 }

@@ -47,7 +47,8 @@ namespace com.sap.nw.nwbc.model.api.runtime.search
     }
 
     /// <summary>
-    /// Hands the query to the desktop's search.
+    /// The desktop's search as a provider's service; the user interface's start of it is handed
+    /// in, and the user interface starts it.
     /// </summary>
     public class DesktopSearchService : SearchService
     {
