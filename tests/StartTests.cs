@@ -97,14 +97,15 @@ namespace Nwbc.Tests
                 TestSystem.WriteLandscape();
                 var output = new StringWriter();
                 Assert.Equal(0, await Program.Start("DEV", new ConsoleUiCallback(new StringReader("demo\nwelcome\n"), TextWriter.Synchronized(output)), output));
+                FederatedRuntime.INSTANCE.RecentSystemsManager.GetRecentSystems(5);
                 FavoritesManager favorites = await FederatedRuntime.INSTANCE.GetFavoritesManager();
                 favorites.SystemSelectionsRoot.AddFavorite(await FavoritesManager.CreateFavorite(await FederatedRuntime.INSTANCE.FindNodeById("SALES_LIST")));
                 favorites.MarkForSave();
                 await Task.Delay(1500);
 
+                Assert.Contains(TestSystem.DevGuid, File.ReadAllText(Path.Combine(profile, "SAP", "NWBC", "SAPBCRecentSystems.xml")));
                 FederatedRuntime next = await TestSystem.LoggedOn();
                 Assert.Equal("Sales Order List", (await next.GetFavorites()).Single().Name);
-                Assert.Contains(new RecentSystemsManager().GetRecentSystems(5), s => s.ServiceGuid == TestSystem.DevGuid);
             }
             finally
             {
