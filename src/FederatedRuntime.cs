@@ -114,6 +114,8 @@ namespace com.sap.nw.nwbc.runtime.implementation
 
         private List<LandscapeServiceSearchProvider> _mixedInServices = new List<LandscapeServiceSearchProvider>();
         private readonly List<SearchProvider> _searchProviders = new List<SearchProvider>();
+        // held while the list of search providers is cleared or built
+        private readonly System.Threading.SemaphoreSlim _searchProvidersLock = new System.Threading.SemaphoreSlim(1, 1);
 
         public FederatedRuntime(IUiCallback uiCallback)
         {
@@ -383,7 +385,15 @@ namespace com.sap.nw.nwbc.runtime.implementation
                                     }
                                 }
 
-                                await connection.Connect(sncssoMode, windowId);
+                                try
+                                {
+                                    await connection.Connect(sncssoMode, windowId);
+                                }
+                                catch
+                                {
+                                    UnregisterUiCallBackLogonFinshed(connection);
+                                    throw;
+                                }
 
                                 if (connection.Status.State == ConnectionState.ONLINE)
                                 {
@@ -585,9 +595,8 @@ namespace com.sap.nw.nwbc.runtime.implementation
             // the primary connection.
             if (!IsRemoteNavigation(currentUrl))
             {
-                // This dereferences ActivePrimaryConnection without a null check, so a primary
-                // connection is needed for local URLs.
-                if (!ActivePrimaryConnection.Type.Equals(ConnectionType.OSS))
+                // Without a primary connection there is none to stay on, so null is returned.
+                if (ActivePrimaryConnection == null || !ActivePrimaryConnection.Type.Equals(ConnectionType.OSS))
                 {
                     return ActivePrimaryConnection;
                 }
@@ -931,9 +940,9 @@ namespace com.sap.nw.nwbc.runtime.implementation
 
             string machineDomain = BasicSystemInformation.MachineDomain;
 
-            // This is a plain suffix test on the host. With an empty machine domain every host
-            // passes it.
-            if (!uri.Host.ToLowerInvariant().EndsWith(machineDomain.ToLowerInvariant()))
+            // Only the machine domain itself and its subdomains skip the zone check; with no
+            // machine domain every host is checked.
+            if (!machineDomain.IsSet() || !("." + uri.Host.ToLowerInvariant()).EndsWith("." + machineDomain.ToLowerInvariant()))
             {
                 SecurityUtil.Zone zone = SecurityUtil.GetZone(uri.ToString());
                 bool blockIt = (zone > SecurityUtil.Zone.Trusted);
@@ -1659,13 +1668,21 @@ namespace com.sap.nw.nwbc.runtime.implementation
         {
             using (new Footprint())
             {
-                RemoveMixedInSearchProviders();
+                _searchProvidersLock.Wait();
+                try
+                {
+                    RemoveMixedInSearchProviders();
 
-                _searchProviders.Clear();
-                // Both flags are cleared so the rebuild mixes backend and remote providers into
-                // the landscape again.
-                _backendSearchProvidersAlreadyMixedIn = false;
-                _remoteSearchProvidersAlreadyMixedIn = false;
+                    _searchProviders.Clear();
+                    // Both flags are cleared so the rebuild mixes backend and remote providers into
+                    // the landscape again.
+                    _backendSearchProvidersAlreadyMixedIn = false;
+                    _remoteSearchProvidersAlreadyMixedIn = false;
+                }
+                finally
+                {
+                    _searchProvidersLock.Release();
+                }
 
                 Task.Run(() => GetSearchProviders());
             }
@@ -1694,190 +1711,198 @@ namespace com.sap.nw.nwbc.runtime.implementation
         /// </summary>
         public async Task<List<SearchProvider>> GetSearchProviders()
         {
-            using (var f = new Footprint())
+            await _searchProvidersLock.WaitAsync();
+            try
             {
-                Connection connection = ActivePrimaryConnection;
-                int generallSortPrioCount = 0;
-                if (_searchProviders.Count == 0)
+                using (var f = new Footprint())
                 {
-                    bool isPortal = (connection != null && connection.Type == ConnectionType.PORTAL);
-
-                    if (!(bool)NwbcConfiguration.Instance.GetSinglePropertyValue(CfgEnums.SEARCH_DO_REMOTE_LOOKUP) || isPortal)
+                    Connection connection = ActivePrimaryConnection;
+                    int generallSortPrioCount = 0;
+                    if (_searchProviders.Count == 0)
                     {
-                        return _searchProviders;
-                    }
+                        bool isPortal = (connection != null && connection.Type == ConnectionType.PORTAL);
 
-                    bool isLoggedIn = IsLoggedIn(connection);
-
-                    List<SearchProvider> localSearchProviders = await GetCustomSearchProviders();
-
-                    if (connection != null)
-                    {
-                        try
+                        if (!(bool)NwbcConfiguration.Instance.GetSinglePropertyValue(CfgEnums.SEARCH_DO_REMOTE_LOOKUP) || isPortal)
                         {
-                            var backendSearchProviders = new List<SearchProvider>();
-                            if ((connection.Type != ConnectionType.OSS) && connection is HttpConnection)
-                            {
-                                backendSearchProviders = await (connection as HttpConnection).GetSearchProviders();
-                            }
+                            return _searchProviders;
+                        }
 
-                            if (isLoggedIn && backendSearchProviders.Count > 0)
-                            {
+                        bool isLoggedIn = IsLoggedIn(connection);
 
-                                foreach (SearchProvider searchProvider in backendSearchProviders)
+                        List<SearchProvider> localSearchProviders = await GetCustomSearchProviders();
+
+                        if (connection != null)
+                        {
+                            try
+                            {
+                                var backendSearchProviders = new List<SearchProvider>();
+                                if ((connection.Type != ConnectionType.OSS) && connection is HttpConnection)
                                 {
-                                    if (!_backendSearchProvidersAlreadyMixedIn)
+                                    backendSearchProviders = await (connection as HttpConnection).GetSearchProviders();
+                                }
+
+                                if (isLoggedIn && backendSearchProviders.Count > 0)
+                                {
+
+                                    foreach (SearchProvider searchProvider in backendSearchProviders)
                                     {
-                                        if (!searchProvider.IsMixedIn)
+                                        if (!_backendSearchProvidersAlreadyMixedIn)
                                         {
-                                            MixinBackendSearchProvider(searchProvider);
-                                        }
+                                            if (!searchProvider.IsMixedIn)
+                                            {
+                                                MixinBackendSearchProvider(searchProvider);
+                                            }
 
-                                        // Single system search is always sorted first:
-                                        if (searchProvider.SortPriority == int.MaxValue)
-                                        {
-                                            searchProvider.SortPriority = generallSortPrioCount;
-                                            generallSortPrioCount++;
-                                        }
+                                            // Single system search is always sorted first:
+                                            if (searchProvider.SortPriority == int.MaxValue)
+                                            {
+                                                searchProvider.SortPriority = generallSortPrioCount;
+                                                generallSortPrioCount++;
+                                            }
 
-                                        _searchProviders.Add(searchProvider);
+                                            _searchProviders.Add(searchProvider);
+                                        }
                                     }
                                 }
                             }
-                        }
-                        catch (Exception ex)
-                        {
-                            Log<Ambits.Runtime>.LogException(ex, "Failed to get search categories from runtime: " + connection.Runtime.Name);
-                        }
-                    }
-
-                    var isOSS = connection != null && connection.Type == ConnectionType.OSS;
-                    // Favorites:
-                    CfgProperty favoriteProperty =
-                        NwbcConfiguration.Instance.GetSingleProperty(
-                            CfgEnums.SEARCH_INCLUDE_LOCAL_FAVORITES);
-                    // A provider is built when its setting is editable or switched on; only a
-                    // read-only false setting turns it off.
-                    if (!favoriteProperty.IsReadOnly || (bool)favoriteProperty.Value)
-                    {
-                        if (!isOSS)
-                        {
-                            // Favorites
-                            var favSearchProvider = new FavoritesSearchProvider(connection);
-                            _searchProviders.Add(favSearchProvider);
-                            if (!_backendSearchProvidersAlreadyMixedIn)
+                            catch (Exception ex)
                             {
-                                MixinBackendSearchProvider(favSearchProvider);
-                                favSearchProvider.SortPriority = generallSortPrioCount;
+                                Log<Ambits.Runtime>.LogException(ex, "Failed to get search categories from runtime: " + connection.Runtime.Name);
+                            }
+                        }
+
+                        var isOSS = connection != null && connection.Type == ConnectionType.OSS;
+                        // Favorites:
+                        CfgProperty favoriteProperty =
+                            NwbcConfiguration.Instance.GetSingleProperty(
+                                CfgEnums.SEARCH_INCLUDE_LOCAL_FAVORITES);
+                        // A provider is built when its setting is editable or switched on; only a
+                        // read-only false setting turns it off.
+                        if (!favoriteProperty.IsReadOnly || (bool)favoriteProperty.Value)
+                        {
+                            if (!isOSS)
+                            {
+                                // Favorites
+                                var favSearchProvider = new FavoritesSearchProvider(connection);
+                                _searchProviders.Add(favSearchProvider);
+                                if (!_backendSearchProvidersAlreadyMixedIn)
+                                {
+                                    MixinBackendSearchProvider(favSearchProvider);
+                                    favSearchProvider.SortPriority = generallSortPrioCount;
+                                    generallSortPrioCount++;
+                                }
+                            }
+                        }
+
+                        // Nav-tree:
+                        CfgProperty navTreeProperty =
+                            NwbcConfiguration.Instance.GetSingleProperty(
+                                CfgEnums.SEARCH_INCLUDE_NAVTREE);
+                        if (!navTreeProperty.IsReadOnly || (bool)navTreeProperty.Value)
+                        {
+                            if (!isOSS)
+                            {
+                                // Nav Tree
+                                var navTreeSearchProvider = new NavTreeSearchProvider(connection);
+                                _searchProviders.Add(navTreeSearchProvider);
+                                if (!_backendSearchProvidersAlreadyMixedIn)
+                                {
+                                    MixinBackendSearchProvider(navTreeSearchProvider);
+                                    navTreeSearchProvider.SortPriority = generallSortPrioCount;
+                                    generallSortPrioCount++;
+                                }
+                            }
+                        }
+
+                        // Favorites from Active System:
+                        CfgProperty activeSysFavs =
+                            NwbcConfiguration.Instance.GetSingleProperty(
+                                CfgEnums.SEARCH_INCLUDE_ACTIVE_SYSTEM_FAVORITES);
+                        if (!activeSysFavs.IsReadOnly || (bool)activeSysFavs.Value)
+                        {
+                            // This dereferences the connection, so being logged in needs a non-null
+                            // connection here.
+                            if (isLoggedIn && (connection.Type == ConnectionType.BACKEND_WEBSERVICES))
+                            {
+                                SearchProvider activeSysFavSearchProvider = new TransactionSearchProvider(connection);
+                                _searchProviders.Add(activeSysFavSearchProvider);
+                                if (!_backendSearchProvidersAlreadyMixedIn)
+                                {
+                                    MixinBackendSearchProvider(activeSysFavSearchProvider);
+                                }
+
+                                // Unlike the other built-in providers, this one is numbered even when
+                                // it is already mixed in.
+                                activeSysFavSearchProvider.SortPriority = generallSortPrioCount;
                                 generallSortPrioCount++;
                             }
                         }
-                    }
 
-                    // Nav-tree:
-                    CfgProperty navTreeProperty =
-                        NwbcConfiguration.Instance.GetSingleProperty(
-                            CfgEnums.SEARCH_INCLUDE_NAVTREE);
-                    if (!navTreeProperty.IsReadOnly || (bool)navTreeProperty.Value)
-                    {
-                        if (!isOSS)
+                        // Desktop Search
+                        CfgProperty desktopSearchProperty =
+                            NwbcConfiguration.Instance.GetSingleProperty(
+                                CfgEnums.SEARCH_USE_DESKTOP_SEARCH);
+                        SearchProvider desktopSearchProvider = null;
+                        if (!desktopSearchProperty.IsReadOnly || (bool)desktopSearchProperty.Value)
                         {
-                            // Nav Tree
-                            var navTreeSearchProvider = new NavTreeSearchProvider(connection);
-                            _searchProviders.Add(navTreeSearchProvider);
-                            if (!_backendSearchProvidersAlreadyMixedIn)
+                            if (DesktopSearch.IsEnabled)
                             {
-                                MixinBackendSearchProvider(navTreeSearchProvider);
-                                navTreeSearchProvider.SortPriority = generallSortPrioCount;
-                                generallSortPrioCount++;
+                                var displayName = Translation.Get(NwbcTextID.SH_SEARCH_DESKTOP);
+                                SearchProvider desktopSearchProviderCandidate = await SearchProvider.Create(SyntheticRuntime.NO_CONNECTION, "search-ms:{0}", false, CanvasAppType.PORTAL_FRAME_CONTENT_VIEW_WINDOW );
+                                desktopSearchProviderCandidate.DisplayName = displayName;
+                                desktopSearchProviderCandidate.Mnemonic = "d";
+                                desktopSearchProviderCandidate.ThemedImageIconUrl = @"ShellElements/desktop_search.png";
+                                desktopSearchProviderCandidate.ImageUrl = ThemeImage.GetThemeBase().OriginalString + desktopSearchProviderCandidate.ThemedImageIconUrl;
+                                desktopSearchProviderCandidate.Services.Add(new DesktopSearchService(_uiCallback.StartDesktopSearch));
+                                var typeAheadService = new DesktopSearchTypeAheadService();
+                                desktopSearchProviderCandidate.Services.Add(typeAheadService);
+                                _searchProviders.Add(desktopSearchProviderCandidate);
+                                desktopSearchProvider = desktopSearchProviderCandidate;
+
+                                if (!_backendSearchProvidersAlreadyMixedIn)
+                                {
+                                    MixinBackendSearchProvider(desktopSearchProviderCandidate);
+                                    desktopSearchProviderCandidate.SortPriority = generallSortPrioCount;
+                                    generallSortPrioCount++;
+                                }
                             }
                         }
-                    }
 
-                    // Favorites from Active System:
-                    CfgProperty activeSysFavs =
-                        NwbcConfiguration.Instance.GetSingleProperty(
-                            CfgEnums.SEARCH_INCLUDE_ACTIVE_SYSTEM_FAVORITES);
-                    if (!activeSysFavs.IsReadOnly || (bool)activeSysFavs.Value)
-                    {
-                        // This dereferences the connection, so being logged in needs a non-null
-                        // connection here.
-                        if (isLoggedIn && (connection.Type == ConnectionType.BACKEND_WEBSERVICES))
+                        // Once logged in, later rebuilds without a reset do not mix the built-in
+                        // providers in again.
+                        if (isLoggedIn)
                         {
-                            SearchProvider activeSysFavSearchProvider = new TransactionSearchProvider(connection);
-                            _searchProviders.Add(activeSysFavSearchProvider);
-                            if (!_backendSearchProvidersAlreadyMixedIn)
-                            {
-                                MixinBackendSearchProvider(activeSysFavSearchProvider);
-                            }
-
-                            // Unlike the other built-in providers, this one is numbered even when
-                            // it is already mixed in.
-                            activeSysFavSearchProvider.SortPriority = generallSortPrioCount;
-                            generallSortPrioCount++;
+                            _backendSearchProvidersAlreadyMixedIn = true;
                         }
-                    }
 
-                    // Desktop Search
-                    CfgProperty desktopSearchProperty =
-                        NwbcConfiguration.Instance.GetSingleProperty(
-                            CfgEnums.SEARCH_USE_DESKTOP_SEARCH);
-                    SearchProvider desktopSearchProvider = null;
-                    if (!desktopSearchProperty.IsReadOnly || (bool)desktopSearchProperty.Value)
-                    {
-                        if (DesktopSearch.IsEnabled)
+                        if (localSearchProviders != null && localSearchProviders.Count > 0)
                         {
-                            var displayName = Translation.Get(NwbcTextID.SH_SEARCH_DESKTOP);
-                            SearchProvider desktopSearchProviderCandidate = await SearchProvider.Create(SyntheticRuntime.NO_CONNECTION, "search-ms:{0}", false, CanvasAppType.PORTAL_FRAME_CONTENT_VIEW_WINDOW );
-                            desktopSearchProviderCandidate.DisplayName = displayName;
-                            desktopSearchProviderCandidate.Mnemonic = "d";
-                            desktopSearchProviderCandidate.ThemedImageIconUrl = @"ShellElements/desktop_search.png";
-                            desktopSearchProviderCandidate.ImageUrl = ThemeImage.GetThemeBase().OriginalString + desktopSearchProviderCandidate.ThemedImageIconUrl;
-                            desktopSearchProviderCandidate.Services.Add(new DesktopSearchService(_uiCallback.StartDesktopSearch));
-                            var typeAheadService = new DesktopSearchTypeAheadService();
-                            desktopSearchProviderCandidate.Services.Add(typeAheadService);
-                            _searchProviders.Add(desktopSearchProviderCandidate);
-                            desktopSearchProvider = desktopSearchProviderCandidate;
+                            _searchProviders.AddRange(localSearchProviders);
 
-                            if (!_backendSearchProvidersAlreadyMixedIn)
+                            foreach (var localSchProvider in localSearchProviders)
                             {
-                                MixinBackendSearchProvider(desktopSearchProviderCandidate);
-                                desktopSearchProviderCandidate.SortPriority = generallSortPrioCount;
-                                generallSortPrioCount++;
+                                if (localSchProvider.SortPriority == int.MaxValue)
+                                {
+                                    localSchProvider.SortPriority = generallSortPrioCount;
+                                    generallSortPrioCount++;
+                                }
                             }
                         }
+
+                        // Now sort and set the enabled flag
+                        SortSearchProviders(connection, desktopSearchProvider);
                     }
 
-                    // Once logged in, later rebuilds without a reset do not mix the built-in
-                    // providers in again.
-                    if (isLoggedIn)
-                    {
-                        _backendSearchProvidersAlreadyMixedIn = true;
-                    }
+                    AddProvidersByRemoteConnection();
 
-                    if (localSearchProviders != null && localSearchProviders.Count > 0)
-                    {
-                        _searchProviders.AddRange(localSearchProviders);
+                    f.SetResult(_searchProviders.Count + " found.");
 
-                        foreach (var localSchProvider in localSearchProviders)
-                        {
-                            if (localSchProvider.SortPriority == int.MaxValue)
-                            {
-                                localSchProvider.SortPriority = generallSortPrioCount;
-                                generallSortPrioCount++;
-                            }
-                        }
-                    }
-
-                    // Now sort and set the enabled flag
-                    SortSearchProviders(connection, desktopSearchProvider);
+                    return _searchProviders;
                 }
-
-                AddProvidersByRemoteConnection();
-
-                f.SetResult(_searchProviders.Count + " found.");
-
-                return _searchProviders;
+            }
+            finally
+            {
+                _searchProvidersLock.Release();
             }
         }
 

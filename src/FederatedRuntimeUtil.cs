@@ -38,9 +38,9 @@ namespace com.sap.nw.nwbc.runtime.implementation
             string patch = FederatedRuntime.INSTANCE.GetPatchLevel();
 
             // Keeps the first three characters as major.minor; for example "4.0.1234" becomes
-            // "4.0". Versions of three characters or fewer fall back to "4.0", and a two-digit
+            // "4.0". Versions shorter than three characters fall back to "4.0", and a two-digit
             // major would be cut to something like "10.".
-            version = (version.IsSet() && version.Length > 3) ? version.Substring(0, 3) : "4.0";
+            version = (version.IsSet() && version.Length >= 3) ? version.Substring(0, 3) : "4.0";
             // Only the last character of the patch level is appended; for example patch "12" gives
             // "4.0.2".
             version = (patch.IsSet()) ? version + "." + (patch.Substring(patch.Length - 1, 1)) : version;
@@ -179,10 +179,10 @@ namespace com.sap.nw.nwbc.runtime.implementation
                 }
 
                 // The child id is read only from 12-field rows and must start with "01"; both
-                // marker characters are removed. Field 2 itself is not checked for being set.
+                // marker characters are removed. A shorter field 2 gives no child id.
                 if (tabRow.Length == 12)
                 {
-                    if (tabRow[1].IsSet() && tabRow[2].Substring(0, 2).Contains("01"))
+                    if (tabRow[2].Length > 1 && tabRow[2].Substring(0, 2).Contains("01"))
                     {
                         childObjectId = tabRow[2].Substring(2);
                     }

@@ -97,13 +97,12 @@ namespace com.sap.nw.nwbc.runtime.implementation
 
             // Keeps only the first three characters, e.g. "4.10.3" becomes "4.1"; a missing or too
             // short version falls back to "4.0".
-            clientVersion = (clientVersion.IsSet() && clientVersion.Length > 3) ? clientVersion.Substring(0, 3) : "4.0";
+            clientVersion = (clientVersion.IsSet() && clientVersion.Length >= 3) ? clientVersion.Substring(0, 3) : "4.0";
             // Appends only the last character of the patch level, e.g. patch "12" with "4.1"
             // yields "4.1.2".
             clientVersion =  (patchlevel.IsSet()) ? clientVersion + "." + patchlevel.Substring(patchlevel.Length - 1, 1) : clientVersion;
            
-            // A three-part result like "4.1.2" does not parse as a double, so only a Major.Minor
-            // string passes this check.
+            // Digits and dots pass this check, so "4.1" and "4.1.2" are kept.
             if (! clientVersion.IsSet() || ! IsVersionNumeric(clientVersion))
             {
                 return "4.0.0";
@@ -113,19 +112,16 @@ namespace com.sap.nw.nwbc.runtime.implementation
         }
 
         /// <summary>
-        /// Check whether the version is numerical, that means Major.Minor
+        /// Check whether the version is numerical, that means Major.Minor.Patch
         /// for example: Version 4.1 FP2 Patch1 is returned (4.1.1)
-        /// and 4.1.1 will be an invalid value
         /// </summary>
         /// <param name="clientVersion">The version</param>
         /// <returns>True if version only contains numeric charachters</returns>
         private static bool IsVersionNumeric(string clientVersion)
         {
             string trimmedVersion = clientVersion.Trim();
-            double version;
 
-            // Parsing uses the current culture, so the outcome depends on its decimal separator.
-            return Double.TryParse(trimmedVersion, out version);
+            return FederatedRuntimeUtil.IsVersionNumeric(trimmedVersion);
         }
 
         /// <summary>
@@ -268,7 +264,7 @@ namespace com.sap.nw.nwbc.runtime.implementation
                 // in field 2.
                 if (fav.Length == 12)
                 {
-                    childObjectId = (fav[1].IsSet() && fav[2].Substring(0, 2).Contains("01")) ? fav[2].Substring(2) : null;
+                    childObjectId = (fav[2].Length > 1 && fav[2].Substring(0, 2).Contains("01")) ? fav[2].Substring(2) : null;
                 }
                 client = GetClientFromFavoriteRow(oneRow);
                 // The empty check comes after field 1 has already been read, so a row with a

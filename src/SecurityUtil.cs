@@ -89,10 +89,9 @@ namespace com.sap.nw.nwbc.runtime.implementation
         private static readonly Dictionary<Connection, List<FuzzyParsedUrl>> WHITE_LISTS = new Dictionary<Connection, List<FuzzyParsedUrl>>();
 
         /// <summary>
-        /// Shared across all connections: it reflects whichever connection's whitelist was built
-        /// most recently, not a per-connection value.
+        /// The connections whose whitelist was built without entries.
         /// </summary>
-        private static bool _isWhiteListEmpty = true;
+        private static readonly HashSet<Connection> EMPTY_WHITE_LISTS = new HashSet<Connection>();
 
         /// <summary>
         /// Reading this property can show a modal prompt every time while automation is enabled in
@@ -475,8 +474,10 @@ namespace com.sap.nw.nwbc.runtime.implementation
             {
                 warningBoxShown = false;
                 var returnList = new List<FuzzyParsedUrl>();
-                if (!WHITE_LISTS.ContainsKey(conn))
+                lock (WHITE_LISTS)
                 {
+                    if (!WHITE_LISTS.ContainsKey(conn))
+                    {
                         // A re-entrant call made while the list is being built gets a temporary
                         // allow-all list, which is not cached.
                         if (__stackOverFlowPrevention)
@@ -523,12 +524,12 @@ namespace com.sap.nw.nwbc.runtime.implementation
                         if (returnList.Count == 0)
                         {
                             Log<Security>.Debug("Adding AllowAll whitelist entry (as no entries explicitly specified) for '" + conn.Name + "'");
-                            _isWhiteListEmpty = true;
+                            EMPTY_WHITE_LISTS.Add(conn);
                             returnList.Add(new FuzzyParsedUrl("*")); // ALLOW ALL
                         }
                         else
                         {
-                            _isWhiteListEmpty = false;
+                            EMPTY_WHITE_LISTS.Remove(conn);
                         }
 
                         string loginUrl = conn.Url;
@@ -555,25 +556,31 @@ namespace com.sap.nw.nwbc.runtime.implementation
                         }
                         Fp.SetResult(returnList.Count + " whitelist entries added");
                         WHITE_LISTS[conn] = returnList;
-                    
+                    }
+                    return WHITE_LISTS[conn];
                 }
-                return WHITE_LISTS[conn];
             }
         }
 
         /// <summary>
-        /// Forces the whitelist to be built first, because the flag is set as a side effect of
-        /// building it.
+        /// Forces the whitelist to be built first, because the connection is marked empty as a
+        /// side effect of building it.
         /// </summary>
         public static bool IsWhiteListEmpty(Connection connection)
         {
             GetWhitelist(connection);
-            return _isWhiteListEmpty;
+            lock (WHITE_LISTS)
+            {
+                return EMPTY_WHITE_LISTS.Contains(connection);
+            }
         }
 
         public static void ClearWhiteList()
         {
-            if (WHITE_LISTS.Count > 0) WHITE_LISTS.Clear();
+            lock (WHITE_LISTS)
+            {
+                if (WHITE_LISTS.Count > 0) WHITE_LISTS.Clear();
+            }
         }
 
         /// <summary>

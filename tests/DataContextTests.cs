@@ -99,6 +99,8 @@ namespace Nwbc.Tests
             reader.fromXml("<NAMESPACES><item><NAME>empty</NAME><ENTRIES/></item><item><NAME>next</NAME><ENTRIES><item><NAME>k</NAME><VALUE>v</VALUE></item></ENTRIES></item></NAMESPACES>", true);
             Assert.Equal("v", reader.read("k", "next"));
             Assert.Equal("4711 & more", reader.read("order", "sales"));
+            reader.fromXml("<values/>", true);
+            Assert.Equal("v", reader.read("k", "next"));
         }
 
         [Fact]

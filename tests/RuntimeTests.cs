@@ -97,6 +97,9 @@ namespace Nwbc.Tests
                 System.Environment.SetEnvironmentVariable("NWBC_TRACE_FILE", null);
             }
             Assert.Contains("[Security] > SecurityUtil.IsUrlOkInternal connectionName=DEV", File.ReadAllText(trace));
+            Assert.False(SecurityUtil.IsWhiteListEmpty(dev));
+            Assert.True(SecurityUtil.IsWhiteListEmpty(runtime.FindConnection("DEV GUI")));
+            Assert.False(SecurityUtil.IsWhiteListEmpty(dev));
         }
 
         [Fact]
@@ -157,6 +160,27 @@ namespace Nwbc.Tests
             Assert.Equal("Inofficial Build", runtime.ClientVersion);
             Assert.Equal("Inofficial BuildUnknown Patch Level", runtime.GetClientVersion());
             Assert.False(runtime.IsReleaseBuildVersion);
+
+            new VersionedRuntime("4.1", "");
+            Assert.Equal("4.1", RuntimeUtil.GetClientVersion());
+            Assert.Equal("4.1", FederatedRuntimeUtil.GetClientVersion());
+            new VersionedRuntime("4.1.1234", "2");
+            Assert.Equal("4.1.2", RuntimeUtil.GetClientVersion());
+        }
+
+        private class VersionedRuntime : FederatedRuntime
+        {
+            private readonly string _version, _patch;
+
+            public VersionedRuntime(string version, string patch) : base(new ConsoleUiCallback(new StringReader(""), new StringWriter()))
+            {
+                _version = version;
+                _patch = patch;
+            }
+
+            public override string ClientVersion { get { return _version; } }
+
+            public override string PatchLevel { get { return _patch; } }
         }
     }
 }

@@ -139,6 +139,12 @@ namespace Nwbc.Tests
             TestSystem.RunProgram(config, "http://localhost:" + TestSystem.Backend.Port + "/sap/bc/nwbc/", "demo\nwelcome\n", 5000);
 
             Assert.DoesNotContain("temporary", File.ReadAllText(Path.Combine(config, "Landscape.xml")));
+
+            // a host of no trusted zone is refused although temporary connections are allowed
+            File.WriteAllText(Path.Combine(config, NwbcConfiguration.FileName),
+                "<configuration><property name='ALLOW_TEMPORARY_CONNECTIONS' value='True' readonly='true'/></configuration>");
+            TestSystem.RunProgram(config, "http://other.example:" + TestSystem.Backend.Port + "/sap/bc/nwbc/", "demo\nwelcome\n", 5000);
+            Assert.DoesNotContain("temporary", File.ReadAllText(Path.Combine(config, "Landscape.xml")));
         }
 
         [Fact]
@@ -163,6 +169,11 @@ namespace Nwbc.Tests
 
             dev.SetStatus(ConnectionState.OFFLINE);
             Assert.Equal("DEV", RuntimeUtil.LastActiveConnectionName);
+            foreach (Connection online in runtime.ActiveConnections.ToList())
+            {
+                online.SetStatus(ConnectionState.OFFLINE);
+            }
+            Assert.Null(runtime.FindConnectionByContext(RuntimeContextKey.SystemContext, nodeUrl));
         }
     }
 }

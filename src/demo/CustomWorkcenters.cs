@@ -205,15 +205,15 @@ namespace com.sap.nw.nwbc.runtime.implementation.demo
                     }
 
                     // open a stream to the configuration file
-                    StreamReader reader = new StreamReader(new FileStream(filename, FileMode.Open, FileAccess.Read));
-
                     // create the xml data document and load the xml from
                     XmlDocument xmlDocument = new XmlDocument();
                     // With no resolver, external entities and DTDs referenced by the file are not
                     // fetched while loading.
                     xmlDocument.XmlResolver = null;
-                    xmlDocument.Load(reader);
-                    reader.Close();
+                    using (StreamReader reader = new StreamReader(new FileStream(filename, FileMode.Open, FileAccess.Read)))
+                    {
+                        xmlDocument.Load(reader);
+                    }
 
                     // Parse the navigation node, which contains the offline attribute and the workcenter node
                     XmlNode xmlNavigationNode = xmlDocument.SelectSingleNode("/configuration/navigation");

@@ -822,10 +822,8 @@ namespace com.sap.nw.nwbc.runtime.implementation.datacontext.core
 
             internal static List<ParsedNamespace> Parse(XmlReader reader)
             {
-                // If the document has no NAMESPACES element, this returns null.
-                // WriteIntoDataContext would then throw NullReferenceException, which the
-                // XmlException handler does not catch.
-                List<ParsedNamespace> namespaces = null;
+                // A document without a NAMESPACES element gives an empty list.
+                List<ParsedNamespace> namespaces = new List<ParsedNamespace>();
                 while (reader.Read())
                 {
                     switch (reader.NodeType)
