@@ -1159,9 +1159,8 @@ namespace com.sap.nw.nwbc.runtime.implementation {
             try {
                Log.Debug("Favorite url is sap gui url ");
                var oldUrl = new SapguiUrl(url);
-               // The guard checks that HOST is set but compares against and rewrites with SERVER.
-               // The host is rewritten only when the stored host differs, ignoring case.
-               if (oldUrl.Host != null && httpConnection.GetSysParamValue(SystemInfoParamT.HOST).IsSet() &&
+               // The host is rewritten with SERVER only when the stored host differs, ignoring case.
+               if (oldUrl.Host != null && httpConnection.GetSysParamValue(SystemInfoParamT.SERVER).IsSet() &&
                      oldUrl.Host.ToLowerInvariant().Equals(httpConnection.GetSysParamValue(SystemInfoParamT.SERVER).ToLowerInvariant()) == false) {
                   Log.Debug("Host of favorite url :" + oldUrl.Host + " has to be replaced by " + httpConnection.GetSysParamValue(SystemInfoParamT.SERVER));
                   FederatedRuntimeUtil.ReplaceHostForWebGuiUrl(ref url, httpConnection);

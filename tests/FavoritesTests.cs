@@ -45,6 +45,21 @@ namespace Nwbc.Tests
             Assert.Equal(new[] { "Orders" }, Names(lists));
             Assert.True(File.Exists(Path.Combine(FavoritesFolder, "BCFavorites.xml")));
             Assert.Equal("Orders", (await runtime.GetFavorites()).Single().Name);
+
+            // a file that fails to parse leaves the favorites loaded before
+            File.WriteAllText(Path.Combine(FavoritesFolder, "BCFavorites.xml"), "<SAPBCFavorites version='2.0'><Favorites>" +
+                "<Favorite uuid='twice' name='One' nodeId='A' clientType='BACKEND' url='u' type='ABAP'/><Favorite uuid='twice' name='Two' nodeId='B' clientType='BACKEND' url='u' type='ABAP'/></Favorites></SAPBCFavorites>");
+            favorites.LoadFavorites(false, true);
+            Assert.Equal(new[] { "Orders" }, FavoritesManager.ListOfFavorites.Values.Select(f => f.Name));
+
+            // a row of the oldest format whose child field is too short for a child id
+            string child, parent, client, connection, user;
+            bool parsed;
+            FederatedRuntimeUtil.ParseOldFavoriteRow("DEV#1PARENT#0#a#b#c#d#e#f#g#h#Udemo", out child, out parent, out client, out connection, out user, out parsed);
+            Assert.True(parsed);
+            RuntimeUtil.ParseOldFavoriteRow("DEV#1PARENT#0#a#b#c#d#e#f#g#h#Udemo", out child, out parent, out client, out connection, out user, out parsed);
+            Assert.True(parsed);
+            Assert.Equal("DEV", connection);
         }
 
         [Fact]
@@ -74,6 +89,16 @@ namespace Nwbc.Tests
             IFolder restarted = (await runtime.GetFavoritesManager()).SystemSelectionsRoot;
             Assert.Equal(new[] { "Sales" }, Names(restarted));
             Assert.Equal(new[] { "Create Sales Order", "Sales Order List", "User Maintenance" }, Names(restarted.GetFolderByName("Sales")));
+
+            // saved while no system is logged on, the stored selections are written
+            string file = Path.Combine(FavoritesFolder, "BCFavorites.xml");
+            File.Delete(file);
+            foreach (Connection online in runtime.ActiveConnections.ToList())
+            {
+                online.SetStatus(ConnectionState.OFFLINE);
+            }
+            (await runtime.GetFavoritesManager()).SaveFavorites();
+            Assert.Contains("Sales Order List", File.ReadAllText(file));
         }
 
         [Fact]

@@ -38,8 +38,8 @@ namespace com.sap.nw.nwbc.runtime.implementation.favorites
         }
 
         /// <summary>
-        /// Padding is passed by ref and grows by 2 for every subfolder and is never restored. After
-        /// a first nested folder, later sibling subfolders are therefore indented further.
+        /// Padding is passed by ref and grows by 2 for every subfolder while it is dumped, so
+        /// sibling subfolders are indented alike.
         /// </summary>
         internal static string DumpFolder(IFolder folder, ref int padding)
         {
@@ -61,6 +61,7 @@ namespace com.sap.nw.nwbc.runtime.implementation.favorites
                 {
                     padding += 2;
                     result += DumpFolder(item as IFolder, ref padding);
+                    padding -= 2;
                 }
                 else
                 {

@@ -28,6 +28,7 @@ namespace com.sap.nw.nwbc.runtime.implementation.favorites
             // the publishing step.
             using (new Footprint<Ambits.Runtime>())
             {
+                favorites = new Dictionary<string, Favorite>();
                 List<Selection> selections = new List<Selection>();
                 List<ReferenceItem> references = new List<ReferenceItem>();
                 Folder webFavorites = null;
@@ -67,14 +68,15 @@ namespace com.sap.nw.nwbc.runtime.implementation.favorites
                 }
                 catch (XmlException e)
                 {
-                    // Parse errors are logged and swallowed. Whatever was parsed before the
-                    // failure is still published below, and the success message is logged
-                    // regardless.
+                    // Parse errors are logged and swallowed. Nothing of a failed parse is
+                    // published, so the manager keeps its lists.
                     Log.LogException(e, "Failed to parse NwbcFavorites.xml");
+                    return;
                 }
                 catch (Exception e)
                 {
                     Log.LogException(e, "Failed to parse! ");
+                    return;
                 }
 
                 Log.Verbose("FavoritesParser succeeded.");

@@ -78,10 +78,14 @@ namespace com.sap.nw.nwbc.runtime.implementation.favorites
 
         /// <summary>
         /// A selection counts as active only when it is flagged active and its client and hashed
-        /// user match the connection, each compared only if set.
+        /// user match the connection, each compared only if set. Without a connection none is.
         /// </summary>
         private static bool IsActiveSelection(Selection selection, Connection connection)
         {
+            if (connection == null)
+            {
+                return false;
+            }
             // The user is lowercased before hashing so the stored id matches regardless of login
             // case; with no user the id stays null.
             string userId = connection.CurrentUser.IsSet() ? connection.CurrentUser.ToLowerInvariant().Sha512() : null;

@@ -122,8 +122,8 @@ namespace com.sap.nw.nwbc.runtime.implementation.favorites
                 //There is a webfavorite inside this folder. Because webfavorites items can only be placed in a webfavorite\subfolder
                 //this folder has to be treated as a webfavorite folder
                 favorite.IsUsed = true;
-                // Web favorites get their own WebFavorite record bound to this folder, with a
-                // freshly generated folder item id.
+                // Web favorites get their own WebFavorite record bound to this folder and to the
+                // new item by its id.
                 if (favorite.Type == ConnectionType.WEB)
                 {
                     item.IsWebFavorite = true;
@@ -131,7 +131,7 @@ namespace com.sap.nw.nwbc.runtime.implementation.favorites
                     webItem.Uuid = Guid.NewGuid().ToString();
                     webItem.FavoriteId = favorite.Uuid;
                     webItem.FolderId = this.Uuid;
-                    webItem.FolderItemId = Guid.NewGuid().ToString();
+                    webItem.FolderItemId = item.Uuid;
                     item.WebFavItem = webItem;
                     Log.Verbose("The new folder item is marked as Web URL.");
                 }
