@@ -488,8 +488,9 @@ namespace com.sap.nw.nwbc.runtime.implementation
             if ((currentConn != null) && (currentConn.LandscapeService != null))
             {
                 var storedService = Landscape.Instance.GetServiceById(currentConn.LandscapeService.GUID);
-                // A stored service that exists and is not pending save sets serviceDeleted, which
-                // makes the lookup fall back to matching by connection name.
+                // A stored service that is only mixed in for this run, not written to the landscape
+                // file, sets serviceDeleted, which makes the lookup fall back to matching by
+                // connection name.
                 if ((storedService != null)&&(!storedService.ToBeSaved))
                 {
                     serviceDeleted = true;
@@ -824,6 +825,10 @@ namespace com.sap.nw.nwbc.runtime.implementation
                                     // File has a newer or same timestamp -> no need to synch it here again
                                     return;
                                 }
+                            }
+                            else
+                            {
+                                return;
                             }
                         }
                         ParseTabsFromXml(tabCollection);

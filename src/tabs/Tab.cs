@@ -86,6 +86,14 @@ namespace com.sap.nw.nwbc.runtime.implementation.tabs
        }
 
        /// <summary>
+       /// Built from TabId and NodeId, as Equals compares them.
+       /// </summary>
+       public override int GetHashCode()
+       {
+          return (TabId ?? "").GetHashCode() ^ (NodeId ?? "").GetHashCode();
+       }
+
+       /// <summary>
        /// The static object.Equals handles null on either side and then calls the override, so two
        /// null tabs compare equal.
        /// </summary>

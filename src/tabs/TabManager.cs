@@ -585,17 +585,20 @@ namespace com.sap.nw.nwbc.runtime.implementation.tabs
                         _debounceTimer.Change(DebounceDelayMs, Timeout.Infinite);
                         return;
                     }
-                    // The callback clears the timer under the same lock, so a request that comes
-                    // in after the save finishes creates a fresh timer. A request that arrives
-                    // while the save is still running only reschedules the existing timer.
-                    _debounceTimer = new Timer(async (object _) =>
+                    // The callback clears the timer under the same lock before it saves, so a
+                    // request that comes in while the save is running creates a fresh timer. The
+                    // save runs on the UI thread, which changes the tabs.
+                    _debounceTimer = new Timer((object _) =>
                     {
-                        await PersistTabsToDB(true);
                         lock (_debounceLock)
                         {
                             _debounceTimer?.Dispose();
                             _debounceTimer = null;
                         }
+                        com.sap.nw.nwbc.uiutil.api.UI.Thread.BeginRun(new com.sap.nw.nwbc.uiutil.api.Task(async (com.sap.nw.nwbc.uiutil.api.TaskState ts, object[] p) =>
+                        {
+                            await PersistTabsToDB(true);
+                        }));
                     }, null, DebounceDelayMs, Timeout.Infinite);
                     return;
                 }
@@ -1294,7 +1297,7 @@ namespace com.sap.nw.nwbc.runtime.implementation.tabs
                     FavIconId = favIconRecord != null ? favIconRecord.Id : -1L,
                     Url = url,
                     Title = title,
-                    CanvasAppType = canvastype,
+                    CanvasAppType = canvastype.IsSet() ? canvastype : CanvasAppType.None.ToString(),
                     Hidden = false,
                     Unbound = false,
                     VisitCount = 1L,
@@ -1320,8 +1323,7 @@ namespace com.sap.nw.nwbc.runtime.implementation.tabs
                     nodeRecord = newNodesRecord;
                 }
                 migrationLog = migrationLog + "Handled Url " + url + " and NodeId " + nodeId + "\n";
-                // This default is applied only after the Urls row has been written with the raw
-                // value.
+                // The same default as the Urls row's.
                 if (string.IsNullOrEmpty(canvastype))
                 {
                     canvastype = CanvasAppType.None.ToString();
