@@ -1511,9 +1511,8 @@ namespace com.sap.nw.nwbc.runtime.implementation {
          Selection selection = null;
          foreach (Selection s in Selections) {
             if (s.ServiceName == connection) {
-               // Unlike InternalCollectFavorites, either the client or the hashed user is enough
-               // for a match here.
-               if (s.Client == client || s.UserId == (user != null ? user.ToLowerInvariant().Sha512() : null)) {
+               // As in InternalCollectFavorites, the client and the hashed user must both match.
+               if (s.Client == client && s.UserId == (user != null ? user.ToLowerInvariant().Sha512() : null)) {
                   selection = s;
                   break;
                }

@@ -36,7 +36,8 @@ namespace Nwbc.Tests
             FederatedRuntime runtime = await LoggedOnWithoutFavorites();
             File.WriteAllText(Path.Combine(FavoritesFolder, "NWBC.favorites"),
                 "<favorites><favorite connection='DEV' client='000' user='demo' nodeId='SALES_LIST' caption='Orders' clientType='BACKEND' url='" +
-                (await runtime.FindNodeById("SALES_LIST")).Url + "' type='ABAP' hierarchicalPath='Sales&#10;Lists'/></favorites>");
+                (await runtime.FindNodeById("SALES_LIST")).Url + "' type='ABAP' hierarchicalPath='Sales&#10;Lists'/>" +
+                "<favorite connection='DEV' client='100' user='demo' nodeId='ADMIN_USERS' caption='Other client' clientType='BACKEND' url='u' type='ABAP' hierarchicalPath='Sales&#10;Lists'/></favorites>");
 
             FavoritesManager favorites = await runtime.GetFavoritesManager();
 
@@ -50,7 +51,14 @@ namespace Nwbc.Tests
             File.WriteAllText(Path.Combine(FavoritesFolder, "BCFavorites.xml"), "<SAPBCFavorites version='2.0'><Favorites>" +
                 "<Favorite uuid='twice' name='One' nodeId='A' clientType='BACKEND' url='u' type='ABAP'/><Favorite uuid='twice' name='Two' nodeId='B' clientType='BACKEND' url='u' type='ABAP'/></Favorites></SAPBCFavorites>");
             favorites.LoadFavorites(false, true);
-            Assert.Equal(new[] { "Orders" }, FavoritesManager.ListOfFavorites.Values.Select(f => f.Name));
+            Assert.Equal(new[] { "Orders", "Other client" }, FavoritesManager.ListOfFavorites.Values.Select(f => f.Name));
+
+            // a web favorite of a favorite the file does not hold is left out
+            File.WriteAllText(Path.Combine(FavoritesFolder, "BCFavorites.xml"), "<SAPBCFavorites version='2.0'><Favorites>" +
+                "<Favorite uuid='w1' name='Web' nodeId='SYNTH:1' clientType='HTML' url='http://www.example.com/' type='WEB'/></Favorites>" +
+                "<WebFavorites><WebFavItem uuid='i0' favoriteId='gone'/><WebFavItem uuid='i1' favoriteId='w1'/></WebFavorites></SAPBCFavorites>");
+            favorites.LoadFavorites(false, true);
+            Assert.Equal(new[] { "Web" }, FavoritesManager.WebFavoritesFolder.Items.Cast<IFavoriteBaseItem>().Select(i => i.Name));
 
             // a row of the oldest format whose child field is too short for a child id
             string child, parent, client, connection, user;
@@ -76,6 +84,7 @@ namespace Nwbc.Tests
             admin.Name = "Administration";
             Assert.True(create.InsertBefore(orders));
             Assert.True(users.MoveTo(sales));
+            Assert.False(sales.MoveTo(sales));
             Assert.True(admin.Remove());
             favorites.ExpandAll();
             favorites.CollapseAll();
@@ -99,6 +108,17 @@ namespace Nwbc.Tests
             }
             (await runtime.GetFavoritesManager()).SaveFavorites();
             Assert.Contains("Sales Order List", File.ReadAllText(file));
+        }
+
+        [Fact]
+        public async Task AFolderWithoutFavoritesComesBackAfterARestart()
+        {
+            FederatedRuntime runtime = await LoggedOnWithoutFavorites();
+            (await runtime.GetFavoritesManager()).SystemSelectionsRoot.AddFolder("Empty");
+            (await runtime.GetFavoritesManager()).SaveFavorites();
+
+            runtime = await TestSystem.LoggedOn();
+            Assert.Equal(new[] { "Empty" }, Names((await runtime.GetFavoritesManager()).SystemSelectionsRoot));
         }
 
         [Fact]

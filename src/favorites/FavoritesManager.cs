@@ -526,10 +526,9 @@ namespace com.sap.nw.nwbc.runtime.implementation.favorites
             else if (!favorite.NodeId.StartsWith(FavfolderPrefix))
             {
                 var con = RuntimeServices.Connections.FindConnectionById(favorite.ServiceId);
-                // The fallback passes the connection name to FindConnectionById, unlike the other
-                // GetNode, which uses FindConnection.
+                // The fallback looks the connection up by its name.
                 if (con == null)
-                    con = RuntimeServices.Connections.FindConnectionById(favorite.ConnectionName);
+                    con = RuntimeServices.Connections.FindConnection(favorite.ConnectionName);
 
                 if (con != null)
                 {
@@ -721,7 +720,6 @@ namespace com.sap.nw.nwbc.runtime.implementation.favorites
                 if (SqliteWrapper.Instance.IsValidConnection)
                 {
                     SystemFavoritesRoot.Items.Clear();
-                    WebFavoritesRoot.Items.Clear();
                     EasyAccessRoot.Items.Clear();
 
                     ConnectionType connectionType = ConnectionType.SAPGUI;
@@ -739,6 +737,7 @@ namespace com.sap.nw.nwbc.runtime.implementation.favorites
                     await InternalCollectEasyAccessFavorites(connectionType);
                 }
 
+                WebFavoritesRoot.Items.Clear();
                 await GetFavoritesFromDatabase(FavoritesRootType.WEB, _webFavoritesRootFolder, ConnectionType.WEF_RUNTIME);
 
                 return true;
@@ -1056,7 +1055,7 @@ namespace com.sap.nw.nwbc.runtime.implementation.favorites
                     {
                         Base64 = (iconBase64.IsSet() ? iconBase64 : ""),
                         IconPath = (iconPath.IsSet() ? iconPath : ""),
-                        IsResourceKey = !System.Uri.IsWellFormedUriString(favItem.FavIconPath, UriKind.Absolute),
+                        IsResourceKey = favItem.FavIconPath.IsSet() && !System.Uri.IsWellFormedUriString(favItem.FavIconPath, UriKind.Absolute),
                         Timestamp = DateTime.UtcNow
                     };
 
@@ -1094,7 +1093,7 @@ namespace com.sap.nw.nwbc.runtime.implementation.favorites
                 VisitCount = 1,
                 ProofSample = "",
                 Postbody = "",
-                Param = favItem.RootType == FavoritesRootType.ABAP ? "favItem.RootType" : "",
+                Param = favItem.RootType == FavoritesRootType.ABAP ? favItem.RootType.ToString() : "",
                 Timestamp = DateTime.UtcNow
             };
 

@@ -40,6 +40,12 @@ namespace com.sap.nw.nwbc.runtime.implementation.favorites
                         switch (reader.NodeType)
                         {
                             case XmlNodeType.Element:
+                                // An empty section, such as <Favorites />, has nothing to parse
+                                // and no end tag to stop at.
+                                if (reader.IsEmptyElement)
+                                {
+                                    break;
+                                }
                                 switch (reader.Name)
                                 {
                                     case "Favorites":
@@ -697,13 +703,16 @@ namespace com.sap.nw.nwbc.runtime.implementation.favorites
                             case "WebFavItem":
                                 FolderItem folderItem = new FolderItem();
                                 WebFavorite webFavorite = ParseWebFavItemAttributes(ref reader);
+                                // A web favorite whose favorite is not loaded is skipped, as
+                                // selections skip such items.
+                                if (webFavorite.FavoriteId == null || !favorites.ContainsKey(webFavorite.FavoriteId))
+                                {
+                                    break;
+                                }
 
                                 folderItem.Uuid = webFavorite.Uuid;
                                 folderItem.WebFavItem = webFavorite;
                                 folderItem.FavoriteId = webFavorite.FavoriteId;
-                                // The indexer throws KeyNotFoundException for an unknown or null
-                                // favoriteId. This aborts the whole parse, unlike selections,
-                                // where such items are skipped.
                                 folderItem.Favorite = favorites[webFavorite.FavoriteId];
                                 folderItem.IsWebFavorite = true;
 
@@ -769,11 +778,15 @@ namespace com.sap.nw.nwbc.runtime.implementation.favorites
                             case "WebFavItem":
                                 FolderItem folderItem = new FolderItem();
                                 WebFavorite itemWebFavorite = ParseWebFavItemAttributes(ref reader);
+                                // A web favorite whose favorite is not loaded is skipped, as
+                                // selections skip such items.
+                                if (itemWebFavorite.FavoriteId == null || !favorites.ContainsKey(itemWebFavorite.FavoriteId))
+                                {
+                                    break;
+                                }
 
                                 folderItem.WebFavItem = itemWebFavorite;
                                 folderItem.Uuid = itemWebFavorite.Uuid;
-                                // Same rule as in ParseWebFavFolder: an unknown favoriteId throws
-                                // and stops the parse.
                                 folderItem.Favorite = favorites[itemWebFavorite.FavoriteId];
                                 folderItem.FavoriteId = itemWebFavorite.FavoriteId;
                                 folderItem.IsWebFavorite = true;

@@ -63,7 +63,7 @@ namespace com.sap.nw.nwbc.runtime.implementation.favorites
 
         // Dictionary with created import folders per ConnectionID
 
-        private static Dictionary<long, string> _importParentFolders;
+        private static Dictionary<string, string> _importParentFolders;
 
         /// <summary>
         /// Creates a single JSON archive from all existing Favorites related tables
@@ -86,12 +86,13 @@ namespace com.sap.nw.nwbc.runtime.implementation.favorites
 
                     Log<Sqlite>.Verbose("Created temp file to add the JSON files: " + zipFile);
 
+                    bool archiveComplete;
                     using (ZipFile archive = new ZipFile(zipFile))
                     {
                         // ---------------------- Connections -----------------------
                         string connections = await SqliteWrapper.Instance.Connections.ExportTableToJson();
-                        // A null export simply leaves that file out of the archive. Import will
-                        // then report the archive as invalid.
+                        // A null export leaves that file out of the archive, and the export
+                        // fails below, as import would refuse such an archive.
                         if (connections != null)
                         {
                             archive.AddContent(connections, FileConnections, "", true);
@@ -128,15 +129,25 @@ namespace com.sap.nw.nwbc.runtime.implementation.favorites
                             archive.AddContent(favorites, FileFavorites, "", true);
                             Log<Sqlite>.Verbose("Added " + FileFavorites + " to the ZIP archive.");
                         }
+                        archiveComplete = connections != null && favIcons != null && urls != null && nodes != null && favorites != null;
                     }
 
-                    // ----------------- create JSON archive (file) ------------------
-                    File.Copy(zipFile, fileName, true);
-                    Log<Sqlite>.Verbose("Successfully created " + fileName + ".");
-
-                    // ------------------- delete temparory ZIP --------------------
-                    File.Delete(zipFile);
-                    Log<Sqlite>.Verbose("Deleted temporary ZIP archive: " + zipFile + ".");
+                    try
+                    {
+                        // ----------------- create JSON archive (file) ------------------
+                        if (!archiveComplete)
+                        {
+                            return false;
+                        }
+                        File.Copy(zipFile, fileName, true);
+                        Log<Sqlite>.Verbose("Successfully created " + fileName + ".");
+                    }
+                    finally
+                    {
+                        // ------------------- delete temparory ZIP --------------------
+                        File.Delete(zipFile);
+                        Log<Sqlite>.Verbose("Deleted temporary ZIP archive: " + zipFile + ".");
+                    }
 
                     return true;
                 }
@@ -189,6 +200,7 @@ namespace com.sap.nw.nwbc.runtime.implementation.favorites
                     if (!(await ImportArchiveIntoTempTables(jsonArchive)))
                     {
                         Log.Warn("ImportArchiveIntoTempTables failed. It's not possible to import favorites into existing tables.");
+                        await DeleteTempTables();
                         return ImportFavoritesResult.InvalidZipArchive;
                     }
 
@@ -207,6 +219,7 @@ namespace com.sap.nw.nwbc.runtime.implementation.favorites
                     if (userId <= 0)
                     {
                         Log<Sqlite>.Verbose(String.Format("Something went wrong with the user name. UserId is {0}. Not possible to import favorites.", userId));
+                        await DeleteTempTables();
                         return ImportFavoritesResult.InvalidUser;
                     }
 
@@ -232,6 +245,7 @@ namespace com.sap.nw.nwbc.runtime.implementation.favorites
                     if (allFavRecords.Count == 0)
                     {
                         Log<Sqlite>.Verbose("No favorites found in temp Favorites table.");
+                        await DeleteTempTables();
                         return ImportFavoritesResult.NoFavoritesFound;
                     }
 
@@ -273,10 +287,10 @@ namespace com.sap.nw.nwbc.runtime.implementation.favorites
 
                             IList<ConnectionsRecord> existingConnectionRecList = await SqliteWrapper.Instance.Connections.GetListOfRecordsForServiceId(impConnectionRec.ServiceId, impConnectionRec.Client);
 
-                            // An existing connection is reused only when exactly one local
-                            // connection matches service ID and client. Zero matches, or more than
-                            // one, lead to inserting the imported connection record.
-                            if (existingConnectionRecList.Count == 1)
+                            // An existing connection that matches service ID and client is reused,
+                            // the first one when several match. Only with no match the imported
+                            // connection record is inserted.
+                            if (existingConnectionRecList.Count >= 1)
                             {
                                 ConnectionsRecord existingConnectionRec = existingConnectionRecList[0];
                                 if (existingConnectionRec.Id != favRecord.ConnectionId)
@@ -334,10 +348,20 @@ namespace com.sap.nw.nwbc.runtime.implementation.favorites
                             }
                             // Try to add new URLs record and get the new Url ID => important!
                             UrlsRecord url = await TryAddUrl(impUrlRec);
+                            if (url == null)
+                            {
+                                Log<Sqlite>.Warn(String.Format("Something went wrong when trying to add the UrlsRecord with ID {0} to the Urls table. Skip favorite.", impUrlRec.Id));
+                                continue;
+                            }
                             favRecord.UrlId = url.Id;
 
                             // Add a new NodesRecord and get the new Node ID => important!
                             NodesRecord node = await TryAddNode(favRecord);
+                            if (node == null)
+                            {
+                                Log<Sqlite>.Warn(String.Format("Something went wrong when trying to add the NodesRecord for the UrlsRecord with ID {0} to the Nodes table. Skip favorite.", favRecord.UrlId));
+                                continue;
+                            }
 
                             favRecord.NodeId = node.Id;
                         }
@@ -508,8 +532,8 @@ namespace com.sap.nw.nwbc.runtime.implementation.favorites
 
                 Log<Sqlite>.Verbose("Something went wrong during import from JSON into temp tables. Delete all existing temporary tables.");
 
-                // Runs only after an exception. An incomplete archive returns false above without
-                // dropping the tables already created.
+                // Runs only after an exception. For an incomplete archive, which returns false
+                // above, ImportFavorites drops the tables already created.
                 await DeleteTempTables();
 
                 return false;
@@ -688,13 +712,14 @@ namespace com.sap.nw.nwbc.runtime.implementation.favorites
                         // fill dictionary if not existing
                         if (_importParentFolders == null)
                         {
-                            _importParentFolders = new Dictionary<long, string>();
+                            _importParentFolders = new Dictionary<string, string>();
                         }
 
-                        // The first root-level favorite seen for a connection creates the folder.
-                        // Later ones reuse it, because the dictionary lives for the whole import
-                        // run and is cleared at the start of ImportFavorites.
-                        if (!_importParentFolders.ContainsKey(favRecord.ConnectionId))
+                        // The first root-level favorite seen for a root and connection creates the
+                        // folder. Later ones reuse it, because the dictionary lives for the whole
+                        // import run and is cleared at the start of ImportFavorites.
+                        string importFolderKey = favRecord.Root + "/" + favRecord.ConnectionId;
+                        if (!_importParentFolders.ContainsKey(importFolderKey))
                         {
                             SqliteTrace.Write("The import folder for this connection does not exist. We have to create a new one.");
                             int i = 1;
@@ -747,7 +772,7 @@ namespace com.sap.nw.nwbc.runtime.implementation.favorites
                                 Timestamp = DateTime.UtcNow
                             };
                             await SqliteWrapper.Instance.Favorites.Insert(importFolder);
-                            _importParentFolders.Add(favRecord.ConnectionId, importFolder.FavoriteId);
+                            _importParentFolders.Add(importFolderKey, importFolder.FavoriteId);
                             SqliteTrace.Write(String.Format("Added a new folder with the name {0} and ConnectionID {1} and sortindex {2} to {3} (Root).", importFolder.Name, importFolder.ConnectionId, importFolder.SortIndex, favRecord.Root));
 #pragma warning restore CS0612
                         }
@@ -755,11 +780,10 @@ namespace com.sap.nw.nwbc.runtime.implementation.favorites
                         {
                             SqliteTrace.Write(String.Format("We can use the existing import folder for connection ID {0}", favRecord.ConnectionId));
                         }
-                        // Every root-level favorite of the same connection ends up under one
-                        // import folder. The dictionary key is the connection ID, which was
-                        // already remapped by the caller, so the folder is shared per target
-                        // connection.
-                        favRecord.ParentId = _importParentFolders[favRecord.ConnectionId];
+                        // Every root-level favorite of the same root and connection ends up under
+                        // one import folder. The connection ID in the key was already remapped by
+                        // the caller, so the folder is shared per root and target connection.
+                        favRecord.ParentId = _importParentFolders[importFolderKey];
                         return true;
                     }
                     catch (Exception ex)

@@ -173,9 +173,16 @@ namespace com.sap.nw.nwbc.runtime.implementation.favorites
                     return false;
                 }
 
-                // Fails when the target already has a folder with this name. There is no check
-                // that the target lies inside this folder, so moving a folder into its own subtree
-                // is not prevented here.
+                // A folder cannot move into itself or into one of its own subfolders.
+                for (Folder parent = targetFolder as Folder; parent != null; parent = parent.InternalParent)
+                {
+                    if (parent == this)
+                    {
+                        return false;
+                    }
+                }
+
+                // Fails when the target already has a folder with this name.
                 if(targetFolder.Contains(Name))
                 {
                     Log.Warn("The target folder already contains a folder with the same name " + Name);

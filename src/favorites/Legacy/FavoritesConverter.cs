@@ -193,9 +193,9 @@ namespace com.sap.nw.nwbc.runtime.implementation.favorites.Legacy
           if (File.Exists(file))
           {
             var newFile = System.IO.Path.Combine(folder, System.IO.Path.GetFileName(file));
-            // File.Copy does not overwrite. An existing file of the same name in the target folder
-            // throws out of this method before the log and the migration record are written.
-            File.Copy(file, newFile);
+            // A file of the same name left in the target folder by an interrupted run is
+            // overwritten.
+            File.Copy(file, newFile, true);
             migrationLog += "Copy file " + file + " to " + folder + "\n";
           }
         }
@@ -537,8 +537,8 @@ namespace com.sap.nw.nwbc.runtime.implementation.favorites.Legacy
     }
 
     /// <summary>
-    /// Reuses a selection with the same service name and either the same client or the same user
-    /// hash. A null user compares the stored UserId against null. Each new selection gets a fresh
+    /// Reuses a selection with the same service name, the same client and the same user hash. A
+    /// null user compares the stored UserId against null. Each new selection gets a fresh
     /// Uuid and is appended to Selections.
     /// </summary>
     private static Selection GetOrCreateSelection(string connection, string client, string user)
@@ -548,8 +548,8 @@ namespace com.sap.nw.nwbc.runtime.implementation.favorites.Legacy
       {
         // get service id from landscape
         if (userSelection.ServiceName == connection
-            && (userSelection.Client == client
-                || userSelection.UserId == (user != null ? user.ToLowerInvariant().Sha512() : null)))
+            && userSelection.Client == client
+            && userSelection.UserId == (user != null ? user.ToLowerInvariant().Sha512() : null))
         {
           selection = userSelection;
           break;
@@ -710,8 +710,8 @@ namespace com.sap.nw.nwbc.runtime.implementation.favorites.Legacy
     }
 
     /// <summary>
-    /// A folder is created only when no folder of that name exists, but the lookup after it goes by
-    /// Uuid. An item lands in the folder whose Uuid equals its FolderId. Otherwise the search
+    /// A folder is created only when no folder of that name exists; the lookup after it goes by
+    /// Uuid, then by name. An item lands in the folder whose Uuid equals its FolderId. Otherwise the search
     /// descends only while there is exactly one subfolder; in every other case the item is not
     /// added.
     /// </summary>
@@ -723,7 +723,7 @@ namespace com.sap.nw.nwbc.runtime.implementation.favorites.Legacy
         virtualRoot.Items.Add(newFolder);
       }
 
-      Folder foundedFolderByName = virtualRoot.Items[webfavFolder.Uuid] as Folder;
+      Folder foundedFolderByName = (virtualRoot.Items[webfavFolder.Uuid] as Folder) ?? (virtualRoot.Items.GetFolderByName(webfavFolder.Name) as Folder);
       if ((foundedFolderByName != null) && (webFavItem.FolderId == foundedFolderByName.Uuid))
       {
         // favorite item within foundedFolder => add favorite item to this folder of virtual root
@@ -838,6 +838,10 @@ namespace com.sap.nw.nwbc.runtime.implementation.favorites.Legacy
           continue;
         }
 
+        // Each selection starts without the connection and user of the one before.
+        SqliteWrapper.Instance.ActiveConnectionId = -1L;
+        SqliteWrapper.Instance.ActiveUserId = -1L;
+
         // Check if there is already a entry in the ConnectionTable => if not add (----) would be an incomplete connection like web connection
         if (serviceId.IsSet() && client.IsSet())
         {
@@ -852,7 +856,6 @@ namespace com.sap.nw.nwbc.runtime.implementation.favorites.Legacy
           SqliteWrapper.Instance.ActiveConnectionId = con.Id;
         }
 
-        // When no user hash is set, ActiveUserId likewise keeps its previous value.
         if (userHash.IsSet())
         {
           // Check if there is already a entry in the UserTable

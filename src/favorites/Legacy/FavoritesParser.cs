@@ -42,6 +42,12 @@ namespace com.sap.nw.nwbc.runtime.implementation.favorites.Legacy
                         switch (reader.NodeType)
                         {
                             case XmlNodeType.Element: // The node is an element.
+                                // An empty section, such as <Selections/>, has nothing to parse
+                                // and no end tag to stop at.
+                                if (reader.IsEmptyElement)
+                                {
+                                    break;
+                                }
                                 switch (reader.Name)
                                 {
                                     // Favorites must come before Selections and WebFavorites in
@@ -694,12 +700,15 @@ namespace com.sap.nw.nwbc.runtime.implementation.favorites.Legacy
                                 {
                                     FolderItem folderItem = new FolderItem();
                                     WebFavorite webFavItem = ParseWebFavItemAttributes(reader, false);
+                                    // A web favorite whose favorite is not loaded is skipped, as
+                                    // selections skip such items.
+                                    if (webFavItem.FavoriteId == null || !favorites.ContainsKey(webFavItem.FavoriteId))
+                                    {
+                                        break;
+                                    }
                                     folderItem.Uuid = webFavItem.Uuid;
                                     folderItem.WebFavItem = webFavItem;
                                     folderItem.FavoriteId = webFavItem.FavoriteId;                                    
-                                    // The indexer throws KeyNotFoundException when the favorite id
-                                    // is not among the loaded favorites, which aborts the whole
-                                    // parse.
                                     folderItem.Favorite = favorites[webFavItem.FavoriteId];
                                     folderItem.RootType = FavoritesRootType.WebFavorites;                                        
                                     folderItem.InternalParent = folder;
@@ -761,10 +770,14 @@ namespace com.sap.nw.nwbc.runtime.implementation.favorites.Legacy
                                 {
                                     FolderItem folderItem = new FolderItem();
                                     WebFavorite webFavItem = ParseWebFavItemAttributes(reader, false);
+                                    // A web favorite whose favorite is not loaded is skipped, as
+                                    // selections skip such items.
+                                    if (webFavItem.FavoriteId == null || !favorites.ContainsKey(webFavItem.FavoriteId))
+                                    {
+                                        break;
+                                    }
                                     folderItem.WebFavItem = webFavItem;
                                     folderItem.Uuid = webFavItem.Uuid;
-                                    // Same lookup as in ParseWebFavFolder: an unknown favorite id
-                                    // throws and ends the parse.
                                     folderItem.Favorite = favorites[webFavItem.FavoriteId];
                                     folderItem.FavoriteId = webFavItem.FavoriteId;
                                     folderItem.RootType = FavoritesRootType.WebFavorites;

@@ -190,9 +190,18 @@ namespace com.sap.nw.nwbc.runtime.implementation.favorites.Legacy
         {
             using (new Footprint())
             {
-                if (targetFolder == null)
+                if (!(targetFolder is Folder))
                 {
                     return false;
+                }
+
+                // A folder cannot move into itself or into one of its own subfolders.
+                for (Folder parent = (Folder)targetFolder; parent != null; parent = parent.InternalParent)
+                {
+                    if (parent == this)
+                    {
+                        return false;
+                    }
                 }
 
                 // Only folders directly in the target are checked, not deeper ones.
@@ -202,8 +211,6 @@ namespace com.sap.nw.nwbc.runtime.implementation.favorites.Legacy
                     return false;
                 }
 
-                // This folder is unlinked before the type check below, so a target that is not a
-                // Folder leaves it detached with a false result.
                 if (this.InternalParent != null)
                 {
                     this.InternalParent.Items.Remove(this);

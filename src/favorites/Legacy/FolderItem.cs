@@ -109,15 +109,14 @@ namespace com.sap.nw.nwbc.runtime.implementation.favorites.Legacy
         {
             using (new Footprint())
             {
-                if (targetFolder == null)
+                // A target that is not a Folder is refused before the item is unlinked.
+                if (!(targetFolder is Folder))
                 {
                     return false;
                 }
 
                 if (this.InternalParent != null)
                 {
-                    // The item is unlinked before the type check, so a target that is not a Folder
-                    // leaves it detached with a false result.
                     this.InternalParent.Items.Remove(this);
                 }
 
