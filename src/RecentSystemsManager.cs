@@ -161,12 +161,15 @@ namespace com.sap.nw.nwbc.runtime.implementation
             IEnumerable<IRecentSystem> sortedSystems = SortedRecentSystemList;
             if (sortedSystems != null)
             {
-                // With maxCount 0 or less, count is at most 0 and the loop stops after its first
-                // pass; a valid first system is still added before that check, so one entry can
-                // come back.
+                // The count is checked before each system is added, so maxCount 0 or less gives
+                // none.
                 int count = Math.Min(maxCount, sortedSystems.Count());
                 foreach (IRecentSystem theSystem in sortedSystems)
                 {
+                    // limit the list of recent systems to the max count passed as parameter for this method
+                    if (filteredSystems.Count >= count)
+                        break;
+
                     if( Connections.ContainsKey(theSystem.ServiceGuid)) {
                             // The display name always comes from the landscape, replacing any name
                             // stored on disk.
@@ -175,10 +178,6 @@ namespace com.sap.nw.nwbc.runtime.implementation
                         // only contained systems are valid systems that are currently logged in
                         filteredSystems.Add(theSystem);
                     }
-                    // limit the list of recent systems to the max count passed as parameter for this method
-                    if (filteredSystems.Count >= count)
-                        break;
-                    
                 }
             }
             return filteredSystems;
@@ -293,10 +292,17 @@ namespace com.sap.nw.nwbc.runtime.implementation
                             using (StreamReader sr = new StreamReader(fs))
                             {
                                 XmlDocument containerXml = new XmlDocument();
-                                // A malformed file throws here; nothing in this method catches it,
-                                // so one bad file ends the migration for every remaining file and
-                                // the exception reaches LoadRecentSystems.
-                                containerXml.Load(sr);
+                                // A malformed file is skipped, so the remaining files are still
+                                // migrated.
+                                try
+                                {
+                                    containerXml.Load(sr);
+                                }
+                                catch (XmlException e)
+                                {
+                                    Log.LogException(e, "Skipped the malformed recents file " + fileName);
+                                    continue;
+                                }
                                 sr.Close();
                                 IRecentSystem recentSystem = ParseDocumentForLastAccessedSystem(containerXml);
                                 if (RecentSystems != null && recentSystem != null)

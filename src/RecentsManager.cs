@@ -106,9 +106,11 @@ namespace com.sap.nw.nwbc.runtime.implementation {
     /// <summary>Gets a list of mru ordered recents</summary>
     public IList<IRecent> GetRecentsLru () {
       Task<IList<IRecent>> task = Task.Run (async () => {
-        // Sorting changes the shared list in place and happens outside the lock, so the stored
-        // order follows whichever view was last requested.
-        _recents.Sort (new RecentsDateComparer ());
+        // Sorting changes the shared list in place, under its lock, so the stored order follows
+        // whichever view was last requested.
+        lock (_recents) {
+          _recents.Sort (new RecentsDateComparer ());
+        }
         var filteredList = await InternalFilterRecents();
         return filteredList;
       });
@@ -121,7 +123,9 @@ namespace com.sap.nw.nwbc.runtime.implementation {
     /// <summary>Gets a list of mfu ordered recents</summary>
     public IList<IRecent> GetRecentsMfu () {
       var task = System.Threading.Tasks.Task.Run (async () => {
-        _recents.Sort (new RecentsCountComparer ());
+        lock (_recents) {
+          _recents.Sort (new RecentsCountComparer ());
+        }
 
         IList<IRecent> filteredList = await InternalFilterRecents();
 
@@ -365,6 +369,12 @@ namespace com.sap.nw.nwbc.runtime.implementation {
             SendRecentsChangedCmd (true);
           return;
         }
+
+        // The file is the active system's, so without one the recents stay in memory.
+        if (FederatedRuntime.INSTANCE.ActivePrimaryConnection == null) {
+          Log<Ambits.Runtime>.Verbose("Do not save the recents. There is no active system.");
+          return;
+        }
         
         string filename = FilenameServiceUuid;
         
@@ -515,8 +525,11 @@ namespace com.sap.nw.nwbc.runtime.implementation {
               if (recents == null) return;
 
               // it is fine to clear the recents, because the file contains also recents of other systems!
-              if (clear && !IsSameSystem ())
+              // The timestamp of the last system's file says nothing of this one's, so it is reset.
+              if (clear && !IsSameSystem ()) {
                 _recents.Clear ();
+                LastTimeStamp = DateTime.MinValue;
+              }
 
               // check version
               if (recents.Attributes != null) {

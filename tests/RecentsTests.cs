@@ -33,6 +33,14 @@ namespace Nwbc.Tests
             Assert.Equal("Orders", stored.DisplayName);
             Assert.Equal("SALES_LIST", recents.GetRecentsMfu().First().NodeId);
             Assert.Equal("SALES_LIST", recents.GetRecentsLru().First().NodeId);
+
+            // a visit while no system is logged on is recorded, not saved
+            foreach (Connection online in runtime.ActiveConnections.ToList())
+            {
+                online.SetStatus(ConnectionState.OFFLINE);
+            }
+            recents.AddRecent(orders);
+            Assert.Equal(4, stored.Count);
         }
 
         [Fact]
@@ -84,6 +92,19 @@ namespace Nwbc.Tests
 
             recents.LoadRecents(false);
             Assert.Equal(new[] { "ADMIN_USERS", "SALES_LIST" }, recents.GetRecentsLru().Select(r => r.NodeId));
+
+            // another system's file, older than this manager's last save, is read once the system changes
+            Connection dev = runtime.ActivePrimaryConnection;
+            runtime.ActivePrimaryConnection = runtime.FindConnection("DEV GUI");
+            new RecentsManager(runtime).AddRecent(await runtime.FindNodeById("SALES_LIST"));
+            System.Threading.Thread.Sleep(1100);
+            runtime.ActivePrimaryConnection = dev;
+            recents.AddRecent(await runtime.FindNodeById("SALES_LIST"));
+            runtime.ActivePrimaryConnection = runtime.FindConnection("DEV GUI");
+            recents.Reload();
+            runtime.ActivePrimaryConnection = dev;
+            Assert.Equal(new[] { "DEV GUI" }, recents._recents.Select(r => r.ConnectionName));
+            RecentsManager.DeleteRecentFiles(true);
         }
 
         [Fact]

@@ -41,9 +41,9 @@ namespace com.sap.nw.nwbc.runtime.implementation.history
         public IList<IRecentSystem> GetRecentSystems(int maxCount)
         {
             {
-                // The task is not awaited, so on a first call the dictionaries may still be
-                // filling when filtering runs below.
-                InitialLoad();
+                // The load is waited for, off the caller's synchronization context, so the
+                // dictionaries are filled before filtering runs below.
+                Task.Run(() => InitialLoad()).Wait();
             }
 
             var currentSystem = InternalGetCurrentSystem();
@@ -87,6 +87,13 @@ namespace com.sap.nw.nwbc.runtime.implementation.history
 
                 foreach (var recentSystem in sortedList)
                 {
+                    // The count is checked before each entry is added, so maxCount zero or
+                    // negative gives none.
+                    if (resultList.Count >= count)
+                    {
+                        break;
+                    }
+
                     // Entries whose GUID is no longer in the landscape are dropped from the result
                     // but kept in RecentSystems.
                     if (Connections.ContainsKey(recentSystem.ServiceGuid))
@@ -94,13 +101,6 @@ namespace com.sap.nw.nwbc.runtime.implementation.history
                         recentSystem.ServiceName = Connections[recentSystem.ServiceGuid];
 
                         resultList.Add(recentSystem);
-                    }
-
-                    // With maxCount zero or negative the first iteration stops the loop, after
-                    // adding at most one named entry.
-                    if (resultList.Count >= count)
-                    {
-                        break;
                     }
                 }
             }

@@ -61,6 +61,8 @@ namespace com.sap.nw.nwbc.runtime.implementation.history
             {
                 if (!_isUpToDateMfu)
                 {
+                    // Set before the query, so a change event during it clears the flag again.
+                    _isUpToDateMfu = true;
                     // The query runs on the thread pool and is waited on synchronously, so this
                     // getter blocks the caller until the database read and filtering finish.
                     Task<IList<IRecent>> task = Task.Run(async () =>
@@ -79,7 +81,6 @@ namespace com.sap.nw.nwbc.runtime.implementation.history
                     // The result stays cached until a HistoryChanged event, or a DatabaseChanged
                     // event for the URLs table, clears the flag. The cache is static and is shared
                     // by all instances.
-                    _isUpToDateMfu = true;
                 }
                 return _internalListMfu;
             }
@@ -91,6 +92,8 @@ namespace com.sap.nw.nwbc.runtime.implementation.history
             {
                 if (!_isUpToDateLru)
                 {
+                    // Set before the query, so a change event during it clears the flag again.
+                    _isUpToDateLru = true;
                     Task<IList<IRecent>> task = Task.Run(async () =>
                     {
 
@@ -104,7 +107,6 @@ namespace com.sap.nw.nwbc.runtime.implementation.history
                     });
                     task.Wait();
                     _internalListLru = task.Result;
-                    _isUpToDateLru = true;
                 }
                 return _internalListLru;
             }

@@ -19,10 +19,12 @@ namespace com.sap.nw.nwbc.runtime.implementation.history
         internal DateTime LastTimeStamp;
         internal SuggestionRecord LastSuggestion;
         /// <summary>
-        /// Static so that DeleteAllRecords, which has no instance, can force every manager to
-        /// reload on its next lookup.
+        /// Counts the calls of DeleteAllRecords, which has no instance; a manager that has loaded
+        /// fewer of them reloads on its next lookup or save.
         /// </summary>
-        private static bool _reloadneeded;
+        private static int _recordsDeleted;
+        private int _recordsDeletedLoaded;
+        private readonly Task _loading;
 
         private List<SuggestionRecord> _suggestions = new List<SuggestionRecord>();
 
@@ -32,11 +34,11 @@ namespace com.sap.nw.nwbc.runtime.implementation.history
         {
             SqliteWrapper.Instance.ConnectionStateChanged += OnConnectionStateChanged;
 
-            // Loads in the background; until it finishes, lookups see the empty list.
-            Task.Run (async () =>
+            // Loads in the background; lookups and saves wait for it.
+            _recordsDeletedLoaded = _recordsDeleted;
+            _loading = Task.Run (async () =>
             {
                 _suggestions = await GetAllSuggestions();
-                _reloadneeded = false;
             });
         }
 
@@ -46,10 +48,12 @@ namespace com.sap.nw.nwbc.runtime.implementation.history
 
         public async Task<string> GetSuggestion(string input)
         {
-            if (_reloadneeded)
+            await _loading;
+            if (_recordsDeletedLoaded != _recordsDeleted)
             {
+                _recordsDeletedLoaded = _recordsDeleted;
                 _suggestions = await GetAllSuggestions();
-                _reloadneeded = false;
+                LastSuggestion = null;
             }
 
             // Returns the first case-insensitive prefix match; because the list is kept newest
@@ -70,14 +74,18 @@ namespace com.sap.nw.nwbc.runtime.implementation.history
         {
             SuggestionRecord record = null;
 
-            // Without a prior suggestion no lookup is done, so a repeated query typed without
-            // autocomplete gets a new record.
-            if (LastSuggestion != null)
+            await _loading;
+            if (_recordsDeletedLoaded != _recordsDeleted)
             {
-                record = searchQuery.ToLower().Equals(LastSuggestion?.SuggestionValue.ToLower())
-                    ? LastSuggestion 
-                    : _suggestions.FirstOrDefault(x => x.SuggestionValue.ToLower().Equals(searchQuery.ToLower()));
+                _recordsDeletedLoaded = _recordsDeleted;
+                _suggestions = await GetAllSuggestions();
+                LastSuggestion = null;
             }
+
+            // A repeated query typed without autocomplete finds its record in the list too.
+            record = searchQuery.ToLower().Equals(LastSuggestion?.SuggestionValue.ToLower())
+                ? LastSuggestion 
+                : _suggestions.FirstOrDefault(x => x.SuggestionValue.ToLower().Equals(searchQuery.ToLower()));
             
             if (record == null)
             {
@@ -129,7 +137,7 @@ namespace com.sap.nw.nwbc.runtime.implementation.history
         public static async Task<bool> DeleteAllRecords()
         {
             var result = await SqliteWrapper.Instance.DeleteFromTable(SqliteWrapper.Instance.Suggestions.Table);
-            _reloadneeded = true;
+            System.Threading.Interlocked.Increment(ref _recordsDeleted);
             return result;
         }
 
