@@ -262,8 +262,12 @@ namespace com.sap.nw.nwbc.runtime.implementation
                     return;
                 }
 
-                // The list removal happens outside both locks, unlike the index updates.
-                _secondaryConnections.Remove(connection);
+                // The list is changed under the hash index lock, as CreateSecondaryConnection adds
+                // to it.
+                lock (_secConnectionsByHash)
+                {
+                    _secondaryConnections.Remove(connection);
+                }
 
                 lock (_secConnectionsBySIDAndClient)
                 {
@@ -317,7 +321,15 @@ namespace com.sap.nw.nwbc.runtime.implementation
                     {
                         if (connection.Status.State != ConnectionState.Closed)
                         {
-                            connection.Shutdown();
+                            // A failed shutdown does not keep the others open and registered.
+                            try
+                            {
+                                connection.Shutdown();
+                            }
+                            catch (Exception e)
+                            {
+                                Log.Warn("Not possible to shut down the secondary connection " + connection.Name, e.ToString());
+                            }
                         }
 
                         RemoveSecondaryConnection(connection);
@@ -326,7 +338,6 @@ namespace com.sap.nw.nwbc.runtime.implementation
             }
             catch (Exception e)
             {
-                // Any exception stops the loop, so later connections may stay open and registered.
                 Log.Warn("Not possible to clear secondary connections from " + Name, e.ToString());
             }
         }
@@ -344,8 +355,14 @@ namespace com.sap.nw.nwbc.runtime.implementation
                     // Only the system ID is lower-cased, so the client must match exactly as
                     // stored. For example ("ABC","100") becomes key "abc_100".
                     string key = systemId.ToLower() + "_" + abapClient;
-                    // This read takes no lock, unlike the writes to the same dictionary.
-                    if (_secConnectionsBySIDAndClient.TryGetValue(key, out Connection foundConnection))
+                    // The read takes the lock of the writes to the same dictionary.
+                    Connection foundConnection;
+                    bool found;
+                    lock (_secConnectionsBySIDAndClient)
+                    {
+                        found = _secConnectionsBySIDAndClient.TryGetValue(key, out foundConnection);
+                    }
+                    if (found)
                     {
                         Log<Ambits.Runtime>.Verbose("FindSecondaryConnection: found SecondaryConnection for SystemID=" + systemId + " and Client=" + abapClient + "!");
                         return foundConnection;
@@ -373,15 +390,19 @@ namespace com.sap.nw.nwbc.runtime.implementation
 
         public Connection GetSecondaryConnectionBySystemId(string systemId)
         {
-            foreach (Connection connection in _secondaryConnections)
+            // The list is read under the lock it is changed under.
+            lock (_secConnectionsByHash)
             {
-                // Unlike FindSecondaryConnection, this compares with case and ignores the client.
-                // It returns the first match in the list order.
-                if (connection != null &&
-                    connection.SystemId.IsSet() &&
-                    connection.SystemId.Equals(systemId))
+                foreach (Connection connection in _secondaryConnections)
                 {
-                    return connection;
+                    // Unlike FindSecondaryConnection, this compares with case and ignores the client.
+                    // It returns the first match in the list order.
+                    if (connection != null &&
+                        connection.SystemId.IsSet() &&
+                        connection.SystemId.Equals(systemId))
+                    {
+                        return connection;
+                    }
                 }
             }
 

@@ -715,8 +715,11 @@ namespace com.sap.nw.nwbc.runtime.implementation.services
 
                             // A host mismatch skips the connection only; a later connection may
                             // still match, so this must stay a continue rather than a return.
-                            if (!conUrl.ToLowerInvariant().StartsWith(targetHostLeft) &&
-                                !conUrl.ToLowerInvariant().StartsWith(targetResolvedHost))
+                            // Scheme, host and port are compared whole, so a longer host name or
+                            // another port does not match.
+                            string conHostLeft = new Uri(conUrl).GetLeftPart(UriPartial.Authority).ToLowerInvariant() + "/";
+                            if (!conHostLeft.StartsWith(targetHostLeft + "/") &&
+                                !conHostLeft.StartsWith(targetResolvedHost + "/"))
                             {
                                 Log<Ambits.Runtime>.Verbose("Host does not fit !!!");
                                 continue;

@@ -440,8 +440,8 @@ namespace com.sap.nw.nwbc.runtime.implementation.services
                     }
                 }
 
-                // Create a node with at least valid URL
-                var node = new MutableNode(connection, "Business Client", nodeId, resolvedUrl, nodeType);
+                // Create a node with at least valid URL: the given address when none was resolved
+                var node = new MutableNode(connection, "Business Client", nodeId, resolvedUrl.IsSet() ? resolvedUrl : sapNwbcUrlStr, nodeType);
                 node.Change.NavigationMode = mode;
                 footprint.SetResult("type=" + nodeType.ToString() + ", mode=" + mode.ToString() + ", nodeId=" + nodeId + ", url=" + resolvedUrl);
                 return node;

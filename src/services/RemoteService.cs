@@ -94,9 +94,15 @@ namespace com.sap.nw.nwbc.runtime.implementation.services
             // The cache key joins the alias and the backend client, e.g. "ABC~100". The same alias
             // under a different client is resolved and cached separately.
             string key = rfcDestinationSystemName + "~" + connection.Backend.GetSysParamValue(SystemInfoParamT.CLIENT);
-            if (RfcDestinationDetails.ContainsKey(key))
+            RfcDestinationDetails cached;
+            // The cache is read under the lock it is written under.
+            lock (RfcDestinationDetails)
             {
-                return RfcDestinationDetails[key];
+                RfcDestinationDetails.TryGetValue(key, out cached);
+            }
+            if (cached != null)
+            {
+                return cached;
             }
             else
             {
@@ -252,8 +258,8 @@ namespace com.sap.nw.nwbc.runtime.implementation.services
             return false;
         }
         /// <summary>
-        /// Always returns an object, possibly with no fields set. Malformed XML is logged and
-        /// whatever was parsed before the error is kept.
+        /// Returns an object, possibly with no fields set. Malformed XML is logged and gives null,
+        /// so nothing of it is cached.
         /// </summary>
         private RfcDestinationDetails ParseRfcDestination(string xml, Connection connection)
         {
@@ -286,6 +292,7 @@ namespace com.sap.nw.nwbc.runtime.implementation.services
             catch (XmlException ex)
             {
                 Log.LogException(ex, XML_PARSING_ERROR);
+                return null;
             }
             return result;
         }

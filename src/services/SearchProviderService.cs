@@ -172,14 +172,15 @@ namespace com.sap.nw.nwbc.runtime.implementation.services
 						provider.IsMixedIn = false;
 					}
 				}
-			}
 
-			foreach (LandscapeServiceSearchProvider service in _mixedInServices)
-			{
-				Landscape.Instance.RemoveService(service);
-			}
+				// The services are mixed in under the same lock.
+				foreach (LandscapeServiceSearchProvider service in _mixedInServices)
+				{
+					Landscape.Instance.RemoveService(service);
+				}
 
-			_mixedInServices.Clear();
+				_mixedInServices.Clear();
+			}
 		}
 
 		public TSearchProvider TryGet<TSearchProvider>()
@@ -266,6 +267,11 @@ namespace com.sap.nw.nwbc.runtime.implementation.services
 									int sortPrio = _searchProviders.Count;
 									lock (_searchProviders)
 									{
+										// checked again under the lock that Remove() holds
+										if (_searchProvidersRevision != revision)
+										{
+											return;
+										}
 										foreach (SearchProvider provider in searchProviders)
 										{
 											if (provider.SortPriority == int.MaxValue)
@@ -292,7 +298,8 @@ namespace com.sap.nw.nwbc.runtime.implementation.services
 						_getBackendSearchProvidersTask = GetSearchProviders(activeConnection)
 							.ContinueWith(previousTask =>
 							{
-								List<SearchProvider> searchProviders = previousTask.Result;
+								// A failed fetch gives no providers, so the stored task does not fault.
+								List<SearchProvider> searchProviders = previousTask.Status == TaskStatus.RanToCompletion ? previousTask.Result : null;
 								if ((searchProviders != null) && (searchProviders.Count > 0))
 								{
 									// Same revision guard as for the custom providers: backend
@@ -305,6 +312,11 @@ namespace com.sap.nw.nwbc.runtime.implementation.services
 										{
 											lock (_searchProviders)
 											{
+												// checked again under the lock that Remove() holds
+												if (revision != _searchProvidersRevision)
+												{
+													return;
+												}
 												foreach (SearchProvider provider in searchProviders)
 												{
 													if (!provider.IsMixedIn)
