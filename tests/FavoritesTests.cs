@@ -102,10 +102,7 @@ namespace Nwbc.Tests
             // saved while no system is logged on, the stored selections are written
             string file = Path.Combine(FavoritesFolder, "BCFavorites.xml");
             File.Delete(file);
-            foreach (Connection online in runtime.ActiveConnections.ToList())
-            {
-                online.SetStatus(ConnectionState.OFFLINE);
-            }
+            TestSystem.TakeOffline(runtime);
             (await runtime.GetFavoritesManager()).SaveFavorites();
             Assert.Contains("Sales Order List", File.ReadAllText(file));
         }

@@ -35,10 +35,7 @@ namespace Nwbc.Tests
             Assert.Equal("SALES_LIST", recents.GetRecentsLru().First().NodeId);
 
             // a visit while no system is logged on is recorded, not saved
-            foreach (Connection online in runtime.ActiveConnections.ToList())
-            {
-                online.SetStatus(ConnectionState.OFFLINE);
-            }
+            TestSystem.TakeOffline(runtime);
             recents.AddRecent(orders);
             Assert.Equal(4, stored.Count);
         }

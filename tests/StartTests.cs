@@ -169,10 +169,7 @@ namespace Nwbc.Tests
 
             dev.SetStatus(ConnectionState.OFFLINE);
             Assert.Equal("DEV", RuntimeUtil.LastActiveConnectionName);
-            foreach (Connection online in runtime.ActiveConnections.ToList())
-            {
-                online.SetStatus(ConnectionState.OFFLINE);
-            }
+            TestSystem.TakeOffline(runtime);
             Assert.Null(runtime.FindConnectionByContext(RuntimeContextKey.SystemContext, nodeUrl));
         }
     }

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading.Tasks;
@@ -81,6 +82,17 @@ namespace Nwbc.Tests
             LastOutput = output = new StringWriter();
             ui = new ConsoleUiCallback(new StringReader(input), TextWriter.Synchronized(output));
             return new FederatedRuntime(ui);
+        }
+
+        /// <summary>
+        /// Takes every connection of the runtime offline, so that no system is logged on.
+        /// </summary>
+        public static void TakeOffline(FederatedRuntime runtime)
+        {
+            foreach (Connection online in runtime.ActiveConnections.ToList())
+            {
+                online.SetStatus(ConnectionState.OFFLINE);
+            }
         }
 
         /// <summary>

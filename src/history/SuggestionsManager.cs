@@ -46,7 +46,10 @@ namespace com.sap.nw.nwbc.runtime.implementation.history
         {
         }
 
-        public async Task<string> GetSuggestion(string input)
+        /// <summary>
+        /// Waits for the first load, and loads again once all records were deleted since.
+        /// </summary>
+        private async Task LoadSuggestions()
         {
             await _loading;
             if (_recordsDeletedLoaded != _recordsDeleted)
@@ -55,6 +58,11 @@ namespace com.sap.nw.nwbc.runtime.implementation.history
                 _suggestions = await GetAllSuggestions();
                 LastSuggestion = null;
             }
+        }
+
+        public async Task<string> GetSuggestion(string input)
+        {
+            await LoadSuggestions();
 
             // Returns the first case-insensitive prefix match; because the list is kept newest
             // first this is the most recently used query.
@@ -74,13 +82,7 @@ namespace com.sap.nw.nwbc.runtime.implementation.history
         {
             SuggestionRecord record = null;
 
-            await _loading;
-            if (_recordsDeletedLoaded != _recordsDeleted)
-            {
-                _recordsDeletedLoaded = _recordsDeleted;
-                _suggestions = await GetAllSuggestions();
-                LastSuggestion = null;
-            }
+            await LoadSuggestions();
 
             // A repeated query typed without autocomplete finds its record in the list too.
             record = searchQuery.ToLower().Equals(LastSuggestion?.SuggestionValue.ToLower())
