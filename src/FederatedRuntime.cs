@@ -127,7 +127,7 @@ namespace com.sap.nw.nwbc.runtime.implementation
 
             _sessionContextEvents = new SessionContextEvents();
 
-            com.sap.nw.nwbc.util.ShellApiLog.Instance.LogMethodCall("StartNWBC");
+            ShellApiLog.Instance.LogMethodCall("StartNWBC");
 
             // set whitelist delegate
             Connection.CheckAgainstWhitelist = delegate(Connection connection, string url)
@@ -295,9 +295,6 @@ namespace com.sap.nw.nwbc.runtime.implementation
         {
             get
             {
-
-                string clientVersion = ClientVersion;
-
                 if (ClientVersion.Equals(INOFICIALBUILD) || ClientVersion.Contains("COR"))
                 {
                     return false;
@@ -603,7 +600,7 @@ namespace com.sap.nw.nwbc.runtime.implementation
             }
 
             // Is it allowed to access any other system?
-            bool allowSwitchContext = com.sap.nw.nwbc.config.NwbcConfiguration.Instance
+            bool allowSwitchContext = NwbcConfiguration.Instance
                 .GetSinglePropertyValue<bool>(CfgEnums.ALLOW_NAVIGATION_TO_OTHER_SYSTEMS);
 
             bool reallyAllowSwitchContext = ((ActivePrimaryConnection != null &&
@@ -990,7 +987,6 @@ namespace com.sap.nw.nwbc.runtime.implementation
                     Translation.Get(
                         NwbcTextID.SH_SECURITY_TEMPCONN_ADMINBLOCKED,
                         sapNwbcUrl.CompleteUrl);
-                var ok = Translation.Get(NwbcTextID.SH_OK_BUTTON);
 
                 MessageBox.Show(text, caption, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 Log.Warn(text);
@@ -2103,11 +2099,9 @@ namespace com.sap.nw.nwbc.runtime.implementation
         {
             public int Compare(SearchProvider x, SearchProvider y)
             {
-                var sp1 = x as SearchProvider;
-                var sp2 = y as SearchProvider;
-                if (sp1 != null && sp2 != null)
+                if (x != null && y != null)
                 {
-                    int compVal = sp1.SortPriority - sp2.SortPriority;
+                    int compVal = x.SortPriority - y.SortPriority;
                     if (compVal != 0)
                     {
                         return compVal;

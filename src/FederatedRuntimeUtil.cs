@@ -80,8 +80,7 @@ namespace com.sap.nw.nwbc.runtime.implementation
                 Node personalizationNode = await FederatedRuntime.INSTANCE.GetPersonalizationTree();
                 // Exactly one child is expected; zero children or more than one both return null,
                 // and only the latter is logged.
-                var children = await personalizationNode.GetChildren();
-                var arrNodes = children;
+                var arrNodes = await personalizationNode.GetChildren();
 
                 if (arrNodes.Count != 0)
                 {

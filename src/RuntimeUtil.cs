@@ -91,8 +91,8 @@ namespace com.sap.nw.nwbc.runtime.implementation
         /// <returns>The NWBC client version with the length normalized to Major.Minor.Patch</returns>
         public static string GetClientVersion()
         {
-            string clientVersion = com.sap.nw.nwbc.runtime.implementation.FederatedRuntime.INSTANCE.ClientVersion;
-            string patchlevel = com.sap.nw.nwbc.runtime.implementation.FederatedRuntime.INSTANCE.GetPatchLevel();
+            string clientVersion = FederatedRuntime.INSTANCE.ClientVersion;
+            string patchlevel = FederatedRuntime.INSTANCE.GetPatchLevel();
 
 
             // Keeps only the first three characters, e.g. "4.10.3" becomes "4.1"; a missing or too
@@ -132,7 +132,7 @@ namespace com.sap.nw.nwbc.runtime.implementation
         {
             try
             {
-                IList<Node> nodes = com.sap.nw.nwbc.runtime.implementation.FederatedRuntime.INSTANCE.GetPersonalizationTree().Result.Children;
+                IList<Node> nodes = FederatedRuntime.INSTANCE.GetPersonalizationTree().Result.Children;
                 // Zero children and more than one child both give null; only a single workcenter
                 // is returned.
                 if (nodes.Count != 0)
@@ -165,7 +165,7 @@ namespace com.sap.nw.nwbc.runtime.implementation
         {
             get
             {
-                Connection con = com.sap.nw.nwbc.runtime.implementation.FederatedRuntime.INSTANCE.ActivePrimaryConnection;
+                Connection con = FederatedRuntime.INSTANCE.ActivePrimaryConnection;
                 if (con != null)
                 {
                     return con.Name;
@@ -181,7 +181,7 @@ namespace com.sap.nw.nwbc.runtime.implementation
         {
             get
             {
-                Connection con = com.sap.nw.nwbc.runtime.implementation.FederatedRuntime.INSTANCE.LastUsedConnection;
+                Connection con = FederatedRuntime.INSTANCE.LastUsedConnection;
                 if (con != null)
                 {
                     return con.Name;
