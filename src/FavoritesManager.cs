@@ -1520,7 +1520,7 @@ namespace com.sap.nw.nwbc.runtime.implementation {
          }
 
          if(selection == null) {
-            ILandscapeItem landscapeItem = ((LandscapeAccessor)LandscapeLocal.Instance).GetServiceByName(connection);
+            ILandscapeItem landscapeItem = LandscapeLocal.Instance.GetServiceByName(connection);
             string uuid = string.Empty;
             if(landscapeItem != null) uuid = landscapeItem.GUID;
 

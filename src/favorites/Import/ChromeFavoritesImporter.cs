@@ -56,8 +56,7 @@ namespace com.sap.nw.nwbc.runtime.implementation.favorites.Import
                     return;
                 }
 
-                Dictionary<string, object> items;
-                items = json[RootsKey] as Dictionary<string, object>;
+                Dictionary<string, object> items = json[RootsKey] as Dictionary<string, object>;
                 if (items == null)
                 {
                     return;
@@ -65,8 +64,7 @@ namespace com.sap.nw.nwbc.runtime.implementation.favorites.Import
 
                 foreach (var item in items)
                 {
-                    Dictionary<string, object> rootItm;
-                    rootItm = item.Value as Dictionary<string, object>;
+                    Dictionary<string, object> rootItm = item.Value as Dictionary<string, object>;
                     if (rootItm == null)
                     {
                         // A root that is not an object ends the whole import, skipping any roots
