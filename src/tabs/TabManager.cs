@@ -18,6 +18,9 @@ using com.sap.nw.nwbc.util.sqlite;
 using com.sap.nw.nwbc.util.sqlite.DataRecords;
 using com.sap.nw.nwbc.util.trace;
 using com.sap.nw.nwbc.util.trace.ambit;
+using com.sap.nw.nwbc.uiutil.api;
+using Task = System.Threading.Tasks.Task;
+using UiTask = com.sap.nw.nwbc.uiutil.api.Task;
 
 namespace com.sap.nw.nwbc.runtime.implementation.tabs
 {
@@ -595,7 +598,7 @@ namespace com.sap.nw.nwbc.runtime.implementation.tabs
                             _debounceTimer?.Dispose();
                             _debounceTimer = null;
                         }
-                        com.sap.nw.nwbc.uiutil.api.UI.Thread.BeginRun(new com.sap.nw.nwbc.uiutil.api.Task(async (com.sap.nw.nwbc.uiutil.api.TaskState ts, object[] p) =>
+                        UI.Thread.BeginRun(new UiTask(async (TaskState ts, object[] p) =>
                         {
                             await PersistTabsToDB(true);
                         }));
