@@ -22,15 +22,15 @@ namespace com.sap.nw.nwbc.runtime.implementation.favorites.Legacy
 {
   public class FavoritesConverter
   {
-    internal static System.Collections.Generic.Dictionary<string, Favorite> ListOfFavorites { get; set; }
-    internal static System.Collections.Generic.List<Selection> Selections { get; set; }
-    internal static System.Collections.Generic.List<ReferenceItem> References { get; set; }
-    internal static System.Collections.Generic.List<WebFavorite> WebFavorites { get; set; }
+    internal static Dictionary<string, Favorite> ListOfFavorites { get; set; }
+    internal static List<Selection> Selections { get; set; }
+    internal static List<ReferenceItem> References { get; set; }
+    internal static List<WebFavorite> WebFavorites { get; set; }
     internal static Folder WebFavoritesFolder { get; set; }
 
     private static Folder _virtualRoot;
     internal static Folder _virtualWebRoot;
-    internal static System.Collections.Generic.List<string> _allFavoriteFilenames = new System.Collections.Generic.List<string>();
+    internal static List<string> _allFavoriteFilenames = new List<string>();
 
     internal static bool _isUnitTest = false;
     internal static string _testFavoritesLocation;
@@ -135,8 +135,8 @@ namespace com.sap.nw.nwbc.runtime.implementation.favorites.Legacy
           return false;
         }
 
-        String folder = System.IO.Path.Combine(FavoritesLocation, "Favorites");
-        String migrationFile = System.IO.Path.Combine(folder, "__migrationLog.txt");
+        String folder = Path.Combine(FavoritesLocation, "Favorites");
+        String migrationFile = Path.Combine(folder, "__migrationLog.txt");
         if (!Directory.Exists(folder))
         {
           Log<Runtime>.Infrastructure("No Favorites directory found. Create folder " + folder + ".");
@@ -192,7 +192,7 @@ namespace com.sap.nw.nwbc.runtime.implementation.favorites.Legacy
         {
           if (File.Exists(file))
           {
-            var newFile = System.IO.Path.Combine(folder, System.IO.Path.GetFileName(file));
+            var newFile = Path.Combine(folder, Path.GetFileName(file));
             // A file of the same name left in the target folder by an interrupted run is
             // overwritten.
             File.Copy(file, newFile, true);
@@ -227,7 +227,7 @@ namespace com.sap.nw.nwbc.runtime.implementation.favorites.Legacy
       bool deleted = true;
       try
       {
-        System.Linq.IOrderedEnumerable<System.String> list = null;
+        IOrderedEnumerable<string> list = null;
         foreach (var file in _allFavoriteFilenames)
         {
           if (File.Exists(file))
@@ -262,7 +262,7 @@ namespace com.sap.nw.nwbc.runtime.implementation.favorites.Legacy
     {
       get
       {
-        string oldFilename = System.IO.Path.Combine(FavoritesLocation, "NWBC.favorites");
+        string oldFilename = Path.Combine(FavoritesLocation, "NWBC.favorites");
         return oldFilename;
       }
     }
@@ -272,7 +272,7 @@ namespace com.sap.nw.nwbc.runtime.implementation.favorites.Legacy
     {
       get
       {
-        string filenameNwbc = System.IO.Path.Combine(FavoritesLocation, "NwbcFavorites.xml");
+        string filenameNwbc = Path.Combine(FavoritesLocation, "NwbcFavorites.xml");
         return filenameNwbc;
       }
     }
@@ -282,7 +282,7 @@ namespace com.sap.nw.nwbc.runtime.implementation.favorites.Legacy
     {
       get
       {
-        string filenameSapBc = System.IO.Path.Combine(FavoritesLocation, "SAPBCFavorites.xml");
+        string filenameSapBc = Path.Combine(FavoritesLocation, "SAPBCFavorites.xml");
         return filenameSapBc;
       }
     }
@@ -292,7 +292,7 @@ namespace com.sap.nw.nwbc.runtime.implementation.favorites.Legacy
     {
       get
       {
-        string filenameBC = System.IO.Path.Combine(FavoritesLocation, "BCFavorites.xml");
+        string filenameBC = Path.Combine(FavoritesLocation, "BCFavorites.xml");
         return filenameBC;
       }
     }
@@ -424,7 +424,7 @@ namespace com.sap.nw.nwbc.runtime.implementation.favorites.Legacy
           }
 
           // find favorites node
-          System.Xml.XmlNode favoritesNode = doc.SelectSingleNode("/favorites");
+          XmlNode favoritesNode = doc.SelectSingleNode("/favorites");
           if (favoritesNode == null)
           {
             return false;
