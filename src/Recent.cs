@@ -129,12 +129,12 @@ namespace com.sap.nw.nwbc.runtime.implementation
         {
             // Web-native entries always use the synthetic web connection; others try the service
             // id first and fall back to the connection name, in that order.
-            var connection = Type == ConnectionType.WEB_NATIVE ? SyntheticRuntime.WEB_CONNECTION as Connection : null;
+            var connection = Type == ConnectionType.WEB_NATIVE ? SyntheticRuntime.WEB_CONNECTION : null;
             if (connection == null) connection = FederatedRuntime.INSTANCE.FindConnectionById(ServiceId);
             if (connection == null) connection = FederatedRuntime.INSTANCE.FindConnection(ConnectionName);
-            // A connection with a zero state is skipped and null is returned, as if no connection
-            // were found.
-            if (connection != null && connection.Status.State != 0)
+            // An OFFLINE connection is skipped and null is returned, as if no connection were
+            // found.
+            if (connection != null && connection.Status.State != ConnectionState.OFFLINE)
             {
                 // A "QL:" prefix is stripped only for the lookup; the later prefix checks still
                 // test the unstripped NodeId. NodeId must not be null here.

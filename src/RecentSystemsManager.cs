@@ -5,6 +5,7 @@ using System.Linq;
 using com.sap.nw.nwbc.model.api.runtime;
 using com.sap.nw.nwbc.model.api.runtime.simulator;
 using com.sap.nw.nwbc.util;
+using com.sap.nw.nwbc.config.ServiceLandscape;
 using System.Xml;
 using com.sap.nw.nwbc.util.trace;
 using com.sap.nw.nwbc.util.trace.ambit;
@@ -460,11 +461,11 @@ namespace com.sap.nw.nwbc.runtime.implementation
             {
                 List<ILandscapeItem> items = new List<ILandscapeItem>();
                 var nwbcServices =
-                    ((com.sap.nw.nwbc.config.ServiceLandscape.LandscapeAccessor)com.sap.nw.nwbc.config.ServiceLandscape.Landscape.Instance).GetServices<com.sap.nw.nwbc.config.ServiceLandscape.LandscapeServiceNwbc>();
+                    Landscape.Instance.GetServices<LandscapeServiceNwbc>();
                 var sapGuiServices =
-                    ((com.sap.nw.nwbc.config.ServiceLandscape.LandscapeAccessor)com.sap.nw.nwbc.config.ServiceLandscape.Landscape.Instance).GetServices<com.sap.nw.nwbc.config.ServiceLandscape.LandscapeServiceSapGui>();
+                    Landscape.Instance.GetServices<LandscapeServiceSapGui>();
                 var fioriServices =
-                    ((com.sap.nw.nwbc.config.ServiceLandscape.LandscapeAccessor)com.sap.nw.nwbc.config.ServiceLandscape.Landscape.Instance).GetServices<com.sap.nw.nwbc.config.ServiceLandscape.LandscapeServiceFiori>();
+                    Landscape.Instance.GetServices<LandscapeServiceFiori>();
                 items.AddRange(nwbcServices);
                 items.AddRange(sapGuiServices);
                 items.AddRange(fioriServices);

@@ -18,7 +18,7 @@ namespace com.sap.nw.nwbc.runtime.implementation.history
     public int VisitCount;
     public string ProofSample;
     public string Postbody;
-    public System.String SystemInfo;
+    public string SystemInfo;
     public string Param;
     public DateTime Timestamp;
     public bool Migrate;
@@ -33,7 +33,7 @@ namespace com.sap.nw.nwbc.runtime.implementation.history
       int visitCount,
       string proofSample,
       string postbody,
-      System.String systemInfo,
+      string systemInfo,
       string param,
       DateTime timestamp)
     {

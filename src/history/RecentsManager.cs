@@ -71,8 +71,8 @@ namespace com.sap.nw.nwbc.runtime.implementation.history
                         await HistoryManager.CheckActiveIds();
 
                         // "VisitCount" descending gives the most-used order, and the list is
-                        // limited to 100 records before filtering.
-                        var list = await SqliteWrapper.Instance.Urls.GetSortedUrlsForActiveConnection(onlyVisible: true, "", null, null, "VisitCount", sortDesc: true, 100L);
+                        // limited to MAX_DB_URLS records before filtering.
+                        var list = await SqliteWrapper.Instance.Urls.GetSortedUrlsForActiveConnection(onlyVisible: true, "", null, null, "VisitCount", sortDesc: true, MAX_DB_URLS);
 
                         return await InternalFilterRecents(list);
                     });
@@ -100,8 +100,8 @@ namespace com.sap.nw.nwbc.runtime.implementation.history
                         await HistoryManager.CheckActiveIds();
 
                         // "Timestamp" descending gives the last-used order, and the list is
-                        // limited to 100 records before filtering.
-                        var list = await SqliteWrapper.Instance.Urls.GetSortedUrlsForActiveConnection(onlyVisible: true, "", null, null, "Timestamp", sortDesc: true, 100L);
+                        // limited to MAX_DB_URLS records before filtering.
+                        var list = await SqliteWrapper.Instance.Urls.GetSortedUrlsForActiveConnection(onlyVisible: true, "", null, null, "Timestamp", sortDesc: true, MAX_DB_URLS);
 
                         return await InternalFilterRecents(list);
                     });
@@ -197,7 +197,7 @@ namespace com.sap.nw.nwbc.runtime.implementation.history
                         SqliteTrace.Write($"Could not create node for recent: {recent}");
                     }
                     
-                    // At most 10 recents are returned. Up to 100 records are read so that skipped
+                    // At most 10 recents are returned. Up to MAX_DB_URLS records are read so that skipped
                     // entries can still leave enough to fill the list.
                     if (dict.Count >= 10) {
                         break;
