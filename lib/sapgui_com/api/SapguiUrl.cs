@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Web;
-using com.sap.nw.nwbc.util;
 
 namespace com.sap.nw.nwbc.sapgui_com.api
 {

@@ -1,4 +1,3 @@
-using System;
 using System.Threading;
 using com.sap.nw.nwbc.model.api.runtime.search;
 

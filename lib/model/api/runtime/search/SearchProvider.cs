@@ -186,7 +186,7 @@ namespace com.sap.nw.nwbc.model.api.runtime.search
             var ns = new XmlNamespaceManager(doc.NameTable);
             ns.AddNamespace("os", "http://a9.com/-/spec/opensearch/1.1/");
             DisplayName = doc.SelectSingleNode("/os:OpenSearchDescription/os:ShortName", ns)?.InnerText;
-            var url = (XmlElement)doc.SelectNodes("/os:OpenSearchDescription/os:Url", ns).Cast<XmlElement>()
+            var url = doc.SelectNodes("/os:OpenSearchDescription/os:Url", ns).Cast<XmlElement>()
                 .FirstOrDefault(u => u.GetAttribute("type") == "text/html");
             if (url != null)
             {
