@@ -270,10 +270,10 @@ namespace com.sap.nw.nwbc.runtime.implementation
             {
                 if (!_clientVersion.IsSet())
                 {
-                    object[] versionString = Assembly.GetExecutingAssembly().GetCustomAttributes(typeof(AssemblyInformationalVersionAttribute), false);
-                    if (versionString.Length > 0)
+                    object[] versionAttributes = Assembly.GetExecutingAssembly().GetCustomAttributes(typeof(AssemblyInformationalVersionAttribute), false);
+                    if (versionAttributes.Length > 0)
                     {
-                        var info = versionString[0] as AssemblyInformationalVersionAttribute;
+                        var info = versionAttributes[0] as AssemblyInformationalVersionAttribute;
                         if (info != null)
                             _clientVersion = info.InformationalVersion;
                     }
@@ -314,10 +314,10 @@ namespace com.sap.nw.nwbc.runtime.implementation
             {
                 if (_patchLevel == null)
                 {
-                    object[] versionString = Assembly.GetExecutingAssembly().GetCustomAttributes(typeof(AssemblyPatchLevelAttribute), false);
-                    if (versionString.Length > 0)
+                    object[] patchLevelAttributes = Assembly.GetExecutingAssembly().GetCustomAttributes(typeof(AssemblyPatchLevelAttribute), false);
+                    if (patchLevelAttributes.Length > 0)
                     {
-                        var info = versionString[0] as AssemblyPatchLevelAttribute;
+                        var info = patchLevelAttributes[0] as AssemblyPatchLevelAttribute;
                         if (info != null)
                             _patchLevel = info.PatchLevel;
                     }
